@@ -1,0 +1,5 @@
+namespace PasserellePwa;
+public static class Logiciel
+{
+    public const string Code = "PROJET";
+}

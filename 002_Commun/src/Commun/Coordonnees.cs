@@ -1,0 +1,26 @@
+using System.Linq;
+using ZalriTix.Commun;
+
+namespace ZalriTix.Fenetres
+{
+    /// <summary>Utilitaires autour des coordonnées saisies dans les fiches.</summary>
+    internal static class Coordonnees
+    {
+        /// <summary>Brancher sur le départ du champ code postal : dès qu'il
+        /// compte cinq chiffres et que la ville est vide, on va chercher la
+        /// ville.</summary>
+        public static void VilleParCodePostal(System.Windows.Forms.IWin32Window parent,
+            ChampSaisie cp, ChampSaisie ville)
+        {
+            cp.Saisie.Leave += (s, e) =>
+            {
+                string z = cp.Valeur.Trim();
+                if (z.Length == 5 && z.All(char.IsDigit) && ville.Valeur.Trim() == "")
+                {
+                    try { CodesPostauxFrance.Recherche(parent, cp, ville, true); }
+                    catch (System.Exception) { /* en cas d'échec, la saisie reste libre */ }
+                }
+            };
+        }
+    }
+}

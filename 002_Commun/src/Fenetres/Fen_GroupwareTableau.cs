@@ -1,0 +1,22 @@
+using ZalriTix.Commun;
+
+namespace ZalriTix.Fenetres;
+
+public class Fen_GroupwareTableau : TableauSP
+{
+    public Fen_GroupwareTableau() : base("Gestion des Groupwares", 401, 288,
+        "SELECT IDGROUPWARE, NOMGROUPWARE FROM GROUPWARE ORDER BY "+Bdd.Alpha("NOMGROUPWARE"),
+        "IDGROUPWARE", ("NOMGROUPWARE", "Groupware (droits d'accès)", 0)) { }
+    protected override void Nouveau() { OuvreFiche(new Fiche_GROUPWARE("Création", 0)); }
+    protected override void Modifier() { if (IdSelectionne != 0) OuvreFiche(new Fiche_GROUPWARE("Modif", IdSelectionne)); }
+    protected override void Supprimer()
+    {
+        long id = IdSelectionne;
+        // Les personnes liées perdent leur groupware (= statut Superviseur).
+        if (id == 0 || !Outils.OuiNon("Voulez-vous supprimer l'enregistrement?")) return;
+        Bdd.Execute("UPDATE PERSONNE SET IDGROUPWARE = NULL WHERE IDGROUPWARE = @I", ("@I", id));
+        Bdd.Execute("DELETE FROM GROUPWARE WHERE IDGROUPWARE = @I", ("@I", id));
+        Modifie = true;
+        Affiche();
+    }
+}

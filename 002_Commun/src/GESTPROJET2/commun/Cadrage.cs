@@ -1,0 +1,15 @@
+namespace ZalriTix.Commun
+{
+    public enum CadrageH
+    {
+        Gauche,
+        Centre,
+        Droite
+    }
+
+    public enum CadrageV
+    {
+        Haut,
+        Centre
+    }
+}
