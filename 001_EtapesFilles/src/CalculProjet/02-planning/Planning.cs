@@ -54,7 +54,7 @@ public sealed class Planning
     public DateTime Fin(long id)
     {
         var e = _etapes[id];
-        if (e.Type == TypeEtape.Groupe) return DatesGroupe(id)?.fin ?? e.Debut;
+        if (e.Type == TypeEtape.Groupe) return DatesGroupe(id)?.Fin ?? e.Debut;
         if (e.Type == TypeEtape.DateCle) return e.Debut;
         return CalendrierDe(e).Fin(e.Debut, e.DureeMinutes);
     }
@@ -63,11 +63,11 @@ public sealed class Planning
     public DateTime Debut(long id)
     {
         var e = _etapes[id];
-        return e.Type == TypeEtape.Groupe ? DatesGroupe(id)?.debut ?? e.Debut : e.Debut;
+        return e.Type == TypeEtape.Groupe ? DatesGroupe(id)?.Debut ?? e.Debut : e.Debut;
     }
 
     /// <summary>Début et fin d'un groupe, calculés sur ses étapes (récursif pour les sous-groupes).</summary>
-    public (DateTime debut, DateTime fin)? DatesGroupe(long idGroupe)
+    public (DateTime Debut, DateTime Fin)? DatesGroupe(long idGroupe)
     {
         DateTime? debut = null, fin = null;
         foreach (var e in _etapes.Values.Where(x => x.Groupe == idGroupe))

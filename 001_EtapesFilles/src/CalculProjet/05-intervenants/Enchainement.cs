@@ -8,8 +8,4 @@ namespace CalculProjet;
 ///   <item><description><paramref name="DecalageMinutes"/> &lt; 0 : l'étape suivante commence avant que la précédente ne soit finie</description></item>
 /// </list>
 /// </summary>
-public sealed record Enchainement(
-    long Id,
-    long Avant,
-    long Apres,
-    int DecalageMinutes = 0);
+public sealed partial record Enchainement;

@@ -5,12 +5,19 @@ public enum TypeEtape
 {
     /// <summary>Une étape, avec une durée et des intervenants.</summary>
     Etape,
-    
+    Tache = Etape,
+    Normale = Etape,
+
     /// <summary>Un groupe d'étapes : ses dates sont celles de ses étapes.</summary>
     Groupe,
+    Jalon = Groupe,
+    Separateur = Groupe,
 
     /// <summary>Une date-clé : un point du planning, sans durée.</summary>
-    DateCle
+    DateCle,
+    Cle = DateCle,
+    MilestoneDebut = DateCle,
+    Repere = DateCle
 }
 
 /// <summary>
