@@ -68,7 +68,7 @@ namespace ZalriTix.Commun
             var texte = c.Text;
             if (string.IsNullOrWhiteSpace(texte) || texte.Contains('\n')) return;
 
-            int glyphe = (c is Label ? 0 : (int)Math.Round(17 * c.DeviceDpi / 96f));
+            int glyphe = (c is Label ? 0 : (int)Math.Round(17 * EchelleEcran.Ppp(c) / 96f));
             var une = TextRenderer.MeasureText(texte, c.Font,
                 new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPrefix);
             DecaleIcones(c, glyphe, une);
@@ -218,7 +218,7 @@ namespace ZalriTix.Commun
             if (string.IsNullOrWhiteSpace(texte) || c.Width <= 0 || c.Height <= 0) return;
 
             // CheckBox et RadioButton réservent la place de leur case avant le texte.
-            int glyphe = (c is Label ? 0 : (int)Math.Round(17 * c.DeviceDpi / 96f));
+            int glyphe = (c is Label ? 0 : (int)Math.Round(17 * EchelleEcran.Ppp(c) / 96f));
             int case_ = c.Width - glyphe - c.Padding.Horizontal;     // largeur de texte disponible
             if (case_ <= 0) return;
 

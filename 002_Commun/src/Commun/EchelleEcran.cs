@@ -38,7 +38,7 @@ namespace ZalriTix.Commun
         {
             if (Faites.TryGetValue(f, out _)) return;
             Faites.Add(f, new object());
-            float facteur = f.DeviceDpi / 96f;
+            float facteur = Ppp(f) / 96f;
             if (Math.Abs(facteur - 1f) < 0.01f) return;
             EnCours = true;
             try { f.Scale(new SizeF(facteur, facteur)); }
@@ -63,5 +63,10 @@ namespace ZalriTix.Commun
         }
 
         public static bool EstFaite(Form f) => f is not null && Faites.TryGetValue(f, out _);
+
+        /// <summary>Le DPI de l'écran du contrôle : Control.DeviceDpi sous Windows ; Mono ne l'a pas, le DPI du poste.</summary>
+        public static int Ppp(Control c) => Type.GetType("Mono.Runtime") == null ? PppWindows(c) : (int)Math.Round(96 * Facteur);
+
+        [MethodImpl(MethodImplOptions.NoInlining)] private static int PppWindows(Control c) => c.DeviceDpi;
     }
 }

@@ -111,7 +111,7 @@ internal sealed class ServiceFirebird : IDisposable
             }
             reponse = service.InterrogeListe(envoi, demande);
             if (reponse.Count == 1) return;
-            prevu = Math.Min((int)reponse[0], TailleMaxEnvoi);
+            prevu = Math.Min(reponse.OfType<int>().FirstOrDefault(), TailleMaxEnvoi);     // la taille demandée sur stdin (la liste tient aussi des lignes et des « pas prêt »)
         }
     }
 

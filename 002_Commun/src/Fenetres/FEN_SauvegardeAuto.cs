@@ -59,8 +59,8 @@ namespace ZalriTix.Fenetres
 
         private void Choisit()
         {
-            using var fb = new FolderBrowserDialog { Description = "Répertoire de sauvegarde (dossier partagé)", UseDescriptionForTitle = true };
-            if (SAI_REP.Valeur != "") fb.InitialDirectory = SAI_REP.Valeur;
+            using var fb = new FolderBrowserDialog { Description = "Répertoire de sauvegarde (dossier partagé)" };
+            if (SAI_REP.Valeur != "") fb.SelectedPath = SAI_REP.Valeur;
             if (fb.ShowDialog(this) != DialogResult.OK || fb.SelectedPath == "") return;
             // Le dossier choisi est ramené à son chemin réseau.
             string choisi = SauvegardeAuto.CheminReseau(fb.SelectedPath, out string erChoix);

@@ -1,7 +1,6 @@
 using CalculProjet;
 using ZalriTix.Commun;
 using ZalriTix.Etats;
-using Syncfusion.WinForms.Controls;
 using Syncfusion.WinForms.DataGrid;
 using Syncfusion.WinForms.DataGrid.Enums;
 using Syncfusion.WinForms.DataGrid.Events;

@@ -142,8 +142,7 @@ namespace ZalriTix.Fenetres
             using (var diBoite = new FolderBrowserDialog
             {
                 Description = "Sélectionnez un répertoire",
-                UseDescriptionForTitle = true,
-                InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+                SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             })
             {
                 if (diBoite.ShowDialog(this) == DialogResult.OK && diBoite.SelectedPath != "")
@@ -489,6 +488,8 @@ namespace ZalriTix.Fenetres
                 string local = PartageLocal(chemin);
                 if (local != null) return local;
             }
+            // hors Windows : dossier d'un montage réseau, ou exporté par ce poste (/etc/exports), vu au même chemin par tous les postes
+            if (chemin.StartsWith("/") && PartageUnix(chemin) is string unix) return unix;
             erreur =
                 "Ce dossier n'est pas partagé sur le réseau." + RC + RC +
                 "Partagez-le d'abord dans Windows : clic droit sur le dossier > Propriétés > onglet Partage > Partager. " +
@@ -524,6 +525,20 @@ namespace ZalriTix.Fenetres
                     }
                 }
                 return meilleurNom == null ? null : (@"\\" + Environment.MachineName + "\\" + meilleurNom + dossier.Substring(meilleurChemin.Length)).TrimEnd('\\');
+            }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>Hors Windows : le chemin complet s'il est sur un montage réseau (nfs, cifs...) ou dans un dossier exporté par ce poste (/etc/exports), sinon null.</summary>
+        private static string PartageUnix(string chemin)
+        {
+            try
+            {
+                string dossier = Path.GetFullPath(chemin).TrimEnd('/');
+                var montage = DriveInfo.GetDrives().Where(d => (dossier + "/").StartsWith(d.Name.TrimEnd('/') + "/")).OrderByDescending(d => d.Name.Length).FirstOrDefault();
+                if (montage?.DriveType == DriveType.Network) return dossier;
+                string[] exports = File.Exists("/etc/exports") ? File.ReadAllLines("/etc/exports") : new string[0];
+                return exports.Select(l => l.Trim().Split(' ', '\t')[0].TrimEnd('/')).Any(r => r.StartsWith("/") && (dossier + "/").StartsWith(r + "/")) ? dossier : null;
             }
             catch (Exception) { return null; }
         }

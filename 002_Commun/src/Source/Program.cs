@@ -86,7 +86,7 @@ namespace ZalriTix
             // ----- Initialisation habituelle -----------------------------------------
             Parametres.Charger();    // paramètres de connexion et réglages propres au poste (voir Parametres)
             // Clé Syncfusion (voir SecretsDll)
-            string cleSyncfusion = SecretsDll.Lit("CleSyncfusion");
+            string cleSyncfusion = Secrets.Lit("CleSyncfusion");
             if (cleSyncfusion != "") SyncfusionLicenseProvider.RegisterLicense(cleSyncfusion);
             LocalizationProvider.Provider = new TraductionSyncfusion();
             ApplicationConfiguration.Initialize();

@@ -38,17 +38,29 @@ public class FenetreTitre : Form
         };
         RADTITRE.MouseDown += (s, e) =>
         {
-            if (e.Button == MouseButtons.Left)
+            if (e.Button == MouseButtons.Left && !SousMono)
             {
                 ReleaseCapture();
                 SendMessage(Handle, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, 0);
             }
         };
+        GlisseSousMono(RADTITRE, this);
         Controls.Add(RADTITRE);
     }
 
     [DllImport("user32.dll")] private static extern bool ReleaseCapture();
     [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
+
+    /// <summary>Mono n'a pas user32 : la fenêtre y suit la souris tenue sur le bandeau.</summary>
+    private static readonly bool SousMono = Type.GetType("Mono.Runtime") != null;
+
+    private static void GlisseSousMono(Control bandeau, Form f)
+    {
+        if (!SousMono) return;
+        Point prise = Point.Empty;
+        bandeau.MouseDown += (s, e) => prise = e.Location;
+        bandeau.MouseMove += (s, e) => { if (e.Button == MouseButtons.Left) f.Location = new Point(f.Left + e.X - prise.X, f.Top + e.Y - prise.Y); };
+    }
 
     /// <summary>Boutons fermer (+ agrandir/réduire optionnels), alignés à droite.</summary>
     protected void BoutonsTitre(bool reduire = true, bool agrandir = true)
@@ -111,8 +123,9 @@ public class FenetreTitre : Form
         };
         bandeau.MouseDown += (s, e) =>
         {
-            if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(f.Handle, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, 0); }
+            if (e.Button == MouseButtons.Left && !SousMono) { ReleaseCapture(); SendMessage(f.Handle, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, 0); }
         };
+        GlisseSousMono(bandeau, f);
         f.TextChanged += (s, e) => bandeau.Text = "  " + f.Text;
         var btn = new Button { Location = new Point(taille.Width - 30, 3), Size = new Size(24, 24), Anchor = AnchorStyles.Top | AnchorStyles.Right };
         Theme.StyleBoutonTitre(btn, "IA_fermer_blanc_16.png");

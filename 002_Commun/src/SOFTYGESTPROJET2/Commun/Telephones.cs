@@ -125,7 +125,7 @@ public static class Telephones {
                 }
             } catch (Exception) { }
         }
-        string soi = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "");
+        string soi = Dossiers.NomLogiciel;   // le nom de notre exe (sous Mono, ProcessPath est mono)
         List<PostesConnectes.Poste> postes = PostesConnectes.Liste(connectes, registre, soi);
         // Les postes monoposte déclarés rejoignent la liste.
         return PostesConnectes.Fusion(postes, PresenceMonoposte.Liste());

@@ -1,6 +1,5 @@
 using ZalriTix.Commun;
 using Syncfusion.Windows.Forms;
-using Syncfusion.Windows.Forms.Tools;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 

@@ -1,5 +1,4 @@
 using ZalriTix.Commun;
-using Syncfusion.Windows.Forms.Tools;
 
 namespace ZalriTix.Fenetres;
 

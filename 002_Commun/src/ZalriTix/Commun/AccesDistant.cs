@@ -86,7 +86,7 @@ namespace ZalriTix.Commun
             string idRelais, identifiant, nom, adresseServeur;
             using (var tcp = new TcpClient())
             {
-                if (!tcp.ConnectAsync("203.0.113.7", 443).Wait(10000))
+                if (!tcp.ConnectAsync(TunnelTelephone.Relais.Hote, TunnelTelephone.Relais.Port).Wait(10000))
                     throw new InvalidOperationException("Impossible de joindre le relais d'BELVIDEX. Vérifiez la connexion Internet de ce PC.");
                 tcp.ReceiveTimeout = 20000; tcp.SendTimeout = 10000;
                 var s = tcp.GetStream();

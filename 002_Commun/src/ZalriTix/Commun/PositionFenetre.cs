@@ -58,10 +58,10 @@ public static class PositionFenetre
 
             int ppp = Lit("Ppp");
             if (ppp <= 0) ppp = 96;
-            if (ppp != f.DeviceDpi)
+            if (ppp != EchelleEcran.Ppp(f))
             {
                 // Enregistrée à un autre réglage d'affichage : pixels convertis
-                float facteur = (float)f.DeviceDpi / ppp;
+                float facteur = (float)EchelleEcran.Ppp(f) / ppp;
                 x = (int)Math.Round(x * facteur);
                 y = (int)Math.Round(y * facteur);
                 w = (int)Math.Round(w * facteur);
@@ -101,7 +101,7 @@ public static class PositionFenetre
             k.SetValue("Y", r.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
             k.SetValue("Largeur", r.Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
             k.SetValue("Hauteur", r.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            k.SetValue("Ppp", f.DeviceDpi.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            k.SetValue("Ppp", EchelleEcran.Ppp(f).ToString(System.Globalization.CultureInfo.InvariantCulture));
             k.SetValue("Etat", f.WindowState == FormWindowState.Maximized ? "2" : "0");
         }
         catch { }

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Globalization;
+using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 
@@ -69,7 +70,7 @@ public static class Procedures
     {
         return new stSessionINSEE
         {
-            sCleAPI = SecretsLus.Lit("CleINSEE")
+            sCleAPI = Secrets.Lit("CleINSEE")
         };
     }
 
@@ -592,8 +593,8 @@ public static class Procedures
 
         if ((GetKeyState(0x14) & 1) == 0) // 0x14 = VK_CAPITAL
         {
-            keybd_event(0x14, 0x45, 0u, nuint.Zero); // 0x14 = VK_CAPITAL, 0x45 = scancode
-            keybd_event(0x14, 0x45, 2u, nuint.Zero); // 2 = KEYEVENTF_KEYUP
+            keybd_event(0x14, 0x45, 0u, UIntPtr.Zero); // 0x14 = VK_CAPITAL, 0x45 = scancode
+            keybd_event(0x14, 0x45, 2u, UIntPtr.Zero); // 2 = KEYEVENTF_KEYUP
         }
     }
 

@@ -96,7 +96,7 @@ namespace ZalriTix.Fenetres
             Bouton("Ajouter...", AjouteAttente, ref y);
             Bouton("Modifier...", ModifieAttente, ref y);
             Bouton("Retirer", RetireAttente, ref y);
-            Apres.CellDoubleClick += (s, e) => { if (e.DataRow.RowType == Syncfusion.WinForms.DataGrid.Enums.RowType.DataRow) { Protege(ModifieAttente); } };
+            Apres.CellDoubleClick += (s, e) => { if (e.DataRow.RowType == Syncfusion.WinForms.DataGrid.Enums.RowType.DefaultRow) { Protege(ModifieAttente); } };
 
             // Onglets
             OngletTelralor onglets = Ajoute(new OngletTelralor { Location = new Point(16, 346), Size = new Size(868, 280) });

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Globalization;
 using CalculProjet;
 using ZalriTix.Commun;
-using Syncfusion.Windows.Forms.Tools;
 
 namespace ZalriTix.Fenetres;
 

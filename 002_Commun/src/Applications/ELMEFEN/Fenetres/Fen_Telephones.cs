@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ZalriTix.Commun;
+using Timer = System.Windows.Forms.Timer;
 
 namespace ZalriTix.Fenetres
 {
@@ -326,6 +327,47 @@ namespace ZalriTix.Fenetres
         private static bool AvecQr => ZalriTix.Commun.AppWeb.Allumee;
 
         const int HauteurQr = 186;
+
+        public Fen_CodeAppairage(long id, string code, List<string> adresses)
+            : base("Appairer un appareil", 440, AvecQr ? 236 + HauteurQr : 236, true)
+        {
+            _id = id;
+            _fin = DateTime.Now.AddMinutes(ProtocoleTelephone.DureeCodeMinutes);
+            BoutonsTitre(false, false);
+            Libelle("Dans l'application du téléphone (ou sur le PC portable), saisissez ce code :", 14, 44, 412, 22);
+            Libelle(ProtocoleTelephone.Affiche(code), 14, 70, 412, 44, ContentAlignment.MiddleCenter,
+                new Font(Theme.Police.FontFamily, 24, FontStyle.Bold), Theme.Bordeaux);
+            int y = 120;
+            if (AvecQr)
+            {
+                // Le même code, à lire avec l'appareil photo du téléphone
+                using (var qr = new QRCoder.QRCodeGenerator())
+                using (var donnees = qr.CreateQrCode(ProtocoleTelephone.Affiche(code), QRCoder.QRCodeGenerator.ECCLevel.M))
+                using (var png = new System.IO.MemoryStream(new QRCoder.PngByteQRCode(donnees).GetGraphic(6)))
+                    Controls.Add(new PictureBox
+                    {
+                        Image = new Bitmap(png), SizeMode = PictureBoxSizeMode.Zoom,
+                        Location = new Point((440 - HauteurQr) / 2, y), Size = new Size(HauteurQr, HauteurQr)
+                    });
+                y += HauteurQr + 4;
+            }
+            Libelle("Valable " + ProtocoleTelephone.DureeCodeMinutes + " minutes, pour un seul appareil.", 14, y, 412, 20,
+                ContentAlignment.MiddleCenter, null, Theme.Gris);
+            Libelle(adresses.Count > 0 ? "Au bureau, le PC serveur est à l'adresse " + string.Join(", ", adresses) + "."
+                                       : "Adresse du PC serveur sur le réseau introuvable : l'appareil passera par le relais.",
+                14, y + 22, 412, 20, ContentAlignment.MiddleCenter, null, Theme.Gris);
+            _etat = Libelle("", 14, y + 50, 412, 22, ContentAlignment.MiddleCenter);
+            var fermer = new BoutonCampinGest { Text = "Fermer", Location = new Point(336, y + 80), Size = new Size(90, 28), Principal = true };
+            fermer.Click += delegate { Close(); };
+            Controls.Add(fermer);
+            CancelButton = fermer;
+
+            // L'état se relit chaque seconde : l'appareil appairé, ou le code expiré
+            _minuterie = new Timer { Interval = 1000 };
+            _minuterie.Tick += delegate { Verifie(); };
+            Load += delegate { Verifie(); _minuterie.Start(); };
+            FormClosed += delegate { _minuterie.Stop(); _minuterie.Dispose(); };
+        }
 
         void Verifie()
         {

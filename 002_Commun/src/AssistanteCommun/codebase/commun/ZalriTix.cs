@@ -484,27 +484,10 @@ namespace ZalriTix.Commun
 
         internal static byte[] Dpapi(byte[] donnees, bool crypte)
         {
-            DATA_BLOB entree = new DATA_BLOB { cbData = donnees.Length, pbData = System.Runtime.InteropServices.Marshal.AllocHGlobal(Math.Max(donnees.Length, 1)) };
-            DATA_BLOB entropie = new DATA_BLOB { cbData = Entropie.Length, pbData = System.Runtime.InteropServices.Marshal.AllocHGlobal(Entropie.Length) };
-            DATA_BLOB sortie = new DATA_BLOB();
-            try
-            {
-                System.Runtime.InteropServices.Marshal.Copy(donnees, 0, entree.pbData, donnees.Length);
-                System.Runtime.InteropServices.Marshal.Copy(Entropie, 0, entropie.pbData, Entropie.Length);
-                bool ok = crypte
-                    ? CryptProtectData(ref entree, "TELRALOR", ref entropie, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_LOCAL_MACHINE | CRYPTPROTECT_UI_FORBIDDEN, ref sortie)
-                    : CryptUnprotectData(ref entree, IntPtr.Zero, ref entropie, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, ref sortie);
-                if (!ok) throw new InvalidOperationException("Cryptage Windows impossible (erreur " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ").");
-                byte[] r = new byte[sortie.cbData];
-                System.Runtime.InteropServices.Marshal.Copy(sortie.pbData, r, 0, sortie.cbData);
-                return r;
-            }
-            finally
-            {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(entree.pbData);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(entropie.pbData);
-                if (sortie.pbData != IntPtr.Zero) LocalFree(sortie.pbData);
-            }
+            // DPAPI machine par ProtectedData, comme ServeurLocal (même entropie) : crypt32 n'existe que sous Windows.
+            return crypte
+                ? System.Security.Cryptography.ProtectedData.Protect(donnees, Entropie, System.Security.Cryptography.DataProtectionScope.LocalMachine)
+                : System.Security.Cryptography.ProtectedData.Unprotect(donnees, Entropie, System.Security.Cryptography.DataProtectionScope.LocalMachine);
         }
     }
     #endregion

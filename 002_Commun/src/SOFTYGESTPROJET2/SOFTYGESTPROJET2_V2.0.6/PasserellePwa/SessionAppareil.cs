@@ -244,7 +244,7 @@ public sealed class SessionAppareil : IDisposable
         var cnx = new FbConnection(new FbConnectionStringBuilder {
             DataSource = "localhost", Port = 3110, Database = chemin, UserID = "SYSDBA",
             Password = password, Charset = "UTF8", Dialect = 3, ServerType = FbServerType.Default,
-            ApplicationName = "SOFTYGESTPROJET2-ANDROID-" + _idTel,
+            ApplicationName = "ELMEFEN-ANDROID-" + _idTel,
             Pooling = false, ConnectionTimeout = 10,
             PacketSize = 32767,
         }.ToString());

@@ -197,8 +197,8 @@ public static class RelaisPC
     /// <summary>refusé, ou clé inconnue du relais.</summary>
     public const string EtatErreur = "ERREUR";
 
-    private const string AdresseRelais = "203.0.113.7";
-    private const int PortRelais = 443;
+    private static string AdresseRelais => TunnelTelephone.Relais.Hote;   // réglage SOFTYGEST_RELAIS, sinon 203.0.113.7
+    private static int PortRelais => TunnelTelephone.Relais.Port;
 
     private static Thread _fil;
     private static volatile bool _arret;
@@ -348,7 +348,7 @@ public static class RelaisPC
 
     private static ECDsa ChargeCle()
     {
-        ECDsa e = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        ECDsa e = new ECDsaOpenSsl(ECCurve.NamedCurves.nistP256);   // ECDsa.Create lève NotImplementedException sous Mono
         if (File.Exists(FichierCle))
         {
             e.ImportPkcs8PrivateKey(MotDePasseServeur.Dpapi(File.ReadAllBytes(FichierCle), false), out _);
