@@ -12,7 +12,7 @@ namespace Syncfusion.WinForms.DataGrid.Styles
         private HorizontalAlignment _horizontal = HorizontalAlignment.Left;
         private readonly Font? _police;   // police de la grille, que Font rend grasse au besoin
 
-        public CellStyleInfo() { }
+        internal CellStyleInfo() { }
         internal CellStyleInfo(Font police) => _police = police;
 
         public Color BackColor { get; set; } = Color.White;
