@@ -176,10 +176,10 @@ public sealed class BlocEtat
     /// <summary>Motif de tirets en SVG (0,254 mm plein, 0,254 mm vide).</summary>
     private static string SvgTirets(float l, float h)
     {
-        var svg = new System.Text.StringBuilder(string.Create(CultureInfo.InvariantCulture,
+        var svg = new System.Text.StringBuilder(FormattableString.Invariant(
             $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{l}mm\" height=\"{h}mm\" viewBox=\"0 0 {l} {h}\">"));
         for (float x = 0; x < l; x += Tiret * 2)
-            svg.Append(string.Create(CultureInfo.InvariantCulture,
+            svg.Append(FormattableString.Invariant(
                 $"<rect x=\"{x:0.####}\" y=\"0\" width=\"{Math.Min(Tiret, l - x):0.####}\" height=\"{h:0.####}\" fill=\"black\"/>"));
         return svg.Append("</svg>").ToString();
     }
@@ -299,7 +299,7 @@ public sealed class BlocEtat
         if (bar is null) return;
         var (x0, unite, motif) = bar.Value;
         float hBarres = avecTexte ? hauteurMm - HauteurTexteCodeBarres(hauteurMm) : hauteurMm;
-        var svg = new System.Text.StringBuilder(string.Create(CultureInfo.InvariantCulture,
+        var svg = new System.Text.StringBuilder(FormattableString.Invariant(
             $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{largeurMm}mm\" height=\"{hBarres}mm\" viewBox=\"0 0 {largeurMm} {hBarres}\">"));
         float x = x0;
         bool noir = true;
@@ -307,7 +307,7 @@ public sealed class BlocEtat
         {
             float w = (ch - '0') * unite;
             if (noir)
-                svg.Append(string.Create(CultureInfo.InvariantCulture,
+                svg.Append(FormattableString.Invariant(
                     $"<rect x=\"{x:0.####}\" y=\"0\" width=\"{w:0.####}\" height=\"{hBarres:0.####}\" fill=\"black\"/>"));
             x += w;
             noir = !noir;

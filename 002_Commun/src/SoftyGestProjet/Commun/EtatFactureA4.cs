@@ -128,9 +128,9 @@ namespace ZalriTix.Etats
         // Lignes d’article
         // ------------------------------------------------------------------
 
-        private void Ligne(IContainer c, (string Code, string Libelle, string Unite, decimal Prix,
-            decimal Qte, decimal Qte2, decimal Rem,
-            decimal HT) l)
+        private void Ligne(IContainer c, (string Code, string Libelle, string Unite, decimal Qte,
+            decimal Prix, decimal Rem, decimal HT,
+            decimal TauxTVA) l)
         {
             string[] cellules =
             {
@@ -139,7 +139,7 @@ namespace ZalriTix.Etats
                 l.Unite,
                 l.Prix.ToString("#,##0." + new string('0', M.DecimalesPU), BlocEtat.Fr),
                 BlocEtat.Nombre(l.Qte),
-                BlocEtat.Montant(l.Qte2),
+                BlocEtat.Montant(l.TauxTVA),
                 l.Rem == 0 ? "" : BlocEtat.Montant(l.Rem),
                 BlocEtat.Montant(l.HT),
             };

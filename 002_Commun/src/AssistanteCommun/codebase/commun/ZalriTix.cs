@@ -316,7 +316,7 @@ namespace ZalriTix.Commun
     /// </summary>
     internal static class MiseAJour
     {
-        public const string AdresseVersions = "https://www.selvivia.example/telecharger/versions.txt";
+        public static string AdresseVersions => Outils.IniLit("EDITEUR", "VERSIONS", "https://www.selvivia.example/telecharger/versions.txt", Parametres.Fichier); // réglable dans connexion.ini
         private const string DossierTelechargement = "https://www.selvivia.example/telecharger/";
 
         /// <summary>versions.txt : une ligne par application, « CLE=version » (ex. TELRALOR_PROJET=2.3.4). En mode C/S, seul le poste où le serveur est installé est avisé.</summary>

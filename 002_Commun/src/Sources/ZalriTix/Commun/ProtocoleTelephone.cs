@@ -693,3 +693,109 @@ internal class TexteGdi : Syncfusion.WinForms.DataGrid.Renderers.GridTextBoxCell
         RenduTexteGdi.Dessine(paint, cellRect, cellValue, style, column);
     }
 }
+
+/// <summary>Nombre tracé en GDI, à droite par défaut, sauf pendant la saisie.</summary>
+internal class NumeriqueGdi : Syncfusion.WinForms.DataGrid.Renderers.GridNumericCellRenderer
+{
+    private readonly Syncfusion.WinForms.DataGrid.SfDataGrid _grille;
+    public NumeriqueGdi(Syncfusion.WinForms.DataGrid.SfDataGrid grille) { _grille = grille; }
+
+    protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue,
+        Syncfusion.WinForms.DataGrid.Styles.CellStyleInfo style,
+        Syncfusion.WinForms.DataGrid.DataColumnBase column,
+        Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
+    {
+        if (RenduTexteGdi.EnSaisie(_grille, rowColumnIndex))
+            base.OnRender(paint, cellRect, cellValue, style, column, rowColumnIndex);
+        else
+            RenduTexteGdi.Dessine(paint, cellRect, cellValue, style, column, HorizontalAlignment.Right);
+    }
+}
+
+/// <summary>Date tracée en GDI, sauf pendant la saisie.</summary>
+internal class DateGdi : Syncfusion.WinForms.DataGrid.Renderers.GridDateTimeCellRenderer
+{
+    private readonly Syncfusion.WinForms.DataGrid.SfDataGrid _grille;
+    public DateGdi(Syncfusion.WinForms.DataGrid.SfDataGrid grille) { _grille = grille; }
+
+    protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue,
+        Syncfusion.WinForms.DataGrid.Styles.CellStyleInfo style,
+        Syncfusion.WinForms.DataGrid.DataColumnBase column,
+        Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
+    {
+        if (RenduTexteGdi.EnSaisie(_grille, rowColumnIndex))
+            base.OnRender(paint, cellRect, cellValue, style, column, rowColumnIndex);
+        else
+            RenduTexteGdi.Dessine(paint, cellRect, cellValue, style, column);
+    }
+}
+
+/// <summary>Texte choisi dans une liste, tracé en GDI, sauf pendant la saisie.</summary>
+internal class ComboGdi : Syncfusion.WinForms.DataGrid.Renderers.GridComboBoxCellRenderer
+{
+    private readonly Syncfusion.WinForms.DataGrid.SfDataGrid _grille;
+    public ComboGdi(Syncfusion.WinForms.DataGrid.SfDataGrid grille) { _grille = grille; }
+
+    protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue,
+        Syncfusion.WinForms.DataGrid.Styles.CellStyleInfo style,
+        Syncfusion.WinForms.DataGrid.DataColumnBase column,
+        Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
+    {
+        if (RenduTexteGdi.EnSaisie(_grille, rowColumnIndex))
+            base.OnRender(paint, cellRect, cellValue, style, column, rowColumnIndex);
+        else
+            RenduTexteGdi.Dessine(paint, cellRect, cellValue, style, column);
+    }
+}
+
+/// <summary>Ligne des totaux tracée en GDI, à droite par défaut.</summary>
+internal class TotalGdi : Syncfusion.WinForms.DataGrid.Renderers.GridTableSummaryCellRenderer
+{
+    private readonly Syncfusion.WinForms.DataGrid.SfDataGrid _grille;
+    public TotalGdi(Syncfusion.WinForms.DataGrid.SfDataGrid grille) { _grille = grille; }
+
+    protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue,
+        Syncfusion.WinForms.DataGrid.Styles.CellStyleInfo style,
+        Syncfusion.WinForms.DataGrid.DataColumnBase column,
+        Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
+        => RenduTexteGdi.Dessine(paint, cellRect, cellValue, style, column, HorizontalAlignment.Right);
+}
+
+/// <summary>Case à cocher aux coins arrondis, centrée dans la cellule.</summary>
+internal class CaseArrondie : Syncfusion.WinForms.DataGrid.Renderers.GridCheckBoxCellRenderer
+{
+    private readonly Syncfusion.WinForms.DataGrid.SfDataGrid _grille;
+    public CaseArrondie(Syncfusion.WinForms.DataGrid.SfDataGrid grille) { _grille = grille; }
+
+    protected override void OnRender(Graphics paint, Rectangle cellRect, string cellValue,
+        Syncfusion.WinForms.DataGrid.Styles.CellStyleInfo style,
+        Syncfusion.WinForms.DataGrid.DataColumnBase column,
+        Syncfusion.WinForms.GridCommon.ScrollAxis.RowColumnIndex rowColumnIndex)
+    {
+        RenduTexteGdi.Dessine(paint, cellRect, "", style, column);
+        int c = Math.Min(14, Math.Min(cellRect.Width, cellRect.Height) - 4);
+        if (c <= 4)
+            return;
+        Rectangle r = new(cellRect.X + (cellRect.Width - c) / 2, cellRect.Y + (cellRect.Height - c) / 2, c, c);
+        bool cochee = cellValue == "1" || string.Equals(cellValue, bool.TrueString, StringComparison.OrdinalIgnoreCase);
+        System.Drawing.Drawing2D.SmoothingMode avant = paint.SmoothingMode;
+        paint.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        using (System.Drawing.Drawing2D.GraphicsPath p = new())
+        {
+            const int a = 6;   // diamètre des coins
+            p.AddArc(r.X, r.Y, a, a, 180, 90);
+            p.AddArc(r.Right - a, r.Y, a, a, 270, 90);
+            p.AddArc(r.Right - a, r.Bottom - a, a, a, 0, 90);
+            p.AddArc(r.X, r.Bottom - a, a, a, 90, 90);
+            p.CloseFigure();
+            using (SolidBrush fond = new(cochee ? Theme.Bordeaux : Color.White))
+                paint.FillPath(fond, p);
+            using (Pen bord = new(cochee ? Theme.Bordeaux : Theme.Bordure))
+                paint.DrawPath(bord, p);
+        }
+        if (cochee)
+            using (Pen coche = new(Color.White, 2))
+                paint.DrawLines(coche, new[] { new Point(r.X + 3, r.Y + c / 2), new Point(r.X + c / 2 - 1, r.Bottom - 4), new Point(r.Right - 3, r.Y + 3) });
+        paint.SmoothingMode = avant;
+    }
+}

@@ -115,6 +115,14 @@ public static class Impression
                 pages.Add(noirEtBlanc ? NoirEtBlanc(image) : new Bitmap(image));
             }
 
+            // La feuille prend le format des pages de l'état (A4 ou A3, en largeur ou en hauteur).
+            if (pages.Count > 0)
+            {
+                document.DefaultPageSettings.Landscape = pages[0].Width > pages[0].Height;
+                document.DefaultPageSettings.PaperSize = reglages.PaperSizes.Cast<PaperSize>().FirstOrDefault(f =>
+                    Math.Abs(f.Width - Math.Min(pages[0].Width, pages[0].Height) * 100f / dpi) < 3) ?? document.DefaultPageSettings.PaperSize;
+            }
+
             try
             {
                 int page = 0;

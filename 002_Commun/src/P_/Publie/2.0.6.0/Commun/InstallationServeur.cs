@@ -43,7 +43,7 @@ internal static class InstallationServeur
 
             // Un Firebird déjà installé sur le PC (une autre instance, une ancienne version) : on
             // n'y touche pas.
-            var autre = System.ServiceProcess.ServiceController.GetServices()
+            var autre = Services()
                 .FirstOrDefault(s => s.ServiceName.StartsWith("FirebirdServer", StringComparison.OrdinalIgnoreCase)
                                      && !s.ServiceName.Equals(NomServiceFirebird, StringComparison.OrdinalIgnoreCase));
 
@@ -74,7 +74,7 @@ internal static class InstallationServeur
 
             Note("Mot de passe du serveur Firebird...");
 
-            if (Commande(Environment.ProcessPath!, "/initsysdba", dossier) != 0)
+            if (Commande(ServiceLicence.Programme, ServiceLicence.Arguments("/initsysdba"), dossier) != 0)
             {
                 // Le serveur, lui, n'avait rien de différent, on le relance sur ce qu'il était.
                 if (déjàInstallé)
@@ -99,8 +99,15 @@ internal static class InstallationServeur
 
             using (System.ServiceProcess.ServiceController controleur = new(NomServiceFirebird))
             {
-                controleur.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running,
-                                         TimeSpan.FromSeconds(30));
+                try
+                {
+                    controleur.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running,
+                                             TimeSpan.FromSeconds(30));
+                }
+                catch (NotImplementedException) when (EtatInstsvc().Contains("running"))
+                {
+                    // Mono : pas de gestionnaire des services Windows ; instsvc dit le serveur lancé.
+                }
             }
 
             Commande("netsh", "advfirewall firewall delete rule name=\"GARRANO Firebird\"", dossier);
@@ -166,13 +173,49 @@ internal static class InstallationServeur
         {
             try
             {
-                return System.ServiceProcess.ServiceController.GetServices()
+                return Services()
                     .Any(s => s.ServiceName.Equals(NomServiceFirebird, StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception)
             {
                 return false;
             }
+        }
+    }
+
+    /// <summary>Les services du PC. Mono n'a pas de gestionnaire des services Windows : le seul connu est
+    /// alors le serveur Firebird, si instsvc le dit installé.</summary>
+    private static System.ServiceProcess.ServiceController[] Services()
+    {
+        try
+        {
+            return System.ServiceProcess.ServiceController.GetServices();
+        }
+        catch (NotImplementedException)
+        {
+            return EtatInstsvc().Contains(Instance + " IS installed") ? [new(NomServiceFirebird)] : [];
+        }
+    }
+
+    /// <summary>Ce que instsvc dit du serveur (installé, lancé) ; vide s'il ne répond pas.</summary>
+    private static string EtatInstsvc()
+    {
+        try
+        {
+            System.Diagnostics.ProcessStartInfo start = new(System.IO.Path.Combine(Bdd.DossierFirebirdEmbarque, "instsvc.exe"), "query")
+            {
+                CreateNoWindow = true,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using System.Diagnostics.Process process = System.Diagnostics.Process.Start(start)!;
+            string sortie = process.StandardOutput.ReadToEnd();
+            process.WaitForExit(60000);
+            return sortie;
+        }
+        catch (Exception)
+        {
+            return "";
         }
     }
 
