@@ -185,17 +185,19 @@ internal static class InstallationServeur
 
     /// <summary>Les services du PC. Mono n'a pas de gestionnaire des services Windows : le seul connu est
     /// alors le serveur Firebird, si instsvc le dit installé.</summary>
-    private static System.ServiceProcess.ServiceController[] Services()
+    private static Service[] Services()
     {
         try
         {
-            return System.ServiceProcess.ServiceController.GetServices();
+            return System.ServiceProcess.ServiceController.GetServices().Select(s => new Service(s.ServiceName)).ToArray();
         }
         catch (NotImplementedException)
         {
             return EtatInstsvc().Contains(Instance + " IS installed") ? [new(NomServiceFirebird)] : [];
         }
     }
+
+    private sealed record Service(string ServiceName);
 
     /// <summary>Ce que instsvc dit du serveur (installé, lancé) ; vide s'il ne répond pas.</summary>
     private static string EtatInstsvc()
