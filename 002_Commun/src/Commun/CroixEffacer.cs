@@ -35,7 +35,7 @@ public static class CroixEffacer
         t.BackColorChanged += (s, e) => croix.BackColor = t.BackColor;
         void marge()
         {
-            if (t.IsHandleCreated) SendMessage(t.Handle, EM_SETMARGINS, new nint(EC_RIGHTMARGIN), new nint(croix.Width << 16));
+            if (t.IsHandleCreated) SendMessage(t.Handle, EM_SETMARGINS, (nint)EC_RIGHTMARGIN, (nint)(croix.Width << 16));
         }
         t.HandleCreated += (s, e) => marge();
         t.FontChanged += (s, e) => marge();

@@ -66,7 +66,7 @@ namespace ZalriTix.Commun
 
             // La police d'origine d'un libellé est gardée avant l'agrandissement :
             // Elargit peut la lui rendre si le texte n'y tient plus.
-            if (c is Label) Origines.AddOrUpdate(c, police);
+            if (c is Label) { Origines.Remove(c); Origines.Add(c, police); }
             c.Font = Police(police.Style);
         }
 

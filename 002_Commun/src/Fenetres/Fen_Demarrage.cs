@@ -745,7 +745,7 @@ public class Fen_Demarrage : Form
         {
             try
             {
-                SendMessage(_liste.TableControl.Handle, 0x020A /*WM_MOUSEWHEEL*/, delta << 16, IntPtr.Zero);
+                SendMessage(_liste.TableControl.Handle, 0x020A /*WM_MOUSEWHEEL*/, (IntPtr)(delta << 16), IntPtr.Zero);
             }
             catch (Exception) { }
         };

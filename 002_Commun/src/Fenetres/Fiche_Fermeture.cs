@@ -19,7 +19,7 @@ namespace ZalriTix.Fenetres
         {
             Du = Ajoute(new ChampDate { Libelle = "Du", LargeurLibelle = 60, Location = new System.Drawing.Point(16, 46), Size = new System.Drawing.Size(200, 28) });
             Au = Ajoute(new ChampDate { Libelle = "Au", LargeurLibelle = 60, Location = new System.Drawing.Point(16, 80), Size = new System.Drawing.Size(200, 28) });
-            Libelle = Saisie("Libellé", 16, 114, 300, 28, lib2: 60, max: 100);
+            Libelle = Saisie("Libellé", 16, 114, 300, 28, largeurLib: 60, max: 100);
             Libelle.Indication = "Ex. : congés d'été";
 
             Du.Modification += (s, e) =>

@@ -200,6 +200,6 @@ namespace ZalriTix.Fenetres
         }
 
         private ChampSaisie sw(string lib, int x, int y, int l, int max, int lib2 = 100)
-            => Saisie(lib, x, y, l, 28, lib2: lib2, max: max);
+            => Saisie(lib, x, y, l, 28, largeurLib: lib2, max: max);
     }
 }

@@ -71,7 +71,7 @@ internal sealed class GanttIntervenants : GanttBase
         Invalidate();
     }
 
-    protected override (DateTime A, DateTime B) Etendue()
+    protected override (DateTime Debut, DateTime Fin) Etendue()
         => _barres.Count == 0
             ? (DateTime.Today, DateTime.Today)
             : (_barres.Min(b => b.Debut), _barres.Max(b => b.Fin));

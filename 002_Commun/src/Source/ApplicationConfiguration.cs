@@ -12,7 +12,7 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // Mise à l'échelle selon le réglage d'affichage du système
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // Mise à l'échelle selon le réglage d'affichage du système : faite par EchelleEcran
+        // (SetHighDpiMode n'existe pas en net48 ni sous Mono).
     }
 }

@@ -1,8 +1,6 @@
 using ZalriTix.Commun;
 using static ZalriTix.Commun.Globales;
 using static ZalriTix.Commun.Bdd;
-using static ZalriTix.Commun.ActionsGrillePdf;
-using static ZalriTix.Commun.Ut;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -5,9 +5,6 @@ using ZalriTix.Commun;
 
 namespace ZalriTix.Fenetres;
 
-/// <summary>Zoom partagé par les chronogrammes et la vue Planning de ressources.</summary>
-internal enum ZoomGantt { Heures, Jours, Semaines, Mois }
-
 /// <summary>
 /// Base commune des deux chronogrammes (projet, planning de ressources) : dessin des
 /// fonds calendaires et de la règle du temps, défilement, zoom, entête cliquable,

@@ -334,7 +334,7 @@ namespace ZalriTix.Fenetres
             _id = id;
             _fin = DateTime.Now.AddMinutes(ProtocoleTelephone.DureeCodeMinutes);
             BoutonsTitre(false, false);
-            Libelle("Dans l'application du téléphone (ou sur le PC portable), saisissez ce code :", 14, 44, 412, 22);
+            Libelle("Sur l'appareil à autoriser, saisissez ce code :", 14, 44, 412, 22, ContentAlignment.MiddleCenter);
             Libelle(ProtocoleTelephone.Affiche(code), 14, 70, 412, 44, ContentAlignment.MiddleCenter,
                 new Font(Theme.Police.FontFamily, 24, FontStyle.Bold), Theme.Bordeaux);
             int y = 120;
