@@ -88,7 +88,7 @@ internal static class RemplissageTest
         }
     }
 
-    public static long Remplit(IWin32Window parent)
+    public static long Remplit(IWin32Window parent, bool demande = true)
     {
         long Groupe(string nom)
         {
@@ -101,7 +101,7 @@ internal static class RemplissageTest
             Outils.Info("L'exemple « Rénovation cuisine Martin » est déjà dans la base.");
             return 0;
         }
-        if (!Outils.OuiNon("Ajouter l'exemple de la maquette (2 projets, 3 collaborateurs) dans ce dossier ?"))
+        if (demande && !Outils.OuiNon("Ajouter l'exemple de la maquette (2 projets, 3 collaborateurs) dans ce dossier ?"))
             return 0;
 
         var cal = DonneesProjet.CalendrierEntreprise();
