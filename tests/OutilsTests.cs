@@ -1,5 +1,7 @@
 using System.Data;
 using System.Numerics;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 using ZalriTix.Commun;
 
@@ -57,5 +59,35 @@ public class OutilsTests
         Assert.True(Outils.ValeursEgales(DBNull.Value, null));
         Assert.False(Outils.ValeursEgales(DBNull.Value, 0));
         Assert.True(Outils.ValeursEgales("M.", "M."));
+    }
+
+    private sealed class FenetreEssai : FenetreTitre
+    {
+        public FenetreEssai() : base("Essai", 400, 300) { BoutonsTitre(); }
+        public Label Bandeau => RADTITRE;
+    }
+
+    [Fact]
+    public void FenetreTitre_s_ouvre_se_deplace_par_son_bandeau_et_se_ferme()
+    {
+        var f = new FenetreEssai();
+        f.Show();
+        Application.DoEvents();
+        Point avant = f.Location;
+        MethodInfo Souris(string nom) => typeof(Control).GetMethod(nom, BindingFlags.Instance | BindingFlags.NonPublic)!;
+        Souris("OnMouseDown").Invoke(f.Bandeau, [new MouseEventArgs(MouseButtons.Left, 1, 50, 10, 0)]);
+        Souris("OnMouseMove").Invoke(f.Bandeau, [new MouseEventArgs(MouseButtons.Left, 0, 80, 30, 0)]);
+        Assert.Equal(new Point(avant.X + 30, avant.Y + 20), f.Location);
+        f.Close();
+        Application.DoEvents();
+        Assert.True(f.IsDisposed);
+    }
+
+    [Fact]
+    public void JournalErreurs_note_l_erreur_dans_son_fichier()
+    {
+        string marque = "Erreur d'essai " + Guid.NewGuid();
+        JournalErreurs.Note(new InvalidOperationException(marque));
+        Assert.Contains(marque, File.ReadAllText(JournalErreurs.Fichier));
     }
 }

@@ -97,6 +97,8 @@ regle() {
 }
 regle RemoteServicePort $PORT service-port.conf
 regle RemoteBindAddress $ADRESSE firebird.conf
+# SuperClassic : le Firebird embarqué de /initsysdba peut changer SYSDBA pendant que le serveur tourne
+regle ServerMode SuperClassic firebird.conf
 
 # 4. Le serveur, lancé par root (à la place du service FirebirdServerGARRANO)
 repond() { (exec 3<>/dev/tcp/$ADRESSE/$PORT) 2>/dev/null; }

@@ -135,7 +135,7 @@ public class Fen_Demarrage : Form
             try
             {
                 // On relance pour choisir un autre dossier.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, "/changedossier")
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, (Environment.ProcessPath == Application.ExecutablePath ? "" : "\"" + Application.ExecutablePath + "\" ") + "/changedossier") // sous Mono, ProcessPath est mono
                 { UseShellExecute = false });
             }
             catch (Exception ex)
@@ -745,7 +745,7 @@ public class Fen_Demarrage : Form
         {
             try
             {
-                SendMessage(_liste.TableControl.Handle, 0x020A /*WM_MOUSEWHEEL*/, (IntPtr)(delta << 16), IntPtr.Zero);
+                _liste.TableControl.VerticalScroll.Value -= Math.Sign(delta) * 3; // 3 lignes par cran, comme la molette sur la liste
             }
             catch (Exception) { }
         };
@@ -1712,11 +1712,5 @@ public class Fen_Demarrage : Form
 
     /// <summary>Un menu déroulant est ouvert : la relecture serait coupée par son Click.</summary>
     private bool ToolStripManager_MenuOuvert()
-        => Application.OpenForms.Count > 0 && Control.FromHandle(GetCapture()) is ToolStripDropDown;
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetCapture();
+        => Application.OpenForms.Count > 0 && (MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Any(m => m.DropDown.Visible) || _liste.ContextMenuStrip!.Visible);
 }

@@ -108,7 +108,7 @@ namespace ZalriTix
                 if (Parametres.MotDePasse == "" || Parametres.MotDePasse == "METTRE_MOT_DE_PASSE_ICI")
                 {
                     Outils.Erreur("Indiquez le mot de passe Firebird (SYSDBA) dans le fichier connexion.ini," + Environment.NewLine +
-                                  "à côté de " + Path.GetFileName(Environment.ProcessPath) + ".");
+                                  "à côté de " + Path.GetFileName(Application.ExecutablePath) + ".");
                     return;
                 }
             }

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using FirebirdSql.Data.FirebirdClient;
+using ZalriTix.Commun;
 
 namespace PasserellePwa;
 
@@ -16,25 +17,11 @@ namespace PasserellePwa;
 /// </summary>
 public static class ServeurLocal
 {
-    // Entropie du fichier "ServeurFirebird.dat".
-    private static readonly byte[] Entropie =
-        Encoding.UTF8.GetBytes("TELRALOR3|SERVEUR_FIREBIRD");
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetPrivateProfileString(
-        string section, string cle, string defaut,
-        StringBuilder resultat, int taille, string fichier);
-
-    private static string RepDonneesCommun => Path.Combine(Environment.GetFolderPath(
-        Environment.SpecialFolder.CommonApplicationData), "ELMEFEN");
+    private static string RepDonneesCommun => ZalriTix.Commun.Dossiers.RepDonneesCommun;
     private static string Rep(string nom) => Path.Combine(RepDonneesCommun, "DOSSIERS", nom);
 
     private static string IniLit(string section, string cle, string defaut, string fichier)
-    {
-        StringBuilder b = new StringBuilder(4096);
-        GetPrivateProfileString(section, cle, defaut, b, b.Capacity, fichier);
-        return b.ToString();
-    }
+        => Outils.IniLit(section, cle, defaut, fichier);
 
     /// <summary>Dossiers du serveur local (mode CS et SERVEUR_SUR_CE_PC).</summary>
     private static IEnumerable<(string Nom, string Base)> BasesDuServeur()
@@ -50,24 +37,13 @@ public static class ServeurLocal
                 || IniLit("MODEFONCTIONNEMENT", "SERVEUR_SUR_CE_PC", "", fichier) != "1")
                 continue;
             yield return (nom, IniLit("FIREBIRD", "BASE",
-                Path.Combine(Rep(nom), "SELVIVIAPROJET.FDB"),
+                Path.Combine(Rep(nom), ZalriTix.Commun.Dossiers.NomFichierBase),
                 Path.Combine(Rep(nom), "ConnexionFirebird.ini")));
         }
     }
 
-    /// <summary>Mot de passe Firebird (déchiffré avec l'entropie ci-dessus).</summary>
-    private static string MotDePasse()
-    {
-        try
-        {
-            string fic = Path.Combine(RepDonneesCommun, "ServeurFirebird.dat");
-            return File.Exists(fic)
-                ? Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                    File.ReadAllBytes(fic), Entropie, DataProtectionScope.LocalMachine))
-                : "";
-        }
-        catch { return ""; }
-    }
+    /// <summary>Mot de passe Firebird (ServeurFirebird.dat).</summary>
+    private static string MotDePasse() => MotDePasseServeur.Lit();
 
     /// <summary>Le mot de passe du serveur local est disponible.</summary>
     public static bool Pret => MotDePasse() != "";
@@ -99,49 +75,10 @@ public static class ServeurLocal
     }
 
     /// <summary>Codes d'appairage encore en attente (moins de 5 min, sans clé).</summary>
-    public static List<string> CodesEnAttente()
-    {
-        List<string> codes = new List<string>();
-        string mdp = MotDePasse();
-        if (mdp == "") return codes;
-        foreach ((string _, string chemin) in BasesDuServeur())
-        {
-            try
-            {
-                using FbConnection cnx = ConnexionService(chemin, mdp);
-                using FbCommand cmd = new FbCommand(
-                    "SELECT CODEAPPAIRAGE FROM TELEPHONE WHERE (CLE IS NULL OR CLE = '')" +
-                    " AND CODEAPPAIRAGE <> '' AND DATECODE >= @L", cnx);
-                cmd.Parameters.AddWithValue("@L", DateTime.Now.AddMinutes(-5));
-                using FbDataReader rdr = cmd.ExecuteReader();
-                while (rdr.Read()) codes.Add(rdr.GetString(0).Trim());
-            }
-            catch { }
-        }
-        return codes;
-    }
+    public static List<string> CodesEnAttente() => Telephones.CodesEnAttente();
 
     /// <summary>Clé secrète d'un appareil rattaché, si la distance est active.</summary>
-    public static byte[]? CleDistance(string idTel)
-    {
-        string mdp = MotDePasse();
-        if (mdp == "") return null;
-        foreach ((string _, string chemin) in BasesDuServeur())
-        {
-            try
-            {
-                using FbConnection cnx = ConnexionService(chemin, mdp);
-                if (!DistanceActive(cnx)) continue;
-                using FbCommand cmd = new FbCommand(
-                    "SELECT CLE FROM TELEPHONE WHERE CODETEL = @T AND CLE <> ''", cnx);
-                cmd.Parameters.AddWithValue("@T", idTel);
-                string hex = Convert.ToString(cmd.ExecuteScalar())?.Trim() ?? "";
-                if (hex.Length == 64) return Convert.FromHexString(hex);
-            }
-            catch { }
-        }
-        return null;
-    }
+    public static byte[]? CleDistance(string idTel) => Telephones.CleDistance(idTel);
 
     /// <summary>Clé secrète d'un appareil et état de la distance.</summary>
     public static (byte[]? cle, bool suivi) CleAppareil(string idTel)
