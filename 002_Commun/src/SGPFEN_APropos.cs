@@ -19,7 +19,7 @@ public class FEN_APropos : FenetreTitre
 		Libelle("Société Éditeur Exemple" + Environment.NewLine + "Centre d'affaires Exemple - 1 rue de l'Exemple" + Environment.NewLine + "Tél. +33 (0)1 00 00 00 00" + Environment.NewLine + "contact@editeur-logiciel.example", 95, 220, 569, 70, ContentAlignment.TopCenter, gras, Theme.Bordeaux).Name="Lib_ATTENTION1";
 		var dest = "https://www.editeur-logiciel.example".Replace("https://", "");
 		var LIN_SOFTYGEST = new LinkLabel {Name = "BTN_WEB2", Text = dest, Bounds = new Rectangle(259, 288, 241, 24), LinkColor = Theme.Gris, ActiveLinkColor = Theme.Gris, VisitedLinkColor = Theme.Gris, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 10), LinkBehavior = LinkBehavior.AlwaysUnderline, UseMnemonic = false };
-		LIN_SOFTYGEST.LinkClicked += (s, e) => { try { Process.Start(new ProcessStartInfo("https://www.editeur-logiciel.example") { UseShellExecute = true }); } catch (Exception ex) { Outils.Erreur(ex.Message); } };
+		LIN_SOFTYGEST.LinkClicked += (s, e) => { try { Process.Start(Type.GetType("Mono.Runtime") is null ? new ProcessStartInfo("https://www.editeur-logiciel.example") { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "https://www.editeur-logiciel.example")); /* Mono : xdg-open */ } catch (Exception ex) { Outils.Erreur(ex.Message); } };
 		Controls.Add(LIN_SOFTYGEST);
 		Load += (s, e) =>
 		{

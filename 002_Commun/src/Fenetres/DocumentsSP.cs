@@ -225,7 +225,7 @@ internal static class DocumentsSP
 		SurveillanceDocuments.Surveille(id);
 		try
 		{
-			Process.Start(new ProcessStartInfo(chemin) { UseShellExecute = true });
+			Process.Start(Type.GetType("Mono.Runtime") is null ? new ProcessStartInfo(chemin) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + chemin + "\"")); // Mono n'ouvre pas un document par le shell : xdg-open le fait
 		}
 		catch (Exception ex)
 		{
