@@ -89,6 +89,21 @@ public class BddTests : IDisposable
     }
 
     [Fact]
+    public void Version_du_poste_gardee_par_la_base()
+    {
+        Ouvre();
+        long poste = Convert.ToInt64(Bdd.Valeur("SELECT GEN_ID(SEQ_VERSIONPROG, 0) FROM RDB$DATABASE"));
+        Assert.Equal(2_000_006_000, poste);   // 2.0.6.0, la version du programme
+        // Base plus ancienne : portée à la version du poste à l'ouverture suivante.
+        Bdd.Valeur("SELECT GEN_ID(SEQ_VERSIONPROG, -5000) FROM RDB$DATABASE");
+        Bdd.MetAJourBase();
+        Assert.Equal(poste, Convert.ToInt64(Bdd.Valeur("SELECT GEN_ID(SEQ_VERSIONPROG, 0) FROM RDB$DATABASE")));
+        // Base notée par une version plus récente : ce poste est refusé.
+        Bdd.Valeur("SELECT GEN_ID(SEQ_VERSIONPROG, 1000) FROM RDB$DATABASE");
+        Assert.Throws<VersionPosteException>(() => Bdd.MetAJourBase());
+    }
+
+    [Fact]
     public void Colonne_absente_d_une_table_existante_ajoutee_a_l_ouverture_suivante()
     {
         Ouvre();

@@ -28,7 +28,7 @@ if (args[1] != "-")
 {
     string code = ProtocoleTelephone.Normalise(args[1]);
     string idTel = ProtocoleTelephone.NouvelAlea(), alea = ProtocoleTelephone.NouvelAlea();
-    string nom = ProtocoleTelephone.NomVersReseau("Téléphone d'essai");
+    string nom = ProtocoleTelephone.NomVersReseau("Pixel d'essai");
     byte[] echange = ProtocoleTelephone.CleAppairage(code, alea);
     using ClientWebSocket ws = await Ouvre("/ws/appaire?empreinte=" + ProtocoleTelephone.EmpreinteCode(code));
     string ok = await Relais.LitTexteAsync(ws, 200) ?? "";

@@ -362,7 +362,7 @@ namespace ZalriTix.Commun
             Label texte = new Label { Text = "Une nouvelle version de SelviVia Projet (" + site.ToString(3) + ") est disponible.", AutoSize = true, Location = new Point(14, 9), Font = fontAvis, ForeColor = Color.FromArgb(92, 69, 0) };
             Button bouton = new Button { Text = "Télécharger", Width = 120, Height = 26, Font = fontAvis, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(51, 102, 153), ForeColor = Color.White, Cursor = Cursors.Hand, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(bandeau.Width - 170, 5) };
             bouton.FlatAppearance.BorderSize = 0;
-            bouton.Click += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(DossierTelechargement + fichierInstallation) { UseShellExecute = true }); } catch (Exception) { } };
+            bouton.Click += (s, e) => { try { System.Diagnostics.Process.Start(Type.GetType("Mono.Runtime") is null ? new System.Diagnostics.ProcessStartInfo(DossierTelechargement + fichierInstallation) { UseShellExecute = true } : new System.Diagnostics.ProcessStartInfo("xdg-open", DossierTelechargement + fichierInstallation)); /* Mono : xdg-open */ } catch (Exception) { } };
             Label fermer = new Label { Text = "×", AutoSize = false, Width = 30, Height = 36, TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand, Font = new Font("Segoe UI", 13), ForeColor = Color.FromArgb(92, 69, 0), Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(bandeau.Width - 40, 0) };
             fermer.Click += (s, e) => { fenetre.Controls.Remove(bandeau); bandeau.Dispose(); };
             bandeau.Controls.AddRange(new Control[] { texte, bouton, fermer });
