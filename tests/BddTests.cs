@@ -4,6 +4,9 @@ using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 using ZalriTix.Commun;
 
+// Les tests partagent l'état statique du programme (Bdd, Globales), ses fichiers communs et ses boîtes de dialogue : un à la fois.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>

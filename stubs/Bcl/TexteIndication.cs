@@ -1,8 +1,9 @@
 // Remplace TextBox.PlaceholderText de Windows Forms (.NET Core 3.0 et suivants), absent de .NET Framework 4.8
 // et de Mono : le texte d'indication gris d'un champ vide qui n'a pas le focus (ChampSaisie.Indication, Fen_Telephones).
+using System.Drawing;
 using System.Runtime.CompilerServices;
 
-namespace ZalriTix.Commun;
+namespace System.Windows.Forms;
 
 /// <summary>Le texte d'indication d'une zone de texte, posé sur elle dans un libellé gris.</summary>
 public static class TexteIndication
