@@ -8,7 +8,7 @@ using ZalriTix.Fenetres;
 namespace Tests;
 
 /// <summary>Les tests de sauvegarde passent seuls : ils changent les globales et la base ouverte, et la restauration
-/// finit par Application.Exit, qui ferme toutes les fenêtres.</summary>
+/// finit par fermer le programme.</summary>
 [CollectionDefinition(Nom, DisableParallelization = true)]
 public class CollectionSauvegarde
 {
@@ -79,7 +79,7 @@ public class SauvegardeTests : IDisposable
         };
         minuterie.Start();
         action();
-        Application.DoEvents();      // la restauration finit par Application.Exit
+        Application.DoEvents();
         return textes;
     }
 

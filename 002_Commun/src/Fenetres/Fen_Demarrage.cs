@@ -461,7 +461,7 @@ public class Fen_Demarrage : Form
                 }
             }
             using var fiche = new FEN_Restaure();
-            fiche.ShowDialog(this);
+            if (fiche.ShowDialog(this) == DialogResult.Abort) Application.Exit();     // restauration faite (ou base touchée) : on ferme
         });
         Separateur(mAide);
         var minfo = Option(mAide, "Enregistrer/désenregistrer la licence achetée de SoftyGest Projet®", Enregistrement);

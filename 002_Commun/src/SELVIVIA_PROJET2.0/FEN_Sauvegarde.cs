@@ -316,7 +316,7 @@ namespace ZalriTix.Fenetres
                 if (erreur != "")
                 {
                     Outils.Info("La restauration des données n'a pas pu se faire." + RC + RC + erreur);
-                    if (baseTouchee) Application.Exit();     // restauration commencée mais pas aboutie : on ferme tout de suite
+                    if (baseTouchee) DialogResult = DialogResult.Abort;     // restauration commencée mais pas aboutie : on ferme tout de suite (voir Fen_Demarrage)
                     return;
                 }
             }
@@ -329,7 +329,7 @@ namespace ZalriTix.Fenetres
             {
                 Outils.Info("Un problème de mise à jour des données a été rencontré." + RC + RC + "Contactez le fournisseur de l'application pour vérification des bases et indiquez lui le message suivant : " + RC + RC + erreurMaj);
             }
-            Application.Exit();
+            DialogResult = DialogResult.Abort;      // le programme est fermé par l'appelant, une fois la fenêtre refermée (Application.Exit depuis la fenêtre modale bloque Mono)
         }
 
         /// <summary>
