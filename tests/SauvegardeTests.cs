@@ -89,11 +89,13 @@ public class SauvegardeTests : IDisposable
         ((Button)f.Controls.Find(bouton, true)[0]).PerformClick();
     }
 
-    private static List<string> Restaure(string fichier) => Messages(() =>
+    /// <summary>Restaure le fichier par la fenêtre ; <paramref name="fin"/> : Abort si elle demande la fermeture du programme.</summary>
+    private static List<string> Restaure(string fichier, DialogResult fin) => Messages(() =>
     {
         using var f = new FEN_Restaure();
         ((ChampSaisie)f.Controls.Find("SAI_FIC", true)[0]).Valeur = fichier;
         Clique(f);
+        Assert.Equal(fin, f.DialogResult);
     });
 
     [Fact]
@@ -116,7 +118,7 @@ public class SauvegardeTests : IDisposable
 
         Bdd.Execute("DELETE FROM FERMETURE");
         Outils.IniEcrit("ECRAN", "ZOOM", "1", Path.Combine(rep, "ECRAN.INI"));
-        var messages = Restaure(zip);
+        var messages = Restaure(zip, DialogResult.Abort);      // le programme se ferme ensuite (Fen_Demarrage)
 
         Assert.Contains(messages, m => m.Contains("restauration des données s'est bien déroulée"));
         Assert.Equal(1, NbConges());
@@ -129,7 +131,7 @@ public class SauvegardeTests : IDisposable
     public void Restauration_refuse_un_autre_dossier_et_une_version_plus_recente(string nom, string refus)
     {
         Globales.gsNomBase = _nom;
-        var messages = Restaure(Path.Combine(Path.GetTempPath(), string.Format(nom, Globales.gsNomBase)));
+        var messages = Restaure(Path.Combine(Path.GetTempPath(), string.Format(nom, Globales.gsNomBase)), DialogResult.None);
         Assert.Contains(refus, Assert.Single(messages));     // refusé avant la question de confirmation
     }
 
