@@ -520,9 +520,11 @@ namespace QuestPDF.Elements
 
         private XImage Image => _image ??= XImage.FromStream(new MemoryStream(_octets));
 
-        private (float L, float H) Taille(float largeur, float hauteur)
+        private (float L, float H) Taille(float largeur, float hauteur) => Proportions((float)Image.PointWidth, (float)Image.PointHeight, largeur, hauteur);
+
+        /// <summary>Taille d'un dessin l × h dans la place : entier, proportions gardées (taille propre si la place est sans limite).</summary>
+        internal static (float L, float H) Proportions(float l, float h, float largeur, float hauteur)
         {
-            float l = (float)Image.PointWidth, h = (float)Image.PointHeight;
             var e = Math.Min(float.IsInfinity(largeur) ? float.MaxValue : largeur / l,
                              float.IsInfinity(hauteur) ? float.MaxValue : hauteur / h);
             if (e == float.MaxValue) e = 1;

@@ -279,13 +279,7 @@ namespace QuestPDF.Elements
         }
 
         /// <summary>Taille dans la place : le dessin entier, proportions gardées.</summary>
-        private (float L, float H) Taille(float largeur, float hauteur)
-        {
-            var e = Math.Min(float.IsInfinity(largeur) ? float.MaxValue : largeur / _largeur,
-                             float.IsInfinity(hauteur) ? float.MaxValue : hauteur / _hauteur);
-            if (e == float.MaxValue) e = 1;
-            return (_largeur * e, _hauteur * e);
-        }
+        private (float L, float H) Taille(float largeur, float hauteur) => ImageElement.Proportions(_largeur, _hauteur, largeur, hauteur);
 
         public override Mesure Mesure(float largeur, float hauteur)
         {
