@@ -4,8 +4,9 @@
 #    de cryptage TelralorCrypt et porte-clé TelralorCle) ;
 #  - le service serveur Firebird « FirebirdServerGARRANO » que pose
 #    002_Commun/src/P_/Publie/2.0.6.0/Commun/InstallationServeur.cs.
-# Ici : Firebird 4 de Debian 13 (paquet firebird4.0-server), ses modules d'exemple fbSampleDbCrypt et
-# fbSampleKeyHolder enregistrés sous les noms TelralorCrypt et TelralorCle, le serveur sur 127.0.0.1:3110
+# Ici : Firebird 4 de Debian 13 (paquet firebird4.0-server), son module d'exemple fbSampleDbCrypt enregistré
+# sous le nom TelralorCrypt, le porte-clé TelralorCle de TelralorCle.cpp (construit ici avec les en-têtes du
+# paquet firebird-dev ; l'exemple fbSampleKeyHolder plantait au hasard des restaurations), le serveur sur 127.0.0.1:3110
 # (lancé par root), et, dans chaque dossier de programme donné, Firebird/fbclient.dll : un lien vers la
 # libfbclient.so.2 du système, qui charge le moteur Engine13 en mode embarqué.
 # Le mot de passe SYSDBA du serveur est celui que Debian écrit dans /etc/firebird/4.0/SYSDBA.password.
@@ -26,7 +27,7 @@ ADRESSE=127.0.0.1
 ETAT=/var/lib/stubs-firebird/apt
 
 # 1. Le paquet firebird4.0-server de Debian 13 (trixie)
-if [ "$(dpkg-query -W -f='${Status}' $PAQUET 2>/dev/null)" != "install ok installed" ]; then
+if [ "$(dpkg-query -W -f='${Status}\n' $PAQUET firebird-dev 2>/dev/null | grep -c '^install ok installed$')" != 2 ]; then
   mkdir -p "$ETAT/lists/partial" "$ETAT/cache/archives/partial"
   # Les sources de la machine (bookworm), plus trixie sur le même miroir que bookworm
   awk 'BEGIN { RS = "" }
@@ -51,7 +52,7 @@ if [ "$(dpkg-query -W -f='${Status}' $PAQUET 2>/dev/null)" != "install ok instal
   APT=(apt-get -o Dir::Etc::sourcelist="$ETAT/sources.list" -o Dir::Etc::sourceparts=-
        -o Dir::State::Lists="$ETAT/lists" -o Dir::Cache="$ETAT/cache" -o DPkg::Lock::Timeout=600)
   "${APT[@]}" update -qq
-  "${APT[@]}" -t trixie install -y -qq $PAQUET >/dev/null
+  "${APT[@]}" -t trixie install -y -qq $PAQUET firebird-dev >/dev/null
   "${APT[@]}" clean
   # Le paquet fait monter libc6 et quelques bibliothèques : les outils du projet doivent toujours tourner
   for outil in mono dotnet git python3; do
@@ -62,12 +63,18 @@ fi
 FBCLIENT=$(dpkg -L libfbclient2 | grep -m1 '^/usr/lib/[^/]*/libfbclient\.so\.2$')
 MODULES=$(dirname "$(dpkg -L firebird$VERSION-server-core | grep -m1 '/libfbSampleDbCrypt\.so$')")
 FBGUARD=$(dpkg -L $PAQUET | grep -m1 '/bin/fbguard$')
-for f in "$FBCLIENT" "$MODULES/libfbSampleKeyHolder.so" "$FBGUARD"; do
+for f in "$FBCLIENT" "$MODULES/libfbSampleDbCrypt.so" "$FBGUARD"; do
   [ -e "$f" ] || { echo "firebird.sh : $f absent" >&2; exit 1; }
 done
 
 CHANGE=0
-# 2. Les modules TelralorCrypt et TelralorCle (les noms sont comparés à la casse près, et le SQL met en
+# 2. Le porte-clé TelralorCle (module jamais déchargé : gbak garde son rappel)
+SOURCE=$(dirname "$0")/TelralorCle.cpp
+if [ ! -e "$MODULES/libTelralorCle.so" ] || [ "$SOURCE" -nt "$MODULES/libTelralorCle.so" ]; then
+  g++ -shared -fPIC -O2 -Wl,-z,nodelete -o "$MODULES/libTelralorCle.so" "$SOURCE"
+  CHANGE=1
+fi
+#    Les modules TelralorCrypt et TelralorCle (les noms sont comparés à la casse près, et le SQL met en
 #    majuscules un nom sans guillemets : chacun est enregistré sous les deux formes)
 if ! grep -q "^Plugin = TELRALORCRYPT " "$CONF/plugins.conf"; then
   {
@@ -78,10 +85,14 @@ if ! grep -q "^Plugin = TELRALORCRYPT " "$CONF/plugins.conf"; then
     done
     printf 'Config = TelralorCryptConfig {\n\tAuto = true\n}\n'
     for nom in TELRALORCLE TelralorCle; do
-      printf 'Plugin = %s {\n\tModule = $(dir_plugins)/fbSampleKeyHolder\n\tRegisterName = fbSampleKeyHolder\n\tConfig = TelralorCleConfig\n}\n' $nom
+      printf 'Plugin = %s {\n\tModule = $(dir_plugins)/TelralorCle\n\tRegisterName = TelralorCle\n}\n' $nom
     done
-    printf 'Config = TelralorCleConfig {\n\tAuto = true\n}\n'
   } >> "$CONF/plugins.conf"
+  CHANGE=1
+fi
+# (enregistrement d'avant : le porte-clé de l'exemple)
+if grep -q "RegisterName = fbSampleKeyHolder" "$CONF/plugins.conf"; then
+  sed -i -e 's/fbSampleKeyHolder/TelralorCle/' "$CONF/plugins.conf"
   CHANGE=1
 fi
 
