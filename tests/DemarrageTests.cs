@@ -172,6 +172,25 @@ public class DemarrageTests : IDisposable
         Assert.Contains(_messages, m => m.Contains("n'est pas correct"));
     }
 
+    // ------------------------------------------------------------------ J2
+
+    [Fact]
+    public void Un_poste_qui_rejoint_le_serveur_d_un_autre_PC_n_y_installe_rien()
+    {
+        Fen_ChoixSociete.SansOuvertureAutomatique = true;
+        using (var selection = new Fen_ChoixSociete())
+            Pilote(() => selection.ShowDialog(), f =>
+            {
+                UneFois<Fen_ChoixSociete>(c => { Cherche<ChampSaisie>(c, s => s.Libelle.StartsWith("Nouveau")).Valeur = _nom; Clique(c, "Créer"); })(f);
+                UneFois<Fen_ModeFonctionnement>(m => { Cherche<RadioButton>(m, r => r.Text.StartsWith("Client")).Checked = true; Clique(m, "OK"); })(f);
+                UneFois<FenChoixModeTravail>(c => { Cherche<ChampSaisie>(c, s => s.Name == "TXT_ADRESSE_SERVEUR").Valeur = "127.0.0.2"; Clique(c, "Valider"); Clique(c, "Fermer"); })(f);
+            });
+        Assert.Equal("CS", Dossiers.Mode(_nom));
+        Assert.False(Dossiers.ServeurSurCePC(_nom));                           // le serveur est celui de l'autre PC, seulement joint
+        Assert.Contains(_messages, m => m.StartsWith("Impossible d'ouvrir la connexion"));
+        Assert.DoesNotContain(_messages, m => m.Contains("installé"));
+    }
+
     // ------------------------------------------------------------------ J6 à J9
 
     [Fact]
@@ -201,6 +220,9 @@ public class DemarrageTests : IDisposable
 
         Clique(fen, "Verrouiller");                                           // la ligne choisie : la nouvelle étape
         Assert.Equal(1L, Nombre("SELECT VERROUILLEE FROM ETAPE WHERE IDETAPE = @I", ("@I", etape)));
+        var menu = liste.ContextMenuStrip!;                                   // son menu propose alors de la déverrouiller
+        typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(menu, [new System.ComponentModel.CancelEventArgs()]);
+        Assert.Contains(menu.Items.Cast<ToolStripItem>(), i => i.Text == "Déverrouiller");
         Clique(fen, "Tout replier");
         Assert.Single(((DataTable)liste.DataSource!).Rows);                  // le groupe seul
         Clique(fen, "Tout déplier");

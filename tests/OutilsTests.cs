@@ -87,7 +87,9 @@ public class OutilsTests
     public void JournalErreurs_note_l_erreur_dans_son_fichier()
     {
         string marque = "Erreur d'essai " + Guid.NewGuid();
+        Globales.gsGPWPersonne = "Claire Journal";                           // le collaborateur connecté (Fen_Login)
         JournalErreurs.Note(new InvalidOperationException(marque));
+        Assert.Contains("Collaborateur : Claire Journal   Dossier : ", File.ReadAllText(JournalErreurs.Fichier));
         Assert.Contains(marque, File.ReadAllText(JournalErreurs.Fichier));
     }
 }

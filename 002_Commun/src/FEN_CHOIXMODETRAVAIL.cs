@@ -63,12 +63,17 @@ public class FenChoixModeTravail : FenetreTitre
 		Globales.gnPort = val;
 		Globales.gsNomBase = _nomDossier;
 		if (Globales.gsCheminBaseServeur == "") { Globales.gsCheminBaseServeur = Dossiers.BaseSurServeur(_nomDossier); }
+		// Le serveur de données s'installe sur le PC serveur, celui que l'adresse désigne ; les autres postes s'y connectent seulement
+		bool serveurIci = Fen_Demarrage.AdresseDeCePC(Globales.gsAdresseServeur);
+		string erreurs = serveurIci && !InstallationServeur.ServeurInstalle ? InstallationServeur.InstalleAvecAutorisation() : "";
+		if (erreurs != "") Outils.Erreur("Le serveur de données n'a pas pu être installé sur ce PC." + Environment.NewLine + Environment.NewLine + erreurs);
 		Dossiers.AppliqueConnexionClientServeur();
 		Cursor = Cursors.WaitCursor;
 		try { Bdd.MetAJourBase(); }
 		catch (Exception ex) { Outils.Erreur("Impossible d'ouvrir la connexion" + Environment.NewLine + Environment.NewLine + "Il y a deux raisons possibles :" + Environment.NewLine + "1 - Vous avez fait une erreur en saisissant un des paramètres demandés" + Environment.NewLine + "2 - Vous n'avez pas les droits de création de base de données" + Environment.NewLine + Environment.NewLine + ex.Message); Reprise(TXT_ADRESSE_SERVEUR); return; }
 		Cursor = Cursors.Default;
 		Dossiers.EnregistreConnexionClientServeur(_nomDossier);
+		if (serveurIci) Dossiers.NoteServeurSurCePC(_nomDossier);
 		DialogResult = DialogResult.OK;
 		Close();
 	}

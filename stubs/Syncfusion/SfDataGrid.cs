@@ -59,7 +59,7 @@ namespace Syncfusion.WinForms.DataGrid
                     SortDirection = avant?.SortDirection == ListSortDirection.Ascending ? ListSortDirection.Descending : ListSortDirection.Ascending
                 });
             };
-            TableControl.DataBindingComplete += (s, e) => { if (e.ListChangedType == ListChangedType.Reset) Montre(_choix); };
+            TableControl.DataBindingComplete += (s, e) => { if (e.ListChangedType == ListChangedType.Reset) { Montre(_choix); LargeursMini(); } };
             TableControl.ColumnWidthChanged += (s, e) => (e.Column.Tag as GridColumn)?.LargeurLue(e.Column.Width);
             TableControl.CellContextMenuStripNeeded += (s, e) => { if (e.RowIndex >= 0 && RecordContextMenu != null) e.ContextMenuStrip = RecordContextMenu; };
         }
@@ -193,6 +193,14 @@ namespace Syncfusion.WinForms.DataGrid
             TableControl.Columns.Clear();
             foreach (GridColumn c in Columns) TableControl.Columns.Add(c.Cree());
             Trie();
+        }
+
+        /// <summary>Une colonne étirée (Fill) garde au moins la largeur de son titre et de son contenu ; la grille défile alors de côté.</summary>
+        private void LargeursMini()
+        {
+            foreach (DataGridViewColumn c in TableControl.Columns)
+                if (c.AutoSizeMode == DataGridViewAutoSizeColumnMode.Fill)
+                    c.MinimumWidth = Math.Max(2, c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.AllCells, true));
         }
 
         /// <summary>Trie la vue selon SortColumnDescriptions et marque les en-têtes.</summary>

@@ -14,11 +14,13 @@ public static class Toast
         var f = new FenetreToast();
         var texte = new Label
         {
-            Text = message, AutoSize = true, MaximumSize = new Size(360, 0), Location = new Point(14, 12),
+            Text = message, AutoSize = false, Location = new Point(14, 12),
             ForeColor = Color.White, BackColor = Color.Transparent, Font = Theme.Police, UseMnemonic = false
         };
+        // Le texte mesuré coupé à 360 px (PreferredSize ne compte pas toutes les lignes sous Mono)
+        texte.Size = TextRenderer.MeasureText(message, Theme.Police, new Size(360, 0), TextFormatFlags.WordBreak);
         f.Controls.Add(texte);
-        f.ClientSize = new Size(texte.PreferredSize.Width + 28, texte.PreferredSize.Height + 24);
+        f.ClientSize = new Size(texte.Width + 28, texte.Height + 24);
 
         Form? active = Form.ActiveForm;
         Rectangle zone = (active != null ? Screen.FromControl(active) : Screen.PrimaryScreen).WorkingArea;

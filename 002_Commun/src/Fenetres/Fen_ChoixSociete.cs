@@ -97,13 +97,7 @@ public class Fen_ChoixSociete : FenetreTitre
         int choix;
         using (var mode = new Fen_ModeFonctionnement()) { mode.ShowDialog(this); choix = mode.Choix; }
         if (choix == 0) return;
-        Dossiers.Cree(nom, choix == 1 ? "MN" : "CS");
-        if (choix == 2)     // client/serveur : le serveur de données s'installe sur ce PC, le PC serveur, à la création du dossier
-        {
-            string erreurs = InstallationServeur.ServeurInstalle ? "" : InstallationServeur.InstalleAvecAutorisation();
-            if (erreurs != "") Outils.Erreur("Le serveur de données n'a pas pu être installé sur ce PC." + Environment.NewLine + Environment.NewLine + erreurs);
-            Dossiers.NoteServeurSurCePC(nom);
-        }
+        Dossiers.Cree(nom, choix == 1 ? "MN" : "CS");   // client/serveur : la connexion au serveur se fait à l'ouverture (FenChoixModeTravail)
         _nouveau.Valeur = "";
         Remplit(nom);
         Ouvre(nom);

@@ -376,6 +376,7 @@ public class Fen_Demarrage : Form
             if (!Droit("P_INTERVENANT")) return;
             EcritConflitsProjets(!conflits.Checked);
             conflits.Checked = DonneesProjet.ConflitsEntreProjets();
+            RafraichitTout();
         });
         // Est relu à CHAQUE ouverture du menu Paramétrage : la case suit le paramètre du dossier sans redémarrer.
         ((ToolStripDropDownItem)parametrage).DropDownOpening += (s, e) =>
@@ -545,7 +546,7 @@ public class Fen_Demarrage : Form
     }
 
     /// <summary>Pour les PC qui montent le serveur par son adresse IP, et pas par son nom.</summary>
-    private static bool AdresseDeCePC(string adresse)
+    internal static bool AdresseDeCePC(string adresse)
     {
         adresse = (adresse ?? "").Trim();
         if (adresse == "")
@@ -808,8 +809,9 @@ public class Fen_Demarrage : Form
             if (_projet == 0) { e.Cancel = true; return; }
             bool aLigne = v is not null;
             m.Items[0].Enabled = m.Items[9].Enabled = aLigne; // modifier / supprimer
-            verrou.Visible = enchaine.Visible = aLigne && Convert.ToInt32(v["TYPE"]) != (int)TypeEtape.Groupe;
-            if (verrou.Visible)
+            bool etape = aLigne && Convert.ToInt32(v["TYPE"]) != (int)TypeEtape.Groupe;
+            verrou.Visible = enchaine.Visible = etape;
+            if (etape)
             {
                 verrou.Text = Convert.ToInt32(v["VERROU"]) == 1 ? "Déverrouiller" : "Verrouiller";
             }

@@ -124,7 +124,10 @@ namespace ZalriTix
             catch (Exception ex) { Outils.Erreur("Impossible d'ouvrir ou de mettre à jour la base Firebird."
                 + Environment.NewLine + Environment.NewLine + ex.Message
                 + Environment.NewLine + Environment.NewLine
-                + "Vérifiez que Firebird est installé et démarré, et le mot de passe dans connexion.ini."); return; }
+                + "Vérifiez que Firebird est installé et démarré, et le mot de passe dans connexion.ini.");
+                // Sur le PC serveur d'un dossier client/serveur, son serveur de données peut être réparé (puis le logiciel relancé)
+                if (Globales.ModeFonctionnement == "CS" && Dossiers.ServeurSurCePC(Globales.gsNomBase)) Commun.InstallationServeur.Repare();
+                return; }
             if (!Licence.ControleDemarrage()) return;
             if (Globales.ModeFonctionnement == "CS" && Globales.gbActivé && !Licence.ControleAcces()) return;
             if (Globales.ModeFonctionnement != "CS" && Globales.gbActivé && !Licence.ControleAccesMonoposte()) return;

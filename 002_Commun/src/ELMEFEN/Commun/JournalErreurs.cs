@@ -35,7 +35,7 @@ namespace ZalriTix.Commun
 
                 var sb = new StringBuilder();
                 sb.AppendLine("==== " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "   PC " + Environment.MachineName + "   Windows " + Environment.UserName);
-                sb.AppendLine("Collaborateur : " + Globales.gsUtilisateur + "   Dossier : " + Globales.gsNomBase + " (" + Globales.ModeFonctionnement + ")");
+                sb.AppendLine("Collaborateur : " + Globales.gsGPWPersonne + "   Dossier : " + Globales.gsNomBase + " (" + Globales.ModeFonctionnement + ")");
                 sb.AppendLine("Fenêtre : " + ecran + "   Version : " + Application.ProductVersion);
                 sb.AppendLine(ex.ToString());
                 sb.AppendLine();

@@ -71,25 +71,25 @@ namespace ZalriTix.Fenetres
             AideDateCle = Ligne("", 116, 138);
 
             // Planification
-            LibDebut = Ligne("", 16, 170);
+            LibDebut = Ligne("Début", 16, 170);
             Debut = Ajoute(new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "dd/MM/yyyy HH:mm", Location = new Point(116, 166), Width = 150, Font = Theme.Police });
             AideDebut = Ligne("", 274, 170); AideDebut.ForeColor = Theme.Bordeaux; AideDebut.AutoSize = false; AideDebut.Size = new Size(180, 20);
 
-            LibDuree = Ligne("", 16, 204);
+            LibDuree = Ligne("Durée", 16, 204);
             Duree = Ajoute(new NumericUpDown { Location = new Point(116, 200), Width = 80, DecimalPlaces = 2, Minimum = 0, Maximum = 99999, Increment = 0.5m, Font = Theme.Police, TextAlign = HorizontalAlignment.Right });
             Unite = Ajoute(new ComboTelralor { Location = new Point(204, 200), Width = 90 });
             Unite.Items.AddRange(new object[] { "jours", "heures" });
 
-            LibFin = Ligne("", 16, 238);
+            LibFin = Ligne("Fin", 16, 238);
             Fin = Ajoute(new Label { Location = new Point(116, 238), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte });
-            LibPourcent = Ligne("", 16, 272);
+            LibPourcent = Ligne("% fait", 16, 272);
             Pourcent = Ajoute(new NumericUpDown { Location = new Point(116, 268), Width = 80, Minimum = 0, Maximum = 100, Increment = 10, Font = Theme.Police, TextAlign = HorizontalAlignment.Right });
             Verrouillee = Ajoute(new CheckBox { Text = "Verrouillée (ne bouge jamais quand une autre étape est déplacée)", Location = new Point(16, 304), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte });
 
             // Colonne droite
-            LibIntervenants = Ligne("", 460, 48);
+            LibIntervenants = Ligne("Collaborateurs", 460, 48);
             Intervenants = Ajoute(new CheckedListBox { Location = new Point(460, 70), Size = new Size(320, 130), CheckOnClick = true, Font = Theme.Police, BorderStyle = BorderStyle.FixedSingle });
-            LibApres = Ligne("", 460, 210);
+            LibApres = Ligne("Étapes attendues", 460, 210);
             Apres = TablesSP.Table(this, 460, 232, 320, 100, AnchorStyles.Top | AnchorStyles.Left,
                 ("NOM", "Étape attendue", 0, null), ("DECALAGETXT", "Décalage", 80, null));
             int y = 232;
