@@ -1,6 +1,7 @@
 using System.IO;
 using QuestPDF.Infrastructure;
 using ZalriTix.Commun;
+using ZalriTix.Etats;
 
 namespace ZalriTix.Fenetres;
 
@@ -72,6 +73,17 @@ public abstract class FenImpression : FenetreTitre
             return false;
         }
         return true;
+    }
+
+    /// <summary>La société de Paramétrage › Société, en tête des états ; null si aucune n'est saisie.</summary>
+    protected static SocieteImprimee? Societe()
+    {
+        var t = Bdd.Requete("SELECT FIRST 1 NOMSOCIETE, ADRESSE, CODEPOSTAL, VILLE, LOGO FROM SOCIETE");
+        if (t.Rows.Count == 0)
+            return null;
+        string Txt(string champ) => Convert.ToString(t.Rows[0][champ])!.Trim();
+        return new SocieteImprimee(Txt("NOMSOCIETE"), string.Join(", ", Txt("ADRESSE").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)),
+            (Txt("CODEPOSTAL") + " " + Txt("VILLE")).Trim(), t.Rows[0]["LOGO"] as byte[]);
     }
 
     /// <summary>L'état à imprimer ; null s'il n'y a rien à imprimer (le message est déjà donné).</summary>

@@ -41,6 +41,7 @@ public sealed class Fen_ImpressionGantt : FenImpression
         _donnees.Au = Au!.Value;
         _donnees.A3 = _a3.Checked;
         _donnees.UnePage = _unePage.Checked;
+        _donnees.Societe = Societe();
         return new EtatGantt(_donnees);
     }
 

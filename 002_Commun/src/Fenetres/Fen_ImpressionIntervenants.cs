@@ -58,7 +58,7 @@ public sealed class Fen_ImpressionIntervenants : FenImpression
             Outils.Info("Aucun collaborateur n'a d'étape sur cette période.");
             return null;
         }
-        return new EtatIntervenants(groupes, du, au.AddDays(-1));
+        return new EtatIntervenants(groupes, du, au.AddDays(-1), Societe());
     }
 
     protected override string NomPdf()

@@ -117,6 +117,7 @@ public sealed class EtatGantt : IDocument
     {
         c.BorderBottom(0.5f).BorderColor(Trait).Row(r =>
         {
+            EnteteSociete(r, _d.Societe);
             r.RelativeItem().Column(col =>
             {
                 col.Item().Text(_d.Projet).FontSize(HauteurPied).Bold().FontColor(TexteTitre);
@@ -130,6 +131,19 @@ public sealed class EtatGantt : IDocument
                 col.Item().AlignRight().Text("Imprimé le " + DateTime.Now.ToString("dd/MM/yyyy à HH:mm"))
                    .FontSize(7).FontColor(Gris);
             });
+        });
+    }
+
+    /// <summary>La société à gauche de l'en-tête (aussi celui des fiches des collaborateurs) : son logo, son nom et son adresse.</summary>
+    internal static void EnteteSociete(RowDescriptor r, SocieteImprimee? s)
+    {
+        if (s is null) return;
+        if (s.Logo is not null) r.ConstantItem(64).PaddingRight(8).Height(30).Image(s.Logo).FitArea();
+        r.ConstantItem(160).PaddingRight(8).Column(col =>
+        {
+            col.Item().Text(s.Nom).FontSize(9).Bold().FontColor(TexteTitre).ClampLines(1, "…");
+            if (s.Adresse != "") col.Item().Text(s.Adresse).FontSize(7).FontColor(Gris).ClampLines(1, "…");
+            if (s.Ville != "") col.Item().Text(s.Ville).FontSize(7).FontColor(Gris).ClampLines(1, "…");
         });
     }
 

@@ -26,12 +26,14 @@ public sealed class EtatIntervenants : IDocument
     private readonly List<(string Nom, List<EtapeIntervenant> Etapes)> _fiches;
     private readonly DateTime _du;
     private readonly DateTime _au;
+    private readonly SocieteImprimee? _societe;
 
-    public EtatIntervenants(List<(string Nom, List<EtapeIntervenant> Etapes)> fiches, DateTime du, DateTime au)
+    public EtatIntervenants(List<(string Nom, List<EtapeIntervenant> Etapes)> fiches, DateTime du, DateTime au, SocieteImprimee? societe)
     {
         _fiches = fiches;
         _du = du;
         _au = au;
+        _societe = societe;
     }
 
     public void Compose(IDocumentContainer document)
@@ -46,6 +48,7 @@ public sealed class EtatIntervenants : IDocument
 
                 page.Header().BorderBottom(0.5f).BorderColor(Trait).PaddingBottom(6).Row(r =>
                 {
+                    EtatGantt.EnteteSociete(r, _societe);
                     r.RelativeItem().Column(c =>
                     {
                         c.Item().Text(fiche.Nom).FontSize(15).Bold().FontColor(TexteTitre);

@@ -10,10 +10,14 @@ public sealed record LigneImpression(
     DateTime? Debut, DateTime? Fin, string Qui, int Pourcent,
     bool Verrouillee, bool Conflit);
 
+/// <summary>La societe (Parametrage > Societe) en tete des imprimes : nom, adresse, code postal et ville, logo.</summary>
+public sealed record SocieteImprimee(string Nom, string Adresse, string Ville, byte[]? Logo);
+
 public sealed class DonneesImpressionGantt
 {
     public string Projet = "";
     public string Client = "";
+    public SocieteImprimee? Societe;
     public DateTime Du, Au;
     public string FinPrevue = "";
     public Calendrier Calendrier = null!;
