@@ -152,6 +152,28 @@ public class ImpressionTests
     }
 
     [Fact]
+    public void Les_etats_portent_en_tete_la_societe_saisie_et_son_logo_rien_sans_societe()
+    {
+        using var gantt = new Fen_ImpressionGantt(DonneesGantt(Dossier()), Ecran);
+        using var fiches = new Fen_ImpressionIntervenants(Ecran, Lundi.Date, Lundi.Date.AddDays(30), 0);
+        // Le texte de chaque page des deux états, précédé de « logo » si le logo (40 × 20) y est (pdfimages).
+        List<string> Pages() => new FenImpression[] { gantt, fiches }.SelectMany(fen =>
+        {
+            string fichier = Path.Combine(Globales.RepDossier, Guid.NewGuid().ToString("N") + ".pdf");
+            Impression.EnPDF(Document(fen)!, fichier);
+            string images = Lance("pdfimages", $"-list \"{fichier}\"");
+            return LitPdf(fichier).Textes.Select((t, i) => (Regex.IsMatch(images, $@"^ *{i + 1} +\d+ image +40 +20 ", RegexOptions.Multiline) ? "logo " : "") + t);
+        }).ToList();
+        Assert.All(Pages(), t => Assert.Matches("^ ?(Maison Dupont|Alice Martin|Bruno Petit) ", t));
+        using var logo = new MemoryStream();
+        using (var image = new Bitmap(40, 20)) image.Save(logo, System.Drawing.Imaging.ImageFormat.Png);
+        Bdd.Ajoute("SOCIETE", new() { ["NOMSOCIETE"] = "Les Bâtisseurs", ["ADRESSE"] = "3 rue des Lilas\r\nBât. B", ["CODEPOSTAL"] = "69001", ["VILLE"] = "LYON", ["LOGO"] = logo.ToArray() });
+        var pages = Pages();
+        Assert.Equal(4, pages.Count);
+        Assert.All(pages, t => Assert.Matches(@"^logo  ?Les Bâtisseurs 3 rue des Lilas, Bât\. B .*69001 LYON ", t));
+    }
+
+    [Fact]
     public void Imprimer_envoie_les_pages_a_l_imprimante_a_leur_format()
     {
         using var fen = new Fen_ImpressionGantt(DonneesGantt(Dossier()), Ecran);
