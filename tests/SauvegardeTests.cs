@@ -40,8 +40,8 @@ public class SauvegardeTests : IDisposable
             Parametres.Serveur = "127.0.0.1";
             Parametres.Port = 3110;
             Parametres.Utilisateur = "SYSDBA";
-            Parametres.MotDePasse = File.ReadAllLines("/etc/firebird/4.0/SYSDBA.password")
-                .First(l => l.StartsWith("ISC_PASSWORD=")).Substring(13).Trim('"');
+            Parametres.MotDePasse = MotDePasseServeur.Lit() is { Length: > 0 } m ? m        // celui de /installserveur, ou celui de Debian
+                : File.ReadAllLines("/etc/firebird/4.0/SYSDBA.password").First(l => l.StartsWith("ISC_PASSWORD=")).Substring(13).Trim('"');
         }
         Bdd.MetAJourBase();
         Bdd.Execute(Conges);

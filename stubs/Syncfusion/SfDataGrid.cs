@@ -61,6 +61,7 @@ namespace Syncfusion.WinForms.DataGrid
             };
             TableControl.DataBindingComplete += (s, e) => { if (e.ListChangedType == ListChangedType.Reset) { Montre(_choix); LargeursMini(); } };
             TableControl.ColumnWidthChanged += (s, e) => (e.Column.Tag as GridColumn)?.LargeurLue(e.Column.Width);
+            TableControl.SizeChanged += (s, e) => LargeursMini();
             TableControl.CellContextMenuStripNeeded += (s, e) => { if (e.RowIndex >= 0 && RecordContextMenu != null) e.ContextMenuStrip = RecordContextMenu; };
         }
 
@@ -195,12 +196,21 @@ namespace Syncfusion.WinForms.DataGrid
             Trie();
         }
 
-        /// <summary>Une colonne étirée (Fill) garde au moins la largeur de son titre et de son contenu ; la grille défile alors de côté.</summary>
+        /// <summary>Une colonne étirée (Fill) garde au moins la largeur de son titre et de son contenu ; la grille défile alors de côté.
+        /// Le DataGridView de Mono ne les mesure pas (GetPreferredWidth) et étire sans MinimumWidth : c'est fait ici.</summary>
         private void LargeursMini()
         {
             foreach (DataGridViewColumn c in TableControl.Columns)
-                if (c.AutoSizeMode == DataGridViewAutoSizeColumnMode.Fill)
-                    c.MinimumWidth = Math.Max(2, c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.AllCells, true));
+            {
+                if (c.Tag is not GridColumn { AutoSizeColumnsMode: AutoSizeColumnsMode.Fill }) continue;
+                int l = TextRenderer.MeasureText(c.HeaderText, TableControl.ColumnHeadersDefaultCellStyle.Font ?? Font).Width;
+                foreach (DataGridViewRow r in TableControl.Rows)
+                    l = Math.Max(l, TextRenderer.MeasureText(Convert.ToString(r.Cells[c.Index].FormattedValue), c.InheritedStyle.Font ?? Font).Width);
+                c.MinimumWidth = l + 12;
+                int place = TableControl.ClientSize.Width - TableControl.Columns.Cast<DataGridViewColumn>().Where(x => x != c && x.Visible).Sum(x => x.Width);
+                c.AutoSizeMode = place >= c.MinimumWidth ? DataGridViewAutoSizeColumnMode.Fill : DataGridViewAutoSizeColumnMode.None;
+                if (c.Width < c.MinimumWidth) c.Width = c.MinimumWidth;
+            }
         }
 
         /// <summary>Trie la vue selon SortColumnDescriptions et marque les en-têtes.</summary>

@@ -518,7 +518,21 @@ namespace QuestPDF.Elements
 
         public ImageElement(byte[] octets) => _octets = octets;
 
-        private XImage Image => _image ??= XImage.FromStream(new MemoryStream(_octets));
+        private XImage Image => _image ??= Lit(_octets);
+
+        /// <summary>PDFsharp ne lit pas tous les PNG (16 bits par couleur...) : l'image passe alors par System.Drawing, en PNG 8 bits.</summary>
+        private static XImage Lit(byte[] octets)
+        {
+            try { return XImage.FromStream(new MemoryStream(octets)); }
+            catch (InvalidOperationException)
+            {
+                using var image = System.Drawing.Image.FromStream(new MemoryStream(octets));
+                var png = new MemoryStream();
+                image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                png.Position = 0;
+                return XImage.FromStream(png);
+            }
+        }
 
         private (float L, float H) Taille(float largeur, float hauteur) => Proportions((float)Image.PointWidth, (float)Image.PointHeight, largeur, hauteur);
 
