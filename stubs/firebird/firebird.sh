@@ -26,7 +26,7 @@ ADRESSE=127.0.0.1
 # sources de la machine (sinon chaque « apt-get install » suivant prendrait les versions de trixie).
 ETAT=/var/lib/stubs-firebird/apt
 
-# 1. Le paquet firebird4.0-server de Debian 13 (trixie)
+# 1. Les paquets firebird4.0-server et firebird-dev (en-têtes, pour TelralorCle.cpp) de Debian 13 (trixie)
 if [ "$(dpkg-query -W -f='${Status}\n' $PAQUET firebird-dev 2>/dev/null | grep -c '^install ok installed$')" != 2 ]; then
   mkdir -p "$ETAT/lists/partial" "$ETAT/cache/archives/partial"
   # Les sources de la machine (bookworm), plus trixie sur le même miroir que bookworm
