@@ -82,7 +82,7 @@ try
     if (qui == null) throw new InvalidOperationException("Collaborateur inconnu : " + args[2]);
     // Sans mot de passe, le collaborateur choisit le premier (creemdp) au lieu de se connecter (login).
     bool premier = !qui["mdp"]!.GetValue<bool>();
-    JsonObject moi = await Demande(new() { ["op"] = premier ? "creemdp" : "login", ["id"] = qui["id"]!.GetValue<long>(), ["empreinte"] = Demarrage.EmpreinteMotDePasse(args[3]) });
+    JsonObject moi = await Demande(new() { ["op"] = premier ? "creemdp" : "login", ["id"] = qui["id"]!.GetValue<long>(), ["empreinte"] = args[3] == "" ? "" : Demarrage.EmpreinteMotDePasse(args[3]) });
     Console.WriteLine((premier ? "Premier mot de passe enregistré ; identifié : " : "Identifié : ") + moi["nom"]);
     JsonObject contexte = await Demande(new() { ["op"] = "contexte" });
     foreach (JsonNode? p in contexte["projets"]!.AsArray())

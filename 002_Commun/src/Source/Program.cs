@@ -112,6 +112,7 @@ namespace ZalriTix
                     return;
                 }
             }
+            for (bool reparable = true; ; reparable = false)    // après une réparation du serveur, la base est rouverte une fois
             try
             {
                 Bdd.MetAJourBase();
@@ -119,14 +120,16 @@ namespace ZalriTix
                 Dossiers.EcritVersion();
                 if (Bdd.IndexNonCrees.Count > 0)
                     Outils.Erreur("Certaines clés uniques n'ont pas pu être créées (valeurs en double dans la base) :" + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, Bdd.IndexNonCrees));
+                break;
             }
             catch (VersionPosteException ex) { Outils.Erreur(ex.Message); return; }
             catch (Exception ex) { Outils.Erreur("Impossible d'ouvrir ou de mettre à jour la base Firebird."
                 + Environment.NewLine + Environment.NewLine + ex.Message
                 + Environment.NewLine + Environment.NewLine
                 + "Vérifiez que Firebird est installé et démarré, et le mot de passe dans connexion.ini.");
-                // Sur le PC serveur d'un dossier client/serveur, son serveur de données peut être réparé (puis le logiciel relancé)
-                if (Globales.ModeFonctionnement == "CS" && Dossiers.ServeurSurCePC(Globales.gsNomBase)) Commun.InstallationServeur.Repare();
+                // Sur le PC serveur d'un dossier client/serveur, son serveur de données peut être réparé, puis la base rouverte
+                // avec le mot de passe que la réparation a refait
+                if (reparable && Globales.ModeFonctionnement == "CS" && Dossiers.ServeurSurCePC(Globales.gsNomBase) && Commun.InstallationServeur.Repare()) { Dossiers.AppliqueConnexionClientServeur(); continue; }
                 return; }
             if (!Licence.ControleDemarrage()) return;
             if (Globales.ModeFonctionnement == "CS" && Globales.gbActivé && !Licence.ControleAcces()) return;
