@@ -172,6 +172,37 @@ public class DemarrageTests : IDisposable
         Assert.Contains(_messages, m => m.Contains("n'est pas correct"));
     }
 
+    [Fact]
+    public void La_connexion_n_ecrase_pas_le_mot_de_passe_d_un_autre_et_refuse_le_badge_d_un_desactive()
+    {
+        long jean = Dossier();
+        Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L WHERE PECLEUNIK = @P", ("@L", Demarrage.EmpreinteMotDePasse("secret")), ("@P", jean));
+        Personne("Bob Nouveau");                                                        // pas encore de mot de passe
+        Bdd.Execute("UPDATE PERSONNE SET RESSOURCE = 1, CODEBARRE = 'B2' WHERE PECLEUNIK = @P", ("@P", Personne("Luc Parti")));
+        Bdd.Execute("INSERT INTO SOCIETE (NOMSOCIETE, CHOIXLOGINPC) VALUES ('Essai', 3)");   // badge ou mot de passe
+        Globales.gnUtilisateur = 0;
+        DialogResult fin = DialogResult.None;
+        using (var l = new Fen_Login(true))
+            Pilote(() => fin = l.ShowDialog(), UneFois<Fen_Login>(f =>
+            {
+                var badge = (TextBox)typeof(Fen_Login).GetField("SAI_ChampCB", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!;
+                badge.Text = "B2";
+                typeof(Fen_Login).GetMethod("Badge", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(f, null);
+                var qui = (ChampCombo)f.Controls.Find("USER", true)[0];
+                qui.Valeur = "Bob Nouveau";
+                ((ChampSaisie)f.Controls.Find("CodedePasse", true)[0]).Valeur = "x";
+                Clique(f, "Valider");                                                   // premier mot de passe de Bob : à confirmer
+                qui.Valeur = "Jean Test";                                               // puis un autre est choisi dans la liste
+                ((ChampSaisie)f.Controls.Find("ConfirmeCodedePasse", true)[0]).Valeur = "x";
+                Clique(f, "Confirmer");
+                if (f.Visible) Clique(f, "Annuler");
+            }));
+        Assert.Equal((DialogResult.Cancel, 0L), (fin, Globales.gnUtilisateur));
+        Assert.Contains(_messages, m => m.Contains("ne correspond à aucun utilisateur"));
+        Assert.Contains(_messages, m => m.Contains("n'est pas correct"));
+        Assert.Equal(Demarrage.EmpreinteMotDePasse("secret"), Convert.ToString(Bdd.Valeur("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", jean)))!.Trim());
+    }
+
     // ------------------------------------------------------------------ J2
 
     [Fact]
@@ -311,6 +342,16 @@ public class DemarrageTests : IDisposable
         }));
         Assert.Contains(_messages, m => m.Contains("dernier \"Superviseur\""));
         Assert.Equal(1L, Nombre("SELECT COUNT(*) FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", superviseur)));
+
+        // Supprimer le groupware de Paul le rend Superviseur : la question le dit avant.
+        using var g = new Fen_GroupwareTableau();
+        Pilote(() => g.ShowDialog(), UneFois<Fen_GroupwareTableau>(f =>
+        {
+            TablesSP.Selectionne(Cherche<SfDataGrid>(f), "IDGROUPWARE", gw);
+            Cherche<SfDataGrid>(f).ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Supprimer").PerformClick();
+            f.Close();
+        }));
+        Assert.Contains(_messages, m => m.Contains("1 collaborateur(s) de ce groupware deviendront \"Superviseur\""));
     }
 
     [Fact]

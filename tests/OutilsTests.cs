@@ -92,4 +92,16 @@ public class OutilsTests
         Assert.Contains("Collaborateur : Claire Journal   Dossier : ", File.ReadAllText(JournalErreurs.Fichier));
         Assert.Contains(marque, File.ReadAllText(JournalErreurs.Fichier));
     }
+
+    [Fact]
+    public void Histogramme_de_valeurs_toutes_negatives_garde_ses_barres_sous_le_zero_dans_la_zone()
+    {
+        var h = new Histogramme();
+        h.Ajoute("a", -5);
+        h.Ajoute("b", -10);
+        using Bitmap image = h.Dessine(200, 150)!;
+        for (int y = 0; y < 20; y++)                 // au-dessus de la zone du graphe (titre, graduation du haut)
+            for (int x = 0; x < image.Width; x++)
+                Assert.NotEqual(h.Couleur.ToArgb(), image.GetPixel(x, y).ToArgb());
+    }
 }

@@ -99,11 +99,11 @@ public sealed class TelephoneEssai : IDisposable
     public long N;
     public JsonObject? Accueil;
 
-    public TelephoneEssai(PasserelleFixture f, string idTel)
+    public TelephoneEssai(PasserelleFixture f, string idTel, string? alea = null)
     {
         _ws = f.Ouvre("/ws/tel?pc=" + f.IdPasserelle);
         Assert.Equal("OK", PasserelleFixture.Texte(_ws));
-        string alea = ProtocoleTelephone.NouvelAlea();
+        Alea = alea ??= ProtocoleTelephone.NouvelAlea();
         _cle = ProtocoleTelephone.CleConnexion(f.CleTel, alea);
         Relais.EnvoieAsync(_ws, "BONJOUR " + idTel + " " + alea).Wait();
         Premier = PasserelleFixture.Texte(_ws);
@@ -111,6 +111,7 @@ public sealed class TelephoneEssai : IDisposable
     }
 
     public string? Premier { get; }
+    public string Alea { get; }
 
     private JsonObject? Dechiffre(string? brut) => brut == null ? null : (JsonObject)JsonNode.Parse(ProtocoleTelephone.Dechiffre(_cle, brut))!;
 
@@ -188,6 +189,10 @@ public sealed class PasserelleTests : IClassFixture<PasserelleFixture>
         t.Login("Paul Lefèvre");
         Assert.Null(t.Demande(new() { ["op"] = "pourcent", ["id"] = Etape("Dépose ancienne cuisine"), ["pourcent"] = 30 }, t.N));
         Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT POURCENT FROM ETAPE WHERE NOM = 'Dépose ancienne cuisine'")));
+
+        // La connexion entière rejouée (même aléa, donc même clé) n'est pas obéie.
+        using TelephoneEssai rejeu = new(F, F.IdTel, t.Alea);
+        Assert.Null(rejeu.Accueil);
     }
 
     [Fact]

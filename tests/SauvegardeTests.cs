@@ -125,6 +125,21 @@ public class SauvegardeTests : IDisposable
         Assert.Equal("3", Outils.IniLit("ECRAN", "ZOOM", "", Path.Combine(rep, "ECRAN.INI")));
     }
 
+    [Fact]
+    public void Une_sauvegarde_tronquee_fait_echouer_la_restauration_au_lieu_de_l_attendre_sans_fin()
+    {
+        OuvreDossier("MN");
+        var flux = new MemoryStream();
+        ServiceFirebird.Sauvegarde(Bdd.ChaineConnexion(), flux);
+        flux.SetLength(flux.Length / 2);
+        flux.Position = 0;
+        var cible = new FbConnectionStringBuilder(Bdd.ChaineConnexion());
+        cible.Database = Path.Combine(Path.GetDirectoryName(cible.Database)!, "TRONQUEE.FDB");
+        var restauration = Task.Run(() => ServiceFirebird.Restaure(cible.ToString(), flux, (int)FirebirdSql.Data.Services.FbRestoreFlags.Create));
+        try { Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => restauration.Wait(60000)).InnerException); }
+        finally { try { FbConnection.DropDatabase(cible.ToString()); } catch (FbException) { } }
+    }
+
     [Theory]
     [InlineData("SelviVia Projet-AUTREDOSSIER-2.0.6.0-20250101.zip", "pas une bonne sauvegarde")]
     [InlineData("SelviVia Projet-{0}-99.0.0.0-20250101.zip", "version plus récente")]

@@ -26,7 +26,8 @@ public class FEN_APropos : FenetreTitre
 			var info = FileVersionInfo.GetVersionInfo(Application.ExecutablePath);
 			var version = info.FileVersion ?? "";
 			LIB_Libellé6.Text = info.ProductName ?? "";
-			LIB_Libellé7.Text = "Version majeure : " + (version.Length >= 1 ? version.Substring(0, 1) : "") + " - version mineure : " + (version.Length >= 3 ? version.Substring(2) : "");
+			var parties = version.Split(new[] { '.' }, 2);     // la majeure jusqu'au premier point, la mineure après
+			LIB_Libellé7.Text = "Version majeure : " + parties[0] + " - version mineure : " + (parties.Length > 1 ? parties[1] : "");
 			LIB_Libellé8.Text = info.FileDescription ?? "";
 			LIB_Libellé9.Text = info.LegalCopyright ?? "";
 			LIB_Libellé11.Text = info.CompanyName ?? "";

@@ -210,7 +210,7 @@ public static class Bdd
         _chaineLecture = null;
     }
 
-    static readonly Dictionary<string, Dictionary<string, int>> _tailles = new(StringComparer.OrdinalIgnoreCase);
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Dictionary<string, int>> _tailles = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Expression de tri alphabétique : la colonne avec COLLATE UNICODE_CI_AI si la base connaît cette
     /// collation, sinon UPPER(colonne). Le test est refait à chaque changement de dossier.</summary>

@@ -170,7 +170,7 @@ internal static class DonneesProjet
     public static string TexteDecalage(int minutes, int minutesJour = MinutesJourDecalage)
     {
         int abs = Math.Abs(minutes);
-        return (minutes > 0 ? "+" : "-") + TexteDuree(abs, abs % MinutesJourDecalage == 0 ? 0 : 1, MinutesJourDecalage);
+        return (minutes < 0 ? "-" : "+") + TexteDuree(abs, abs % MinutesJourDecalage == 0 ? 0 : 1, MinutesJourDecalage);
     }
 
     /// <summary>Le 24 h du décalage : affichage, calcul et enregistrement s'y tiennent.</summary>

@@ -45,6 +45,7 @@ namespace ZalriTix.Commun
         public static void Ouvre(Control bouton, Action<DateTime, DateTime> choix, bool aVenir = false)
         {
             var menu = new ContextMenuStrip();
+            menu.Closed += (s, e) => bouton.BeginInvoke(new Action(menu.Dispose));     // après le clic qui l'a fermé
             menu.Font = Theme.Police;
             foreach (var (libelle, calcul) in Periodes)
             {

@@ -21,6 +21,7 @@ namespace ZalriTix.Commun
             // Une fenêtre n'est traitée qu'une fois.
             if (_traites.TryGetValue(f, out _)) return;
             _traites.Add(f, null);
+            f.ControlAdded += (s, e) => Parcourt(e.Control);     // la fenêtre est déjà notée : Parcourt ne l'abonne pas
 
             f.SuspendLayout();
             try { Parcourt(f); }

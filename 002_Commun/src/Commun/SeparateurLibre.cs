@@ -47,7 +47,9 @@ public sealed class SeparateurLibre : Control
                | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         BackColor = Color.White;
         TabStop = false;
-        new ToolTip().SetToolTip(this, "Cliquez sur cette barre pour agrandir ou diminuer les deux champs avoisinants");
+        var info = new ToolTip();
+        info.SetToolTip(this, "Cliquez sur cette barre pour agrandir ou diminuer les deux champs avoisinants");
+        Disposed += (s, e) => info.Dispose();
         HandleCreated += (s, e) => Reprend();                             // restauration dès que le contrôle est créé
     }
 
@@ -83,6 +85,7 @@ public sealed class SeparateurLibre : Control
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
+        if (_glisse && e.Button != MouseButtons.Left) _glisse = false;     // capture perdue : le relâché n'est pas arrivé
         if (!_glisse) return;
         Applique(_decalageDepart + Position(Cursor.Position) - _depart);
     }

@@ -106,7 +106,7 @@ internal sealed class ServiceFirebird : IDisposable
             {
                 var tampon = new byte[prevu];
                 int lu = LitAuPlus(entree, tampon, prevu);
-                if (lu <= 0) envoi = Array.Empty<byte>();
+                if (lu <= 0) envoi = new byte[] { isc_info_svc_line, 0, 0 };     // fin du fichier : une ligne vide le dit au service (sinon il attend la suite sans fin)
                 else { envoi = new byte[3 + lu]; envoi[0] = isc_info_svc_line; envoi[1] = (byte)(lu & 0xFF); envoi[2] = (byte)(lu >> 8); Array.Copy(tampon, 0, envoi, 3, lu); }
             }
             reponse = service.InterrogeListe(envoi, demande);
@@ -129,8 +129,12 @@ internal sealed class ServiceFirebird : IDisposable
         spb.Texte1(isc_spb_expected_db, cs.Database);
         byte[] nomBrut = Encoding.ASCII.GetBytes(nom), spbBrut = spb.Octets();
         Efface();
-        _attach!(_statut, (short)nomBrut.Length, nomBrut, ref _handle, (short)spbBrut.Length, spbBrut);
-        Controle();
+        try
+        {
+            _attach!(_statut, (short)nomBrut.Length, nomBrut, ref _handle, (short)spbBrut.Length, spbBrut);
+            Controle();
+        }
+        catch (Exception) { Marshal.FreeHGlobal(_statut); throw; }     // pas de Dispose sans objet construit
     }
 
     private void Demarre(Tampon spb)

@@ -126,7 +126,8 @@ namespace ZalriTix.Fenetres
                 try
                 {
                     using (var ms = new MemoryStream(_logo))
-                        Img_Logo.Image = new Bitmap(Image.FromStream(ms));   // bitmap autonome : libère le flux
+                    using (var image = Image.FromStream(ms))
+                        Img_Logo.Image = new Bitmap(image);   // bitmap autonome : libère le flux
                 }
                 catch (Exception) { /* image illisible : pas d'aperçu */ }
             }

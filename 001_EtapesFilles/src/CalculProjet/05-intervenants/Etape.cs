@@ -10,11 +10,11 @@ public enum TypeEtape
 
     /// <summary>Un groupe d'étapes : ses dates sont celles de ses étapes.</summary>
     Groupe,
-    Jalon = Groupe,
     Separateur = Groupe,
 
-    /// <summary>Une date-clé : un point du planning, sans durée.</summary>
+    /// <summary>Une date-clé (un jalon) : un point du planning, sans durée.</summary>
     DateCle,
+    Jalon = DateCle,
     Cle = DateCle,
     MilestoneDebut = DateCle,
     Repere = DateCle

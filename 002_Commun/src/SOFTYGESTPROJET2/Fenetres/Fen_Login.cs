@@ -235,7 +235,7 @@ namespace ZalriTix.Fenetres
             string code = SAI_ChampCB.Text.Trim();
             if (code == "") return;
             DataRow p = Bdd.LitRecherchePremier("PERSONNE", "CODEBARRE", code);
-            if (p == null)
+            if (p == null || !(p["RESSOURCE"] is DBNull || Convert.ToInt32(p["RESSOURCE"]) == 0))     // désactivé (ressource) : comme inconnu
             {
                 Outils.Info("Le code-barre ne correspond à aucun utilisateur.");
                 SAI_ChampCB.Text = ""; SAI_ChampCB.Focus();
@@ -314,8 +314,9 @@ namespace ZalriTix.Fenetres
                 return;
             }
             string empreinte = Demarrage.EmpreinteMotDePasse(CodedePasse.Valeur);
-            Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L WHERE NOMPRENOM = @ID",
-                ("@L", empreinte), ("@ID", Selection));
+            // Seulement s'il n'a pas encore de mot de passe : un autre choisi entre-temps dans la liste se connecte avec le sien
+            if (Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L WHERE NOMPRENOM = @ID AND (LOGIN IS NULL OR LOGIN = '')",
+                ("@L", empreinte), ("@ID", Selection)) == 0) { BT_Valider_Clic(); return; }
             MemoriseLogin();
             Identifie(Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", Selection));
         }

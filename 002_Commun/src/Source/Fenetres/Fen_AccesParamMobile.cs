@@ -4,7 +4,8 @@ namespace ZalriTix.Fenetres;
 
 /// <summary>
 /// Saisie du code administrateur sur la version mobile : forme
-/// <c>SELVIVIA</c> + date du jour (<c>dd/MM/yyyy</c>) + heure courante (deux chiffres, 24h).
+/// mot d'administration + date du jour (<c>dd/MM/yyyy</c>) + heure courante (deux chiffres, 24h).
+/// Le mot est lu dans Secrets.ini (<c>CodeAdminMobile</c>), pas dans le programme ; sans lui, aucun code n'est accepté.
 /// </summary>
 public class Fen_AccesParamMobile : FenetreAccesParam
 {
@@ -13,7 +14,8 @@ public class Fen_AccesParamMobile : FenetreAccesParam
     protected override string MotDePasseAttendu()
     {
         DateTime maintenant = DateTime.Now;
-        return "SELVIVIA" + maintenant.ToString("dd/MM/yyyy") + maintenant.ToString("HH");
+        string mot = Secrets.Lit("CodeAdminMobile");
+        return mot == "" ? "" : mot + maintenant.ToString("dd/MM/yyyy") + maintenant.ToString("HH");
     }
 
     /// <summary>Ouvre cette fenêtre en modal et renvoie sa saisie.</summary>

@@ -257,7 +257,8 @@ internal class GanttControl : GanttBase
             if (pts == null) continue;
             bool choisie = l.Equals(_flecheChoisie);
             var couleur = choisie ? BordChoisi : Fleche;
-            using var p = new Pen(couleur, choisie ? 2.2f : 1.2f) { CustomEndCap = new AdjustableArrowCap(4, 4) };
+            using var pointe = new AdjustableArrowCap(4, 4);
+            using var p = new Pen(couleur, choisie ? 2.2f : 1.2f) { CustomEndCap = pointe };
             g.DrawLines(p, pts);
             if (l.DecalageMinutes != 0)
             {
@@ -533,7 +534,8 @@ internal class GanttControl : GanttBase
         {
             // Ligne de lien jusqu'au curseur : un clic sur un rond sans glisser ne lie rien (pas de trait d'aperçu).
             var b0 = RectBarre(_ligneGlissee);
-            using var trait = new Pen(BordChoisi, 1.5f) { DashStyle = DashStyle.Dash, CustomEndCap = new AdjustableArrowCap(4, 4) };
+            using var pointe = new AdjustableArrowCap(4, 4);
+            using var trait = new Pen(BordChoisi, 1.5f) { DashStyle = DashStyle.Dash, CustomEndCap = pointe };
             g.DrawLine(trait, b0.Right + 8, b0.Y + b0.Height / 2, _souris.X, _souris.Y);
             return;
         }

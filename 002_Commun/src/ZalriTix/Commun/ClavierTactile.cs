@@ -86,6 +86,7 @@ namespace ZalriTix.Commun
                 {
                     string libelle = txt;
                     Font police = new Font("Segoe UI", 7.5f);
+                    t.Disposed += (_, _) => police.Dispose();
                     t.Text = "";
                     t.Paint += (_, e) => TextRenderer.DrawText(e.Graphics, libelle, police, ((Control)_).ClientRectangle, Theme.TexteTouche, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoClipping);
                 }

@@ -108,7 +108,8 @@ public static class Procedures
     {
         try
         {
-            return JsonDocument.Parse(contenu).RootElement.Clone();
+            using JsonDocument document = JsonDocument.Parse(contenu);
+            return document.RootElement.Clone();
         }
         catch (JsonException)
         {

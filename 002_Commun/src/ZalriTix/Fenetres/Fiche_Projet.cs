@@ -189,7 +189,7 @@ public class Fen_ProjetTableau : TableauSP
             var id = Convert.ToInt64(r["IDPROJET"]);
             r["ETAT"] = Dec(r["TERMINE"]) == 1m ? "Terminé" : "En cours";
             if (!plan.TryGetValue(id, out var p) || p.Etapes.Count == 0) continue;
-            var lignes = p.Etapes.Where(e => e.Type != TypeEtape.Jalon)
+            var lignes = p.Etapes.Where(e => e.Type != TypeEtape.Groupe)     // un groupe : les dates de ses étapes
                 .Select(e => (Debut: e.Debut, Fin: p.Fin(e.Id))).ToList();
             if (lignes.Count == 0) continue;
             r["DEBUTTXT"] = lignes.Min(x => x.Debut).ToString("dd/MM/yyyy");

@@ -83,7 +83,7 @@ internal abstract class GanttBase : Control
         set
         {
             if (_zoom == value) return;
-            var au = Instant(ZoneBarres.Left + ZoneBarres.Width / 2);
+            var au = Instant(MargeGauche + (ClientSize.Width - MargeGauche) / 2);     // le centre de la zone des barres, celui de Centre
             _zoom = value;
             MetAJourDefilement();
             Centre(au);

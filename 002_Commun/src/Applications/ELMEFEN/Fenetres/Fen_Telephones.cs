@@ -344,9 +344,10 @@ namespace ZalriTix.Fenetres
                 using (var qr = new QRCoder.QRCodeGenerator())
                 using (var donnees = qr.CreateQrCode(ProtocoleTelephone.Affiche(code), QRCoder.QRCodeGenerator.ECCLevel.M))
                 using (var png = new System.IO.MemoryStream(new QRCoder.PngByteQRCode(donnees).GetGraphic(6)))
+                using (var image = Image.FromStream(png))
                     Controls.Add(new PictureBox
                     {
-                        Image = new Bitmap(png), SizeMode = PictureBoxSizeMode.Zoom,
+                        Image = new Bitmap(image), SizeMode = PictureBoxSizeMode.Zoom,     // bitmap autonome : le flux peut être libéré
                         Location = new Point((440 - HauteurQr) / 2, y), Size = new Size(HauteurQr, HauteurQr)
                     });
                 y += HauteurQr + 4;

@@ -34,6 +34,8 @@ public sealed class SessionAppareil : IDisposable
     private static readonly StringComparer Alpha = StringComparer.Create(Fr, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace);
     // Une liaison par téléphone : s'il se reconnecte, la précédente est coupée.
     private static readonly ConcurrentDictionary<string, SessionAppareil> Actives = new();
+    // L'aléa d'un appareil ne sert qu'à une connexion : une connexion enregistrée puis rejouée n'est pas obéie.
+    private static readonly ConcurrentDictionary<string, byte> AleasVus = new();
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public void Dispose()
@@ -353,6 +355,11 @@ public sealed class SessionAppareil : IDisposable
         {
             Journal.Ecrit("Appareil " + Court(_idTel) + " : inconnu (pas appairé à un dossier de ce PC).");
             await Relais.EnvoieAsync(_ws, "INCONNU");
+            return;
+        }
+        if (!AleasVus.TryAdd(_idTel + " " + bonjour[2].ToUpperInvariant(), 0))
+        {
+            Journal.Ecrit("Appareil " + Court(_idTel) + " : connexion rejouée (aléa déjà vu), refusée.");
             return;
         }
         _cle = ProtocoleTelephone.CleConnexion(cleAppareil, bonjour[2]);

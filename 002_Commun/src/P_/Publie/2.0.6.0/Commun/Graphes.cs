@@ -52,7 +52,7 @@ public class Histogramme
         g.Clear(Color.White);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
-        Font police = new("Segoe UI", 8f);
+        using Font police = new("Segoe UI", 8f);
 
         Color couleurTexte = Color.FromArgb(93, 94, 94);
 
@@ -63,7 +63,7 @@ public class Histogramme
             couleurTexte,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
 
-        decimal max = Donnees.Count == 0 ? 0 : Donnees.Max(d => d.valeur);
+        decimal max = Donnees.Count == 0 ? 0 : Math.Max(0, Donnees.Max(d => d.valeur));
         decimal min = Donnees.Count == 0 ? 0 : Math.Min(0, Donnees.Min(d => d.valeur));
 
         decimal pas = Pas(max - min);
@@ -204,7 +204,7 @@ public class Histogramme
         using Graphics g = Graphics.FromImage(image);
         g.Clear(Color.White);
 
-        Font police = new("Segoe UI", 8f);
+        using Font police = new("Segoe UI", 8f);
 
         Color couleurTexte = Color.FromArgb(93, 94, 94);
 
@@ -219,7 +219,7 @@ public class Histogramme
         // toutes les valeurs des séries, pour cadrer l'échelle
         List<decimal> toutes = Series.SelectMany(se => se.valeurs).ToList();
 
-        decimal max = toutes.Count == 0 ? 0 : toutes.Max();
+        decimal max = toutes.Count == 0 ? 0 : Math.Max(0, toutes.Max());
         decimal min = toutes.Count == 0 ? 0 : Math.Min(0, toutes.Min());
 
         decimal pas = Pas(max - min);
