@@ -13,7 +13,7 @@ public class Fen_GroupwareTableau : TableauSP
     {
         long id = IdSelectionne;
         // Les personnes liées perdent leur groupware (= statut Superviseur) : la question le dit.
-        long lies = id == 0 ? 0 : Convert.ToInt64(Bdd.Valeur("SELECT COUNT(*) FROM PERSONNE WHERE IDGROUPWARE = @I", ("@I", id)));
+        long lies = Convert.ToInt64(Bdd.Valeur("SELECT COUNT(*) FROM PERSONNE WHERE IDGROUPWARE = @I", ("@I", id)));
         if (id == 0 || !Outils.OuiNon("Voulez-vous supprimer l'enregistrement?" + (lies == 0 ? "" : System.Environment.NewLine +
             lies + " collaborateur(s) de ce groupware deviendront \"Superviseur\", c'est à dire avec tous les droits."))) return;
         Bdd.Execute("UPDATE PERSONNE SET IDGROUPWARE = NULL WHERE IDGROUPWARE = @I", ("@I", id));
