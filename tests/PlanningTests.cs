@@ -28,7 +28,7 @@ public class PlanningTests
         Assert.Null(pl.DatesGroupe(6));
         Assert.Equal(T(20, 8), pl.Fin(6));
         // Un jalon est une date-clé, pas un sous-groupe : il compte dans les dates de son groupe.
-        Assert.Equal((T(12, 8), T(12, 8)), new Planning(Cal, [E(7, T(2, 8), 0, TypeEtape.Groupe), E(8, T(12, 8), 0, TypeEtape.Jalon, groupe: 7)], null, null, 1).DatesGroupe(7));
+        Assert.Equal((T(12, 8), T(12, 8)), new Planning(Cal, [E(7, T(2, 8), 0, TypeEtape.Groupe), E(8, T(12, 8), 0, TypeEtape.DateCle, groupe: 7)], null, null, 1).DatesGroupe(7));
         // « Fin prévue » de Fen_Demarrage.
         Assert.Equal(T(9, 9), pl.Etapes.Where(e => e.Type != TypeEtape.Groupe).Max(e => pl.Fin(e.Id)));
     }

@@ -156,7 +156,7 @@ namespace ZalriTix.Fenetres
 
             foreach (Planning p in plannings)
             {
-                foreach (Etape e in p.Etapes.Where(e => e.Type != TypeEtape.Separateur))
+                foreach (Etape e in p.Etapes.Where(e => e.Type != TypeEtape.Groupe))
                 {
                     foreach (long i in e.Intervenants.Distinct())
                     {

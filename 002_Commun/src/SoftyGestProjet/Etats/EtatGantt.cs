@@ -247,7 +247,7 @@ public sealed class EtatGantt : IDocument
             textes.Add((4 + l.Niveau * 8, y, 154 - l.Niveau * 8, semmaine,
                         l.Nom + (l.Verrouillee ? "  (verrouillée)" : ""), texteLigne, gras, tc, false));
             if (l.Debut is { } d) textes.Add((ColEtape, y, ColDebut, semmaine, d.ToString("dd/MM HH:mm"), texteLigne * .92f, gras, tc, true));
-            if (l.Fin is { } f2 && l.Type != TypeEtape.MilestoneDebut)
+            if (l.Fin is { } f2 && l.Type != TypeEtape.DateCle)
                 textes.Add((ColEtape + ColDebut, y, ColFin, semmaine, f2.ToString("dd/MM HH:mm"), texteLigne * .92f, gras, tc, true));
             if (l.Qui != "") textes.Add((ColEtape + ColDebut + ColFin, y, ColQui, semmaine, l.Qui, texteLigne * .92f, false, tc, true));
         }
@@ -268,7 +268,7 @@ public sealed class EtatGantt : IDocument
             var pred = lignes[a]; var succ = lignes[b];
             if (pred.Fin is null || succ.Debut is null) continue;
 
-            var x1 = pred.Type == TypeEtape.MilestoneDebut ? X(pred.Debut!.Value) : X(pred.Fin.Value);
+            var x1 = pred.Type == TypeEtape.DateCle ? X(pred.Debut!.Value) : X(pred.Fin.Value);
             var y1 = Y(a) + semmaine / 2;
             var x2 = X(succ.Debut.Value);
             var y2 = Y(b) + semmaine / 2;
@@ -291,7 +291,7 @@ public sealed class EtatGantt : IDocument
                 Rect(svg, x1, y + semmaine / 2 - semmaine * .12f, x2 - x1, semmaine * .24f, "#3A3F4B", null);
                 continue;
             }
-            if (l.Type == TypeEtape.MilestoneDebut)
+            if (l.Type == TypeEtape.DateCle)
             {
                 var h = semmaine * .38f;
                 Ligne(svg, x1, y + semmaine / 2 - h, x1, y + semmaine / 2 + h, "#1B2B3C", .8f);

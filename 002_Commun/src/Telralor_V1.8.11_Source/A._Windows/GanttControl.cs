@@ -121,7 +121,7 @@ internal class GanttControl : GanttBase
         return l.Type switch
         {
             TypeEtape.Groupe => new RectangleF(x, z.Top + z.Height / 2f - 4, droit - x, 8),
-            TypeEtape.Cle => new RectangleF(x - 7, z.Top + 4, 16, z.Height - 8),
+            TypeEtape.DateCle => new RectangleF(x - 7, z.Top + 4, 16, z.Height - 8),
             _ => new RectangleF(x, z.Top + 5, droit - x, z.Height - 10),
         };
     }
@@ -168,7 +168,7 @@ internal class GanttControl : GanttBase
             case TypeEtape.Groupe:
                 using (var pinceau = new SolidBrush(GroupeCouleur)) g.FillRectangle(pinceau, b);
                 break;
-            case TypeEtape.Cle:
+            case TypeEtape.DateCle:
                 float x = b.Left + 7, y = b.Top;
                 using (var tige = new Pen(GroupeCouleur, 1.6f))
                 {
@@ -240,8 +240,8 @@ internal class GanttControl : GanttBase
         var db = RectBarre(di);
         if (pb.IsEmpty || db.IsEmpty) return null;
         float y1 = pb.Y + pb.Height / 2, y2 = db.Y + db.Height / 2;
-        float x1 = _lignes[pi].Type == TypeEtape.Cle ? pb.Left + 7 : pb.Right;
-        float x2 = _lignes[di].Type == TypeEtape.Cle ? db.Left + 7 : db.Left;
+        float x1 = _lignes[pi].Type == TypeEtape.DateCle ? pb.Left + 7 : pb.Right;
+        float x2 = _lignes[di].Type == TypeEtape.DateCle ? db.Left + 7 : db.Left;
         // Contour : passe au-dessus ou au-dessous de la barre d'arrivée (rail à une marge des barres).
         float rail = y1 < y2 ? db.Top - 3 : db.Bottom + 3;
         return x2 - x1 >= 12
@@ -448,7 +448,7 @@ internal class GanttControl : GanttBase
         var dates = Dates(l);
         if (dates == null) return l.Nom;
         var ligne = l.Nom + Environment.NewLine;
-        if (l.Type != TypeEtape.Cle)
+        if (l.Type != TypeEtape.DateCle)
             ligne += "Du " + dates.Value.Debut.ToString("ddd dd/MM HH:mm", Fr) + " au " + dates.Value.Fin.ToString("ddd dd/MM HH:mm", Fr);
         else
             ligne += "Date clé : " + dates.Value.Debut.ToString("dddd dd/MM/yyyy à HH:mm", Fr);
@@ -546,7 +546,7 @@ internal class GanttControl : GanttBase
         if (b.IsEmpty) return;
         using (var pin = new SolidBrush(Color.FromArgb(110, Fait))) g.FillRectangle(pin, b);
         using (var p = new Pen(BordChoisi, 1.5f) { DashStyle = DashStyle.Dot }) g.DrawRectangle(p, b.X, b.Y, b.Width, b.Height);
-        var t = etape.Type == TypeEtape.Cle ? debut.ToString("ddd dd/MM HH:mm", Fr) : debut.ToString("ddd dd/MM HH:mm", Fr) + " → " + fin.ToString("ddd dd/MM HH:mm", Fr);
+        var t = etape.Type == TypeEtape.DateCle ? debut.ToString("ddd dd/MM HH:mm", Fr) : debut.ToString("ddd dd/MM HH:mm", Fr) + " → " + fin.ToString("ddd dd/MM HH:mm", Fr);
         var taille = g.MeasureString(t, Font);
         using var fond = new SolidBrush(Color.FromArgb(240, 29, 35, 48));
         using var blanc = new SolidBrush(Color.White);

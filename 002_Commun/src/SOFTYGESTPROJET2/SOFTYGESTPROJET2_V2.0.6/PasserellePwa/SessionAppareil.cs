@@ -626,7 +626,7 @@ public sealed class SessionAppareil : IDisposable
     private JsonObject Pourcent(long id, int pourcent)
     {
         if (Infos(id) is not (var type, var moi)) return new() { ["ok"] = true, ["absente"] = true };
-        if (type != TypeEtape.Normale || (!Droit("CM_PROJET") && !Droit("M_AVANCEAUTRE") && !moi)) throw new MessageException(MessageDroit);
+        if (type != TypeEtape.Etape || (!Droit("CM_PROJET") && !Droit("M_AVANCEAUTRE") && !moi)) throw new MessageException(MessageDroit);
         using var c = Cmd("UPDATE ETAPE SET POURCENT = @V WHERE IDETAPE = @E", ("@V", Math.Clamp(pourcent, 0, 100)), ("@E", id));
         return c.ExecuteNonQuery() > 0 ? Ok() : new JsonObject { ["ok"] = true, ["absente"] = true };
     }

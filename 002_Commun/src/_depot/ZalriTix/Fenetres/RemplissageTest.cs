@@ -71,7 +71,7 @@ internal static class RemplissageTest
                     dansLot.Add(cle);
                 }
                 var reception = groupe + "R";
-                lignes.Add(new Ligne(reception, "Réception du lot " + lot, groupe, 0, null, dansLot.TakeLast(2).Select(x => (x, 0)).ToArray(), Type: TypeEtape.Repere));   /// après les deux dernières étapes du lot
+                lignes.Add(new Ligne(reception, "Réception du lot " + lot, groupe, 0, null, dansLot.TakeLast(2).Select(x => (x, 0)).ToArray(), Type: TypeEtape.DateCle));   /// après les deux dernières étapes du lot
                 dernierLot = reception;
             }
 
@@ -159,7 +159,7 @@ internal static class RemplissageTest
                 new Ligne("POS", "Pose des meubles", "G2", J(2), ["PL", "MD"], [("PLO", 0), ("PEI", 0)], Verrou: true),
                 new Ligne("LIV", "Livraison électroménager", "G2", J(1), null, [("POS", -240)]),
                 new Ligne("FIN", "Finitions", "G2", J(1), ["MD"], [("POS", 0)]),
-                new Ligne("CLE", "Remise des clés", null, 0, null, [("FIN", 60)], Type: TypeEtape.Repere)
+                new Ligne("CLE", "Remise des clés", null, 0, null, [("FIN", 60)], Type: TypeEtape.DateCle)
             };
             var plan = Ecrit(cuisine, lignes, qui, horaires, cal, depart);
 
@@ -235,5 +235,5 @@ internal static class RemplissageTest
 
     private sealed record Ligne(string Cle, string Nom, string? Groupe, int Minutes,
         string[]? Qui, (string Cle, int Decalage)[]? Apres, int Pourcent = 0, bool Verrou = false,
-        TypeEtape Type = TypeEtape.Tache);
+        TypeEtape Type = TypeEtape.Etape);
 }

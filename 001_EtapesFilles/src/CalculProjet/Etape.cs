@@ -5,19 +5,12 @@ public enum TypeEtape
 {
     /// <summary>Une étape, avec une durée et des intervenants.</summary>
     Etape,
-    Tache = Etape,
-    Normale = Etape,
 
     /// <summary>Un groupe d'étapes : ses dates sont celles de ses étapes.</summary>
     Groupe,
-    Separateur = Groupe,
 
     /// <summary>Une date-clé (un jalon) : un point du planning, sans durée.</summary>
-    DateCle,
-    Jalon = DateCle,
-    Cle = DateCle,
-    MilestoneDebut = DateCle,
-    Repere = DateCle
+    DateCle
 }
 
 /// <summary>

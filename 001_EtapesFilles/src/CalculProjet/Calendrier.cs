@@ -73,12 +73,11 @@ public sealed class Calendrier
                     .ToList();
             if (minutes.Count == 0) return 0;
 
-            var mode = minutes
+            return minutes
                 .GroupBy(m => m)
                 .OrderByDescending(g => g.Count())
                 .ThenByDescending(g => g.Key)
                 .First().Key;
-            return mode;
         }
     }
 

@@ -36,10 +36,10 @@ public sealed class Planning
     /// <summary>Le calendrier qui fixe les dates d'une étape.</summary>
     public Calendrier CalendrierDe(Etape e)
     {
-        if (e.Intervenants is [{ } premier] && _intervenants.TryGetValue(premier, out var ex)
-            && ex.HorairesPropres is { } h && !h.Vide)
+        if (e.Intervenants is [{ } premier] && _intervenants.TryGetValue(premier, out var intervenant)
+            && intervenant.HorairesPropres is { } h && !h.Vide)
         {
-            return Entreprise.AvecHoraires(ex.HorairesPropres);
+            return Entreprise.AvecHoraires(intervenant.HorairesPropres);
         }
         return Entreprise;
     }
@@ -217,20 +217,20 @@ public sealed class Planning
         // Décalage à appliquer aux étapes qui démarraient pendant son exécution.
         int deltaDemarrant = c.DureeMinutes == duree ? Entreprise.MinutesEntre(ancienDebut, c.Debut)
                                                      : Entreprise.MinutesEntre(ancienneFin, travail.Fin(id));
-        foreach (var αid in pendantCochees ?? [])
+        foreach (var autre in pendantCochees ?? [])
         {
-            if (!travail._etapes.TryGetValue(αid, out var e) || e.Verrouillee || e.Type == TypeEtape.Groupe || αid == id) continue;
+            if (!travail._etapes.TryGetValue(autre, out var e) || e.Verrouillee || e.Type == TypeEtape.Groupe || autre == id) continue;
             var nouveau = Entreprise.Ajoute(e.Debut, deltaDemarrant);
             e.Debut = e.Type == TypeEtape.Etape ? travail.CalendrierDe(e).ProchainTravail(nouveau) : nouveau;
         }
 
         // Propagation des enchaînements cochés, antécédents d'abord.
         var cochees = new HashSet<long>(enchaineesCochees ?? []);
-        foreach (var αid in travail.OrdreEnchainements(cochees.Where(travail._etapes.ContainsKey)))
+        foreach (var autre in travail.OrdreEnchainements(cochees.Where(travail._etapes.ContainsKey)))
         {
-            var e = travail._etapes[αid];
-            if (e.Verrouillee || e.Type == TypeEtape.Groupe || αid == id) continue;
-            if (travail.DebutAuPlusTot(αid) is { } possible) e.Debut = possible;
+            var e = travail._etapes[autre];
+            if (e.Verrouillee || e.Type == TypeEtape.Groupe || autre == id) continue;
+            if (travail.DebutAuPlusTot(autre) is { } possible) e.Debut = possible;
         }
 
         var resultat = new ResultatDeplacement();
@@ -272,10 +272,10 @@ public sealed class Planning
     /// <summary>Applique les changements simulés au planning réel (après validation).</summary>
     public void Applique(ResultatDeplacement r)
     {
-        foreach (var (guid, (debut, duree)) in r.Changements)
+        foreach (var (id, (debut, duree)) in r.Changements)
         {
-            _etapes[guid].Debut = debut;
-            _etapes[guid].DureeMinutes = duree;
+            _etapes[id].Debut = debut;
+            _etapes[id].DureeMinutes = duree;
         }
         for (int i = 0; i < _liens.Count; i++)
             if (r.Decalages.TryGetValue((_liens[i].Avant, _liens[i].Apres), out var d))
