@@ -3,7 +3,7 @@
 #  - le dossier « Firebird » posé à côté du programme (Firebird embarqué : fbclient.dll, avec les modules
 #    de cryptage TelralorCrypt et porte-clé TelralorCle) ;
 #  - le service serveur Firebird « FirebirdServerGARRANO » que pose
-#    002_Commun/src/P_/Publie/2.0.6.0/Commun/InstallationServeur.cs.
+#    002_Commun/src/Commun/InstallationServeur.cs.
 # Ici : Firebird 4 de Debian 13 (paquet firebird4.0-server), son module d'exemple fbSampleDbCrypt enregistré
 # sous le nom TelralorCrypt, le porte-clé TelralorCle de TelralorCle.cpp (construit ici avec les en-têtes du
 # paquet firebird-dev ; l'exemple fbSampleKeyHolder plantait au hasard des restaurations), le serveur sur 127.0.0.1:3110

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Remplace le serveur de licence de l'éditeur (Globales.gsURLService, https://webservice.example) :
 # les opérations /licences/depot, /activation, /verification et /liberation de 002_Commun/src/Commun/Licence.cs.
-# Il refuse toute demande, dans la forme que lit GESTPROJET2/commun/WS.cs : HTTP 200, {"succes": false, "message": ...}.
+# Il refuse toute demande, dans la forme que lit 002_Commun/src/Commun/WS.cs : HTTP 200, {"succes": false, "message": ...}.
 # Aucune licence n'est jamais accordée. Usage : python3 serveur_licence.py [port]  (8090 par défaut, sur 127.0.0.1).
 import json, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
