@@ -130,11 +130,11 @@ public static class Bdd
             if (valeur is string s && !string.IsNullOrEmpty(nom) && s.Length <= 8000)
             {
                 // Longueur du CAST : celle du texte, au moins 1
-                int copies = Math.Max(1, s.Length);
+                int longueur = Math.Max(1, s.Length);
                 sql = Regex.Replace(
                     sql,
                     @"(?<![\w@$])(?<!CAST\()" + Regex.Escape(nom) + @"(?![\w$])",
-                    "CAST(" + nom + " AS VARCHAR(" + copies + ") CHARACTER SET UTF8)",
+                    "CAST(" + nom + " AS VARCHAR(" + longueur + ") CHARACTER SET UTF8)",
                     RegexOptions.IgnoreCase);
             }
         }
@@ -231,8 +231,7 @@ public static class Bdd
 
     public static DataTable Requete(string sql, params (string nom, object? valeur)[] parametres)
     {
-        long debut = DiagSql.Debut();
-        using var tracePile = DiagSql.Mesure(sql, debut);
+        using var mesure = DiagSql.Mesure(sql, DiagSql.Debut());
         if (EstLecture(sql))
             return Lecture(sql, parametres, c => { using var da = new FbDataAdapter(c); var t = new DataTable(); da.Fill(t); return SansInt128(t); });
         using var commande = Commande(sql, parametres, out var aFermer);
@@ -277,8 +276,7 @@ public static class Bdd
 
     public static int Execute(string sql, params (string nom, object? valeur)[] parametres)
     {
-        long debut = DiagSql.Debut();
-        using var tracePile = DiagSql.Mesure(sql, debut);
+        using var mesure = DiagSql.Mesure(sql, DiagSql.Debut());
         using var commande = Commande(sql, parametres, out var aFermer);
         try { return commande.ExecuteNonQuery(); }
         finally { aFermer?.Dispose(); }
@@ -286,8 +284,7 @@ public static class Bdd
 
     public static object? Valeur(string sql, params (string nom, object? valeur)[] parametres)
     {
-        long debut = DiagSql.Debut();
-        using var tracePile = DiagSql.Mesure(sql, debut);
+        using var mesure = DiagSql.Mesure(sql, DiagSql.Debut());
         if (EstLecture(sql))
             return Lecture(sql, parametres, c => SansInt128(c.ExecuteScalar()));
         using var commande = Commande(sql, parametres, out var aFermer);
@@ -448,7 +445,7 @@ public static class Bdd
                     c.ExecuteNonQuery();
                 }
                 // Nouvelle table : données initiales
-                if (ScriptBase.DonneesTest.TryGetValue(nom, out var donnees))
+                if (ScriptBase.DonneesInitiales.TryGetValue(nom, out var donnees))
                     foreach (var sql in donnees)
                     {
                         using var c = new FbCommand(sql, cnx);
@@ -469,8 +466,8 @@ public static class Bdd
         {
             using (var cmd = new FbCommand("SELECT COUNT(*) FROM RDB$RELATION_FIELDS WHERE RDB$RELATION_NAME = 'HORAIRE' AND RDB$FIELD_NAME = 'IDINTERVENANT'", cnx))
                 if (Convert.ToInt32(cmd.ExecuteScalar()) == 0) return;
-            using var nul = new FbCommand("DELETE FROM HORAIRE WHERE IDINTERVENANT IS NOT NULL", cnx);
-            nul.ExecuteNonQuery();
+            using var suppression = new FbCommand("DELETE FROM HORAIRE WHERE IDINTERVENANT IS NOT NULL", cnx);
+            suppression.ExecuteNonQuery();
         }
         catch (Exception) { /* Nettoyage facultatif : il n'empêche pas l'ouverture de la base */ }
     }

@@ -69,16 +69,16 @@ namespace ZalriTix.Commun
             if (string.IsNullOrWhiteSpace(texte) || texte.Contains('\n')) return;
 
             int glyphe = (c is Label ? 0 : (int)Math.Round(17 * EchelleEcran.Ppp(c) / 96f));
-            var une = TextRenderer.MeasureText(texte, c.Font,
+            var uneLigne = TextRenderer.MeasureText(texte, c.Font,
                 new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPrefix);
-            DecaleIcones(c, glyphe, une);
+            DecaleIcones(c, glyphe, uneLigne);
             if (c.AutoSize) return;
 
-            int case_ = c.Width - glyphe - c.Padding.Horizontal;     // largeur de texte disponible
-            if (une.Width <= case_) return;
-            if (une.Height > c.Height - c.Padding.Vertical + 1) return;
+            int largeurDispo = c.Width - glyphe - c.Padding.Horizontal;     // largeur de texte disponible
+            if (uneLigne.Width <= largeurDispo) return;
+            if (uneLigne.Height > c.Height - c.Padding.Vertical + 1) return;
 
-            int manque = une.Width - case_ + 2;
+            int manque = uneLigne.Width - largeurDispo + 2;
             // Un libellé aligné à droite s'élargit vers la gauche.
             bool versGauche = c is Label lb && (lb.TextAlign == ContentAlignment.TopRight
                 || lb.TextAlign == ContentAlignment.MiddleRight || lb.TextAlign == ContentAlignment.BottomRight);
@@ -109,7 +109,7 @@ namespace ZalriTix.Commun
             if (c is Label && PolicesTelralor.Origines.TryGetValue(c, out var origine2))
             {
                 var mesure2 = TextRenderer.MeasureText(texte, origine2, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPrefix);
-                if (mesure2.Width <= case_)
+                if (mesure2.Width <= largeurDispo)
                     c.Font = origine2;
             }
         }
@@ -146,18 +146,18 @@ namespace ZalriTix.Commun
 
         // Les petites icônes posées juste après le texte d'un libellé aligné à
         // gauche sont décalées au-delà de la fin du texte, si la place est libre.
-        private static void DecaleIcones(Control c, int case_, Size une)
+        private static void DecaleIcones(Control c, int glyphe, Size uneLigne)
         {
             if (c.Parent == null) return;
             if (c is Label lb && lb.TextAlign != ContentAlignment.TopLeft
                 && lb.TextAlign != ContentAlignment.MiddleLeft && lb.TextAlign != ContentAlignment.BottomLeft) return;
 
-            int finTexte = c.Left + c.Padding.Left + case_ + une.Width;
+            int finTexte = c.Left + c.Padding.Left + glyphe + uneLigne.Width;
             foreach (Control icone in c.Parent.Controls)
             {
                 if (icone == c || !Affiche(icone) || icone.Width > 40 || icone.Height > 40) continue;
                 if (!(icone is PictureBox || icone is ButtonBase) || icone is CheckBox || icone is RadioButton) continue;
-                if (icone.Left <= c.Left + case_ || icone.Left >= finTexte + 4
+                if (icone.Left <= c.Left + glyphe || icone.Left >= finTexte + 4
                     || icone.Bottom <= c.Top || icone.Top >= c.Bottom) continue;
 
                 var cible = new Rectangle(finTexte + 4, icone.Top, icone.Width, icone.Height);
@@ -219,13 +219,13 @@ namespace ZalriTix.Commun
 
             // CheckBox et RadioButton réservent la place de leur case avant le texte.
             int glyphe = (c is Label ? 0 : (int)Math.Round(17 * EchelleEcran.Ppp(c) / 96f));
-            int case_ = c.Width - glyphe - c.Padding.Horizontal;     // largeur de texte disponible
-            if (case_ <= 0) return;
+            int largeurDispo = c.Width - glyphe - c.Padding.Horizontal;     // largeur de texte disponible
+            if (largeurDispo <= 0) return;
 
             var drapeau = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix;
-            var une = TextRenderer.MeasureText(texte, c.Font,
+            var uneLigne = TextRenderer.MeasureText(texte, c.Font,
                 new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPrefix);
-            var dans = TextRenderer.MeasureText(texte, c.Font, new Size(case_, int.MaxValue), drapeau);
+            var enLignes = TextRenderer.MeasureText(texte, c.Font, new Size(largeurDispo, int.MaxValue), drapeau);
 
             string fenetre = f.GetType().Name + " (" + f.Text + ")";
             string nom = string.IsNullOrEmpty(c.Name) ? "(sans nom)" : c.Name;
@@ -233,27 +233,27 @@ namespace ZalriTix.Commun
             if (apercu.Length > 60) apercu = apercu.Substring(0, 60) + "...";
 
             // Le texte ne tient pas dans sa hauteur : il est coupé.
-            var papier = c.Height - c.Padding.Vertical;
-            if (dans.Height > papier + 1)
-                lignes.Add($"{fenetre} | {nom} | « {apercu} » | texte coupé : il faut {une.Width + glyphe} px de large (le champ en fait {c.Width})");
+            var hauteur = c.Height - c.Padding.Vertical;
+            if (enLignes.Height > hauteur + 1)
+                lignes.Add($"{fenetre} | {nom} | « {apercu} » | texte coupé : il faut {uneLigne.Width + glyphe} px de large (le champ en fait {c.Width})");
 
             // La zone réellement occupée par le texte, comparée aux voisins.
-            int largeurTexte = Math.Min(c.Width, glyphe + Math.Min(une.Width, case_));
-            var entier = new Rectangle(c.Left, c.Top, largeurTexte, c.Height);
+            int largeurTexte = Math.Min(c.Width, glyphe + Math.Min(uneLigne.Width, largeurDispo));
+            var zoneTexte = new Rectangle(c.Left, c.Top, largeurTexte, c.Height);
             if (c.Parent == null) return;
 
             foreach (Control voisin in c.Parent.Controls)
             {
                 if (voisin == c || !voisin.Visible || voisin.Width <= 0) continue;
-                string nom2 = string.IsNullOrEmpty(voisin.Name) ? voisin.GetType().Name : voisin.Name;
+                string nomVoisin = string.IsNullOrEmpty(voisin.Name) ? voisin.GetType().Name : voisin.Name;
 
-                if (voisin.Bounds.IntersectsWith(entier) && !c.Bounds.Contains(voisin.Bounds) && !voisin.Bounds.Contains(c.Bounds))
+                if (voisin.Bounds.IntersectsWith(zoneTexte) && !c.Bounds.Contains(voisin.Bounds) && !voisin.Bounds.Contains(c.Bounds))
                 {
-                    lignes.Add($"{fenetre} | {nom} | « {apercu} » | le texte passe sous {nom2}");
+                    lignes.Add($"{fenetre} | {nom} | « {apercu} » | le texte passe sous {nomVoisin}");
                     continue;
                 }
-                if (voisin.Bounds.IntersectsWith(entier) && c.Bounds.Contains(voisin.Bounds))
-                    lignes.Add($"{fenetre} | {nom} | « {apercu} » | le texte recouvre {nom2}");
+                if (voisin.Bounds.IntersectsWith(zoneTexte) && c.Bounds.Contains(voisin.Bounds))
+                    lignes.Add($"{fenetre} | {nom} | « {apercu} » | le texte recouvre {nomVoisin}");
             }
         }
     }

@@ -90,13 +90,13 @@ internal static class DonneesProjet
                 g.Select(r => new Etape
                 {
                     Id = Convert.ToInt64(r["IDETAPE"]),
-                    Groupe = vx(r["IDGROUPE"]),
+                    Groupe = IdOuNull(r["IDGROUPE"]),
                     Type = (TypeEtape)Convert.ToInt32(r["TYPEETAPE"] is DBNull ? 0 : r["TYPEETAPE"]),
                     Debut = r["DEBUT"] is DBNull ? DateTime.Today : Convert.ToDateTime(r["DEBUT"]),
                     DureeMinutes = r["DUREE"] is DBNull ? 0 : Convert.ToInt32(r["DUREE"]),
                     // VERROUILLEE peut être null : on le teste avant la conversion.
                     Verrouillee = r["VERROUILLEE"] is not DBNull && Convert.ToInt32(r["VERROUILLEE"]) == 1,
-                    Intervenants = parEtape.TryGetValue(Convert.ToInt64(r["IDETAPE"]), out long[]? ints) ? ints : [],
+                    Intervenants = parEtape.TryGetValue(Convert.ToInt64(r["IDETAPE"]), out long[]? ids) ? ids : [],
                 }),
                 liens.Rows.Cast<DataRow>().Where(r => Convert.ToInt64(r["IDPROJET"]) == g.Key)
                      .Select(r => new Enchainement(Convert.ToInt64(r["IDAVANT"]), Convert.ToInt64(r["IDAPRES"]),
@@ -197,5 +197,5 @@ internal static class DonneesProjet
         }
     }
 
-    internal static long? vx(object? o) => o is null or DBNull ? null : Convert.ToInt64(o);
+    internal static long? IdOuNull(object? o) => o is null or DBNull ? null : Convert.ToInt64(o);
 }

@@ -1,11 +1,10 @@
-using Doubl = ZalriTix.Fenetres.Fiche_GROUPWARE;
-using Liste = System.Collections.Generic.HashSet<string>;
+using ZalriTix.Fenetres;
 
 namespace ZalriTix.Commun
 {
     public static class Droits
     {
-        private static readonly Liste Liste = [.. Doubl.Cases.Select(c => c.Item1)];
+        private static readonly HashSet<string> DroitsConnus = [.. Fiche_GROUPWARE.Cases.Select(c => c.Nom)];
 
         public static bool VerifGroupware(string droit, long utilisateur = 0)
         {
@@ -14,7 +13,7 @@ namespace ZalriTix.Commun
             long idGw = r["IDGROUPWARE"] is DBNull ? 0 : Convert.ToInt64(r["IDGROUPWARE"]);
             if (idGw == 0) return true;
             if (droit == "P_GROUPWARE" || droit == "P_PERSONNE" || droit == "P_PASSWORD") return false;
-            if (droit == null || !Liste.Contains(droit)) return false;
+            if (droit == null || !DroitsConnus.Contains(droit)) return false;
             var v = Bdd.Valeur("SELECT " + droit + " FROM GROUPWARE WHERE IDGROUPWARE = @G", ("@G", idGw));
             return v is not null && v != DBNull.Value && Convert.ToInt32(v) == 1;
         }

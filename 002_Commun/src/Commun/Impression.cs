@@ -42,7 +42,7 @@ public static class Impression
     }
 
     /// <summary>Indique si l'imprimante nommée est installée sur ce poste.</summary>
-    public static bool iConfigure(string imprimante)
+    public static bool ImprimanteInstallee(string imprimante)
     {
         if (string.IsNullOrWhiteSpace(imprimante))
         {

@@ -30,7 +30,7 @@ namespace ZalriTix.Commun
         /// Les périodes à venir. Chacune est ajoutée au menu juste après la
         /// période dont elle porte le libellé.
         /// </summary>
-        private static readonly (string Libelle, string A, Func<(DateTime Debut, DateTime Fin)> Calcul)[] PeriodesAVenir =
+        private static readonly (string Libelle, string LibelleAVenir, Func<(DateTime Debut, DateTime Fin)> Calcul)[] PeriodesAVenir =
         {
             ("Aujourd'hui",      "Demain",            () => { var t = DateTime.Today.AddDays(1);  return (t, t); }),
             ("Semaine courante", "Semaine prochaine", () => { var t = DateTime.Today.AddDays(7);  var d = t.AddDays(-(NumJour(t) - 1)); return (d, d.AddDays(6)); }),

@@ -272,7 +272,7 @@ public static class ScriptBase
     /// les horaires de l'entreprise (ceux de Horaires.Standard : du lundi au vendredi, 8 h - 12 h et 14 h - 18 h),
     /// sans lesquels aucune étape ne se calcule.
     /// </summary>
-    public static readonly Dictionary<string, string[]> DonneesTest = new(StringComparer.OrdinalIgnoreCase)
+    public static readonly Dictionary<string, string[]> DonneesInitiales = new(StringComparer.OrdinalIgnoreCase)
     {
         ["HORAIRE"] = Enumerable.Range(1, 5).SelectMany(jour => new[]
         {

@@ -59,16 +59,16 @@ public sealed class SeparateurLibre : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        using var pen = new SolidBrush(Theme.Separateur);
+        using var fond = new SolidBrush(Theme.Separateur);
         if (_horizontal)
         {
             int ep = Math.Min(4, Height);
-            e.Graphics.FillRectangle(pen, 0, (Height - ep) / 2, Width, ep);
+            e.Graphics.FillRectangle(fond, 0, (Height - ep) / 2, Width, ep);
         }
         else
         {
             int ep = Math.Min(4, Width);
-            e.Graphics.FillRectangle(pen, (Width - ep) / 2, 0, ep, Height);
+            e.Graphics.FillRectangle(fond, (Width - ep) / 2, 0, ep, Height);
         }
     }
 

@@ -14,8 +14,8 @@ namespace ZalriTix.Fenetres
         {
             cp.Saisie.Leave += (s, e) =>
             {
-                string z = cp.Valeur.Trim();
-                if (z.Length == 5 && z.All(char.IsDigit) && ville.Valeur.Trim() == "")
+                string code = cp.Valeur.Trim();
+                if (code.Length == 5 && code.All(char.IsDigit) && ville.Valeur.Trim() == "")
                 {
                     try { CodesPostauxFrance.Recherche(parent, cp, ville, true); }
                     catch (System.Exception) { /* en cas d'échec, la saisie reste libre */ }

@@ -217,7 +217,7 @@ internal static class DocumentsSP
 			{
 				// téléchargement du document par l'accès distant
 				donnees = AvecJauge("Lecture de « " + nomLocal + " »", p =>
-					DocumentsDistants.Lit(AccesDistant.FluxDocuments, id, p).Item2);
+					DocumentsDistants.Lit(AccesDistant.FluxDocuments, id, p).Donnees);
 			}
 			try { File.WriteAllBytes(chemin, donnees); } catch (IOException) { /* on ouvre quand même la copie existante */ }
 		}

@@ -53,14 +53,14 @@ public class FenChoixModeTravail : FenetreTitre
 			Outils.Erreur("Vous devez saisir l'adresse IP ou le nom de la machine du serveur de données");
 			Reprise(TXT_ADRESSE_SERVEUR); return;
 		}
-		var nombre = int.TryParse(TXT_NUM_PORT.Valeur.Trim(), out int val);
-		if (!nombre  || val == 0)
+		var portLu = int.TryParse(TXT_NUM_PORT.Valeur.Trim(), out int port);
+		if (!portLu  || port == 0)
 		{
 			Outils.Erreur("Vous devez saisir le numéro de port sur lequel le serveur de données est connecté");
 			Reprise(TXT_NUM_PORT); return;
 		}
 		Globales.gsAdresseServeur = TXT_ADRESSE_SERVEUR.Valeur.Trim();
-		Globales.gnPort = val;
+		Globales.gnPort = port;
 		Globales.gsNomBase = _nomDossier;
 		if (Globales.gsCheminBaseServeur == "") { Globales.gsCheminBaseServeur = Dossiers.BaseSurServeur(_nomDossier); }
 		// Le serveur de données s'installe sur le PC serveur, celui que l'adresse désigne ; les autres postes s'y connectent seulement

@@ -21,9 +21,7 @@ public class Fen_ChoixVille : FenetreTitre
 		dt.Columns.Add("VILLE", typeof(string));
 		foreach (var x in liste.OrderBy(x => x.Ville, StringComparer.Ordinal).ThenBy(x => x.CP, StringComparer.Ordinal))
 		{
-			var cp = x.CP;
-			var ville = x.Ville;
-			dt.Rows.Add(cp, ville);
+			dt.Rows.Add(x.CP, x.Ville);
 		}
 
 		Table_CPVille = new SfDataGrid

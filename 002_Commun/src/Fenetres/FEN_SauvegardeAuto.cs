@@ -38,7 +38,7 @@ namespace ZalriTix.Fenetres
             y += 40;
             var derniere = SauvegardeAuto.Derniere();
             Libelle(derniere != null
-                ? "Dernière sauvegarde : " + derniere.Value.Item1.ToString("dd/MM/yyyy à HH:mm") + (derniere.Value.Item2 != "" ? " (poste " + derniere.Value.Item2 + ")" : "")
+                ? "Dernière sauvegarde : " + derniere.Value.Date.ToString("dd/MM/yyyy à HH:mm") + (derniere.Value.Poste != "" ? " (poste " + derniere.Value.Poste + ")" : "")
                 : "Aucune sauvegarde notée pour le moment.",
                 23, y, 650, 22, ContentAlignment.TopLeft, null, Theme.Gris);
 

@@ -107,7 +107,7 @@ public abstract class FenImpression : FenetreTitre
             return;
         using var choix = new PrintDialog { UseEXDialog = true };
         string imprimante = Outils.IniLit(Section, "IMPRIMANTE", "", _fichierEcran);
-        if (Impression.iConfigure(imprimante))
+        if (Impression.ImprimanteInstallee(imprimante))
             choix.PrinterSettings.PrinterName = imprimante;
         if (choix.ShowDialog(this) != DialogResult.OK)
             return;

@@ -256,10 +256,10 @@ namespace ZalriTix.Fenetres
             {
                 if (IsDisposed) return;
                 string[] bits = (t.Status == TaskStatus.RanToCompletion ? t.Result : "").Split('|');
-                string etat = bits.Length >= 2 ? bits[bits.Length - 1] : "";
+                string idRelais = bits.Length >= 2 ? bits[bits.Length - 1] : "";
                 var (texte, couleur) = bits[0] switch
                 {
-                    "ACTIF" => ("● Liaison avec le relais : active (PC " + (etat.Length >= 8 ? etat.Substring(0, 8) : etat) + ")", Color.FromArgb(46, 125, 50)),
+                    "ACTIF" => ("● Liaison avec le relais : active (PC " + (idRelais.Length >= 8 ? idRelais.Substring(0, 8) : idRelais) + ")", Color.FromArgb(46, 125, 50)),
                     "CONNEXION" => ("● Liaison avec le relais : connexion en cours...", Color.FromArgb(224, 138, 0)),
                     "INACTIF" => (CAS_DISTANCE.Checked ? "● Liaison avec le relais : démarrage..." : "● Accès à distance désactivé", Theme.Gris),
                     "ERREUR" => ("● Liaison avec le relais impossible : " + (bits.Length >= 3 ? bits[1] : ""), Theme.Bordeaux),

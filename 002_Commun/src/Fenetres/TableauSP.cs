@@ -30,7 +30,7 @@ namespace ZalriTix.Fenetres
 
         /// <param name="colonnes">(mapping, libellé, largeur) par colonne ; largeur 0 = remplissage.</param>
         protected TableauSP(string titre, int largeurTable, int hauteurTable,
-            string sql, string colId, params (string Mapping, string Libelle, int LargeurCm)[] colonnes)
+            string sql, string colId, params (string Mapping, string Libelle, int Largeur)[] colonnes)
             : base(titre, largeurTable + 80, hauteurTable + 64, false)
         {
             Menu = new ContextMenuStrip { Font = Theme.Police };
@@ -51,7 +51,7 @@ namespace ZalriTix.Fenetres
             foreach (var c in colonnes)
             {
                 var col = new GridTextColumn { MappingName = c.Mapping, HeaderText = c.Libelle };
-                if (c.LargeurCm > 0) col.Width = c.LargeurCm;
+                if (c.Largeur > 0) col.Width = c.Largeur;
                 else col.AutoSizeColumnsMode = AutoSizeColumnsMode.Fill;
                 TABLE.Columns.Add(col);
             }

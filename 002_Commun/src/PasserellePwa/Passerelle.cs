@@ -53,10 +53,10 @@ public static class Passerelle
                 ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
                 Ouvertes[ws] = 0;            // enregistrée avant Connect pour pouvoir l'abandonner
 
-                using (CancellationTokenSource les = CancellationTokenSource.CreateLinkedTokenSource(arret))
+                using (CancellationTokenSource delai = CancellationTokenSource.CreateLinkedTokenSource(arret))
                 {
-                    les.CancelAfter(TimeSpan.FromSeconds(15));
-                    await ws.ConnectAsync(new Uri($"{relais}/ws/pc?id={id}"), les.Token);
+                    delai.CancelAfter(TimeSpan.FromSeconds(15));
+                    await ws.ConnectAsync(new Uri($"{relais}/ws/pc?id={id}"), delai.Token);
                 }
 
                 string? ok = await Relais.LitTexteAsync(ws, 200);
@@ -164,10 +164,10 @@ public static class Passerelle
 
             if (appairage)
             {
-                string? type = await Relais.LitTexteAsync(ws, 1000);
-                if (type?.StartsWith("TELRALOR-TEL-APPAIRE ") == true)
+                string? demande = await Relais.LitTexteAsync(ws, 1000);
+                if (demande?.StartsWith("TELRALOR-TEL-APPAIRE ") == true)
                 {
-                    string reponse = ServeurLocal.Demande(type);
+                    string reponse = ServeurLocal.Demande(demande);
                     await Relais.EnvoieAsync(ws, reponse);
                     Journal.Ecrit(reponse == "REFUS" ? "Appairage refusé (code faux ou expiré)." : "Appairage d'un navigateur fait.");
                     await Relais.FermeAsync(ws);
