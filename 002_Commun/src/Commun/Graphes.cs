@@ -126,8 +126,8 @@ public class Histogramme
 
         if (Donnees.Count > 0)
         {
-            float pas_ = (float)zone.Width / Donnees.Count;
-            float largeurBarre = Math.Max(2f, pas_ * 0.6f);
+            float pasX = (float)zone.Width / Donnees.Count;
+            float largeurBarre = Math.Max(2f, pasX * 0.6f);
 
             using SolidBrush pinceau = new(Couleur);
 
@@ -135,7 +135,7 @@ public class Histogramme
             {
                 (string étiquette, decimal valeur) = Donnees[i];
 
-                float x = zone.Left + (i * pas_) + ((pas_ - largeurBarre) / 2);
+                float x = zone.Left + (i * pasX) + ((pasX - largeurBarre) / 2);
 
                 float yZero = Y(0);
                 float yVal = Y(valeur);
@@ -143,7 +143,7 @@ public class Histogramme
                 g.FillRectangle(pinceau, x, Math.Min(yZero, yVal), largeurBarre, Math.Abs(yVal - yZero));
 
                 // La valeur flotte juste au-dessus de la barre, comme l'étiquette d'une colonne.
-                Rectangle zoneValeur = new(zone.Left + (int)(i * pas_), 0, (int)pas_, police.Height);
+                Rectangle zoneValeur = new(zone.Left + (int)(i * pasX), 0, (int)pasX, police.Height);
                 zoneValeur.Y = (int)Math.Min(yZero, yVal) - police.Height - 1;
 
                 if (AfficheValeurs)
@@ -153,7 +153,7 @@ public class Histogramme
                 }
 
                 Texte(g, étiquette, police,
-                    new Rectangle(zone.Left + (int)(i * pas_), zone.Bottom + 3, (int)pas_, hauteurEtiquette),
+                    new Rectangle(zone.Left + (int)(i * pasX), zone.Bottom + 3, (int)pasX, hauteurEtiquette),
                     couleurTexte,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
             }

@@ -49,19 +49,19 @@ internal static class InstallationServeur
 
             // Le mot de passe est fixé d'abord : si Firebird refuse de le créer, le serveur demeure
             // tel qu'il était.
-            string clef = System.IO.Path.Combine(dossier, "security5.fdb");
+            string baseComptes = System.IO.Path.Combine(dossier, "security5.fdb");
             string modele = System.IO.Path.Combine(dossier, "security5.fdb.vierge");
 
             // Une base des comptes absente est remise depuis le modèle vierge gardé à côté.
-            if (!File.Exists(clef))
+            if (!File.Exists(baseComptes))
             {
                 if (!File.Exists(modele))
                 {
                     throw new FileNotFoundException(
-                        "Fichier Firebird absent : " + clef + ". Réinstallez le logiciel.");
+                        "Fichier Firebird absent : " + baseComptes + ". Réinstallez le logiciel.");
                 }
 
-                File.Copy(modele, clef);
+                File.Copy(modele, baseComptes);
                 Note("Base des comptes du serveur remise (copie vierge).");
             }
 

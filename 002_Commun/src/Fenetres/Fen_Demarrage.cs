@@ -282,15 +282,15 @@ public class Fen_Demarrage : Form
                 // On mémorise l'écran.
                 SauveEcran();
                 // Sauvegarde à la fermeture
-                string rep = Path.Combine(Globales.RepDossier, "SAUVEGARDE.INI");
+                string fichierSauvegarde = Path.Combine(Globales.RepDossier, "SAUVEGARDE.INI");
                 if (SauvegardeAuto.Concerne && SauvegardeAuto.Dossier() != "")
                 {
                     SauvegardeAuto.Fermeture(this);
                 }
                 else if (Droits.VerifGroupware("P_SAUVEGARDE", 0) && Globales.gbActivé && !AccesDistant.Actif)
                 {
-                    DateTime? derniere = DateIni(Outils.IniLit("SAUVEGARDE", "DATE", "", rep));
-                    int jours = (int)Outils.Val(Outils.IniLit("SAUVEGARDE", "JOURSAUVEGARDE", "", rep));
+                    DateTime? derniere = DateIni(Outils.IniLit("SAUVEGARDE", "DATE", "", fichierSauvegarde));
+                    int jours = (int)Outils.Val(Outils.IniLit("SAUVEGARDE", "JOURSAUVEGARDE", "", fichierSauvegarde));
                     if (jours == 0) jours = 7;
                     if (derniere is null || (DateTime.Today - derniere.Value).Days > jours)
                     {
@@ -334,7 +334,7 @@ public class Fen_Demarrage : Form
         var menu = new MenuStrip { BackColor = Color.White, Font = Theme.Police, Padding = new Padding(6, 4, 0, 4) };
 
         // --- Fichier ---
-        var fichier = (ToolStripDropDownItem)Option(menu.Items, "Fichier");
+        var fichier = Option(menu.Items, "Fichier");
         var mFichier = fichier.DropDownItems;
         Option(mFichier, "Changer de dossier...", () => { _changeDossier = true; Close(); });
         Option(mFichier, "Changer d'utilisateur (Touche F1)", ChangeUtilisateur);
@@ -342,7 +342,7 @@ public class Fen_Demarrage : Form
         Option(mFichier, "Quitter", Close);
 
         // --- Projets ---
-        var projets = (ToolStripDropDownItem)Option(menu.Items, "Projets");
+        var projets = Option(menu.Items, "Projets");
         var mProjets = projets.DropDownItems;
         Option(mProjets, "Nouveau projet...", NouveauProjet);
         Option(mProjets, "Modifier le projet affiché...", ModifieProjet);
@@ -357,7 +357,7 @@ public class Fen_Demarrage : Form
 
         // --- Paramétrage ---
         var parametrage = Option(menu.Items, "Paramétrage");
-        var mParam = ((ToolStripDropDownItem)parametrage).DropDownItems;
+        var mParam = parametrage.DropDownItems;
         Option(mParam, "Collaborateurs...", OuvreCollaborateurs);
         Option(mParam, "Groupes de collaborateurs...", () =>
         {
@@ -379,7 +379,7 @@ public class Fen_Demarrage : Form
             RafraichitTout();
         });
         // Est relu à CHAQUE ouverture du menu Paramétrage : la case suit le paramètre du dossier sans redémarrer.
-        ((ToolStripDropDownItem)parametrage).DropDownOpening += (s, e) =>
+        parametrage.DropDownOpening += (s, e) =>
         {
             try { conflits.Checked = DonneesProjet.ConflitsEntreProjets(); } catch (Exception) { }
         };
@@ -401,7 +401,7 @@ public class Fen_Demarrage : Form
         });
 
         // --- ? ---
-        var aide = (ToolStripDropDownItem)Option(menu.Items, "?");
+        var aide = Option(menu.Items, "?");
         var mAide = aide.DropDownItems;
         Option(mAide, "A propos de SoftyGest Projet®", () =>
         {
@@ -704,8 +704,7 @@ public class Fen_Demarrage : Form
         {
             if (e.DataRow.RowType != RowType.DefaultRow || e.DataColumn.GridColumn.MappingName != "NOMAFF")
                 return;
-            object? o = e.DataRow.RowData;
-            DataRowView? v = o as DataRowView;
+            DataRowView? v = e.DataRow.RowData as DataRowView;
             if (v is not null && Convert.ToInt32(v["TYPE"]) == (int)TypeEtape.Groupe)
                 Protege(() => Replie(Convert.ToInt64(v["IDETAPE"])));
         };
@@ -961,7 +960,7 @@ public class Fen_Demarrage : Form
             return;
         // Le projet d'après : le premier en cours.
         object? suiv = Bdd.Valeur("SELECT FIRST 1 IDPROJET FROM PROJET WHERE COALESCE(TERMINE, 0) = 0 ORDER BY " + Bdd.Alpha("NOM"));
-        AfficheProjet(Convert.ToInt64(suiv ?? (object)0L));
+        AfficheProjet(Convert.ToInt64(suiv ?? 0L));
     }
 
     // --------------------------------------------------------------- Tous les projets
@@ -1446,11 +1445,11 @@ public class Fen_Demarrage : Form
 
         foreach (var (moi, autre) in details)
         {
-            ConflitD(moi, autre);
-            ConflitD(autre, moi);
+            MarqueConflit(moi, autre);
+            MarqueConflit(autre, moi);
         }
 
-        void ConflitD(CalculProjet.Occupation moi, CalculProjet.Occupation autre)
+        void MarqueConflit(CalculProjet.Occupation moi, CalculProjet.Occupation autre)
         {
             if (moi.Projet != _projet) return; // on ne marque que les barres du projet AFFICHÉ
             ids.Add(moi.Etape);
@@ -1699,7 +1698,7 @@ public class Fen_Demarrage : Form
             // les sélections, le défilement et le zoom choisis par l'utilisateur à l'instant.
             if (Application.OpenForms.Cast<Form>().Any(f => f != this && f.Visible))
                 return;
-            if (Control.MouseButtons != MouseButtons.None || ToolStripManager_MenuOuvert())
+            if (Control.MouseButtons != MouseButtons.None || MenuOuvert())
                 return;
             long compteur = Bdd.CompteurModifications();
             if (compteur < 0 || compteur == _compteurModifs)
@@ -1713,6 +1712,6 @@ public class Fen_Demarrage : Form
     }
 
     /// <summary>Un menu déroulant est ouvert : la relecture serait coupée par son Click.</summary>
-    private bool ToolStripManager_MenuOuvert()
+    private bool MenuOuvert()
         => Application.OpenForms.Count > 0 && (MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Any(m => m.DropDown.Visible) || _liste.ContextMenuStrip!.Visible);
 }

@@ -29,15 +29,15 @@ public class Fen_HorairesFermetures : FenetreTitre
         _fermetures = TablesSP.Table(this, 510, 66, 380, 268, AnchorStyles.Left|AnchorStyles.Top,
             ("DU", "Du", 90, "dd/MM/yyyy"), ("AU", "Au", 90, "dd/MM/yyyy"), ("LIBELLE", "Libellé", 0, null));
         _fermetures.CellDoubleClick += (s, e) => { if (e.DataRow.RowType == RowType.DefaultRow) Protege(Modifier); };
-        int yy = 66;
-        BoutonCampinGest Sp(string texte, Action a)
+        int yBouton = 66;
+        BoutonCampinGest BoutonCote(string texte, Action a)
         {
-            var b = new BoutonCampinGest { Text = texte, Location = new Point(898, yy), Size = new Size(88, 26) };
-            b.Click += (s, e2) => Protege(a); Controls.Add(b); yy += 32; return b;
+            var b = new BoutonCampinGest { Text = texte, Location = new Point(898, yBouton), Size = new Size(88, 26) };
+            b.Click += (s, e2) => Protege(a); Controls.Add(b); yBouton += 32; return b;
         }
-        Sp("Ajouter", Ajouter);
-        Sp("Modifier", Modifier);
-        Sp("Supprimer", Supprimer);
+        BoutonCote("Ajouter", Ajouter);
+        BoutonCote("Modifier", Modifier);
+        BoutonCote("Supprimer", Supprimer);
         _annee = new ComboBox { Location = new Point(510, 342), Width = 70, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Police };
         for (int a = DateTime.Today.Year - 1; a <= DateTime.Today.Year + 10; a++) { _annee.Items.Add(a); }
         _annee.SelectedItem = DateTime.Today.Year;

@@ -28,12 +28,12 @@ public class Fiche_Personne : FicheSimple
     private readonly GrilleHoraires Grille = new GrilleHoraires();
     private bool _initialesSaisies, _etaitRessource;
     // Coordonnées absolues ramenées à celles de l'onglet
-    internal static Point th(int x, int y)
+    internal static Point PositionOnglet(int x, int y)
     { return new Point(x - 15, y - 112); }
-    internal static T ti<T>(TabPage v, T c) where T : Control
+    internal static T AjouteSurOnglet<T>(TabPage v, T c) where T : Control
     { v.Controls.Add(c); return c; }
-    private static ChampSaisie tj(string lib, int x, int y, int l, int h, int max, ref TabPage v)
-    { return ti(v, new ChampSaisie { Libelle = lib, LargeurLibelle = 70, Location = th(x, y), Size = new Size(l, h), MaxLength = max }); }
+    private static ChampSaisie SaisieOnglet(string lib, int x, int y, int l, int h, int max, ref TabPage v)
+    { return AjouteSurOnglet(v, new ChampSaisie { Libelle = lib, LargeurLibelle = 70, Location = PositionOnglet(x, y), Size = new Size(l, h), MaxLength = max }); }
 
     public Fiche_Personne(string mode = "Création", long id = 0) : base("Gestion des ressources humaines ou matérielles", 614, 577, mode, id, 520, 38)
     {
@@ -41,34 +41,34 @@ public class Fiche_Personne : FicheSimple
             Location = new Point(15, 44), Size = new Size(496, 20), ForeColor = Color.Red, Font = Theme.Police });
 
         ONG_Onglet1 = Ajoute(new OngletTelralor { Location = new Point(15, 86), Size = new Size(586, 477) });
-        var v1 = new TabPage("Coordonnées") { BackColor = Color.White };
-        var v3 = new TabPage("Commentaire") { BackColor = Color.White };
-        var v2 = new TabPage("Projets") { BackColor = Color.White };
-        ONG_Onglet1.TabPages.AddRange(new[] { v1, v2, v3 });
+        var pageCoordonnees = new TabPage("Coordonnées") { BackColor = Color.White };
+        var pageCommentaire = new TabPage("Commentaire") { BackColor = Color.White };
+        var pageProjets = new TabPage("Projets") { BackColor = Color.White };
+        ONG_Onglet1.TabPages.AddRange(new[] { pageCoordonnees, pageProjets, pageCommentaire });
 
         // ---- Coordonnées ----
-        ti(v1, new Label { Text = "Civilité", Location = th(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
-        Combo_Civilite = ti(v1, new ComboTelralor { Location = th(91, 123), Width = 195 });
+        AjouteSurOnglet(pageCoordonnees, new Label { Text = "Civilité", Location = PositionOnglet(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
+        Combo_Civilite = AjouteSurOnglet(pageCoordonnees, new ComboTelralor { Location = PositionOnglet(91, 123), Width = 195 });
         Combo_Civilite.Items.AddRange(Civilites);
 
-        SAI_NOMPRENOM = tj("Nom", 21, 153, 572, 32, 50, ref v1);
+        SAI_NOMPRENOM = SaisieOnglet("Nom", 21, 153, 572, 32, 50, ref pageCoordonnees);
         Bulle.SetToolTip(SAI_NOMPRENOM, "Nom + prénom du collaborateur");
-        EMail = tj("E-Mail", 21, 214, 572, 32, 250, ref v1);
-        Adresse = tj("Adresse", 21, 244, 572, 90, 250, ref v1); Adresse.Multiligne = true;
-        CodePostal = tj("CP", 21, 334, 163, 32, 10, ref v1);
-        Ville = ti(v1, new ChampSaisie { Libelle = "Ville", LargeurLibelle = 40, Location = th(184, 334), Size = new Size(409, 32), MaxLength = 100 });
-        Pays = tj("Pays", 21, 364, 572, 32, 100, ref v1);
-        Telephone1 = tj("Tél. (1)", 21, 394, 279, 32, 20, ref v1);
-        Telephone2 = ti(v1, new ChampSaisie { Libelle = "Tél. (2)", LargeurLibelle = 70, Location = th(301, 394), Size = new Size(292, 32), MaxLength = 20 });
-        Mobile = tj("Mobile", 21, 424, 279, 32, 20, ref v1);
+        EMail = SaisieOnglet("E-Mail", 21, 214, 572, 32, 250, ref pageCoordonnees);
+        Adresse = SaisieOnglet("Adresse", 21, 244, 572, 90, 250, ref pageCoordonnees); Adresse.Multiligne = true;
+        CodePostal = SaisieOnglet("CP", 21, 334, 163, 32, 10, ref pageCoordonnees);
+        Ville = AjouteSurOnglet(pageCoordonnees, new ChampSaisie { Libelle = "Ville", LargeurLibelle = 40, Location = PositionOnglet(184, 334), Size = new Size(409, 32), MaxLength = 100 });
+        Pays = SaisieOnglet("Pays", 21, 364, 572, 32, 100, ref pageCoordonnees);
+        Telephone1 = SaisieOnglet("Tél. (1)", 21, 394, 279, 32, 20, ref pageCoordonnees);
+        Telephone2 = AjouteSurOnglet(pageCoordonnees, new ChampSaisie { Libelle = "Tél. (2)", LargeurLibelle = 70, Location = PositionOnglet(301, 394), Size = new Size(292, 32), MaxLength = 20 });
+        Mobile = SaisieOnglet("Mobile", 21, 424, 279, 32, 20, ref pageCoordonnees);
 
         // Droits utilisateur : libellé sur deux lignes
-        LibDroits = ti(v1, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine +
+        LibDroits = AjouteSurOnglet(pageCoordonnees, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine +
                 "Sans groupware, le collaborateur est \"Superviseur\", c'est à dire avec tous les droits.",
-            Location = th(20, 470), Size = new Size(573, 36), Font = Theme.Police, ForeColor = Theme.Texte });
-        Combo_Groupware = ti(v1, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = th(21, 509), Size = new Size(265, 24) });
+            Location = PositionOnglet(20, 470), Size = new Size(573, 36), Font = Theme.Police, ForeColor = Theme.Texte });
+        Combo_Groupware = AjouteSurOnglet(pageCoordonnees, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = PositionOnglet(21, 509), Size = new Size(265, 24) });
         RemplitGroupwares();
-        var btnVoirDroits = ti(v1, new BoutonCampinGest { Location = th(290, 509), Size = new Size(26, 24),
+        var btnVoirDroits = AjouteSurOnglet(pageCoordonnees, new BoutonCampinGest { Location = PositionOnglet(290, 509), Size = new Size(26, 24),
             Image = ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png") });
         if (btnVoirDroits.Image == null) btnVoirDroits.Text = "..."; // repère quand l'image est absente
         Bulle.SetToolTip(btnVoirDroits, "Gérer les Groupwares");
@@ -82,11 +82,11 @@ public class Fiche_Personne : FicheSimple
         });
 
         // ---- Commentaire ----
-        Commentaire = ti(v3, new ChampSaisie { Libelle = "Commentaire", LibelleEnHaut = true, Multiligne = true,
-            Location = th(21, 122), Size = new Size(540, 420), MaxLength = 500 });
+        Commentaire = AjouteSurOnglet(pageCommentaire, new ChampSaisie { Libelle = "Commentaire", LibelleEnHaut = true, Multiligne = true,
+            Location = PositionOnglet(21, 122), Size = new Size(540, 420), MaxLength = 500 });
 
         // ---- Projets : ressource, initiales, couleur, groupe, horaires propres ----
-        Ressource = ti(v2, new CheckBox
+        Ressource = AjouteSurOnglet(pageProjets, new CheckBox
         {
             Text = "Ressource matérielle ou externe : ne sera pas utilisateur de SoftyGest Projet",
             Location = new Point(10, 12), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte
@@ -95,19 +95,19 @@ public class Fiche_Personne : FicheSimple
             Environment.NewLine + "(ni sur le PC, ni sur le téléphone) et n'a ni mot de passe ni droits.");
         Ressource.CheckedChanged += (s, e) => AppliqueRessource();
 
-        Initiales = ti(v2, new ChampSaisie { Libelle = "Initiales", LargeurLibelle = 70,
+        Initiales = AjouteSurOnglet(pageProjets, new ChampSaisie { Libelle = "Initiales", LargeurLibelle = 70,
             Location = new Point(10, 46), Size = new Size(160, 28), MaxLength = 5 });
         Bulle.SetToolTip(Initiales, "Affichées à côté des barres du Gantt");
-        ti(v2, new Label {
+        AjouteSurOnglet(pageProjets, new Label {
             Text = "Couleur",
             Location = new Point(200, 52), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police
         });
-        Couleur = ti(v2, new ChoixCouleur { Location = new Point(262, 48) });
+        Couleur = AjouteSurOnglet(pageProjets, new ChoixCouleur { Location = new Point(262, 48) });
 
-        Combo_Groupe = ti(v2, new ChampCombo { Libelle = "Groupe", LargeurLibelle = 70, Location = new Point(10, 84), Size = new Size(300, 24) });
+        Combo_Groupe = AjouteSurOnglet(pageProjets, new ChampCombo { Libelle = "Groupe", LargeurLibelle = 70, Location = new Point(10, 84), Size = new Size(300, 24) });
         Bulle.SetToolTip(Combo_Groupe, "Sert seulement à classer les listes (ex. : Ouvriers, Direction, Machines)");
         RemplitGroupes();
-        var btnGroupes = ti(v2, new BoutonCampinGest { Location = new Point(314, 84), Size = new Size(26, 24),
+        var btnGroupes = AjouteSurOnglet(pageProjets, new BoutonCampinGest { Location = new Point(314, 84), Size = new Size(26, 24),
             Image = ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png") });
         if (btnGroupes.Image == null) btnGroupes.Text = "...";
         Bulle.SetToolTip(btnGroupes, "Gérer les groupes de collaborateurs");
@@ -119,15 +119,15 @@ public class Fiche_Personne : FicheSimple
             Combo_Groupe.Valeur = select;
         });
 
-        HorairesPropres = ti(v2, new CheckBox
+        HorairesPropres = AjouteSurOnglet(pageProjets, new CheckBox
         {
             Text = "Horaires propres (temps partiel)",
             Location = new Point(10, 122), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte
         });
         // La grille est placée directement sur l'onglet, sous la case à cocher
         Grille.Location = new Point(10, 148);
-        v2.Controls.Add(Grille);
-        ti(v2, new Label { Text = "Sinon : horaires de l'entreprise", Location = new Point(300, 124), AutoSize = true,
+        pageProjets.Controls.Add(Grille);
+        AjouteSurOnglet(pageProjets, new Label { Text = "Sinon : horaires de l'entreprise", Location = new Point(300, 124), AutoSize = true,
             ForeColor = Theme.Gris, Font = Theme.Police });
         Bulle.SetToolTip(HorairesPropres, "Une étape dont il est le seul sur la fiche se calcule sur ses horaires propres.");
         HorairesPropres.CheckedChanged += (s, e) => Grille.Enabled = HorairesPropres.Checked;

@@ -24,18 +24,18 @@ namespace ZalriTix.Fenetres
             Ajoute(new Label { Text = "Les informations saisies ci-dessous seront reprises sur les imprimés (Gantt, fiches des collaborateurs...).",
                 Location = new Point(16, 44), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Gris });
 
-            NomSociete = sw("Société", 16, 70, 500, 250);
+            NomSociete = SaisieLigne("Société", 16, 70, 500, 250);
             Adresse = Ajoute(new ChampSaisie { Libelle = "Adresse", LargeurLibelle = 100, Location = new Point(16, 104), Size = new Size(500, 56), MaxLength = 250, Multiligne = true });
-            CodePostal = sw("Code postal", 16, 166, 210, 10);
-            Ville = sw("Ville", 236, 166, 280, 100, 50);
-            Pays = sw("Pays", 16, 200, 500, 100);
-            Telephone = sw("Téléphone", 16, 244, 250, 20);
-            EMail = sw("E-mail", 16, 278, 500, 250);
-            SiteWeb = sw("Site web", 16, 312, 500, 250);
-            Siret = sw("Siret", 16, 356, 250, 20);
-            Naf = sw("Code NAF", 276, 356, 240, 20, 70);
-            Rcs = sw("R.C.S.", 16, 390, 250, 50);
-            TvaIntra = sw("N° Intracom", 276, 390, 240, 50, 70);
+            CodePostal = SaisieLigne("Code postal", 16, 166, 210, 10);
+            Ville = SaisieLigne("Ville", 236, 166, 280, 100, 50);
+            Pays = SaisieLigne("Pays", 16, 200, 500, 100);
+            Telephone = SaisieLigne("Téléphone", 16, 244, 250, 20);
+            EMail = SaisieLigne("E-mail", 16, 278, 500, 250);
+            SiteWeb = SaisieLigne("Site web", 16, 312, 500, 250);
+            Siret = SaisieLigne("Siret", 16, 356, 250, 20);
+            Naf = SaisieLigne("Code NAF", 276, 356, 240, 20, 70);
+            Rcs = SaisieLigne("R.C.S.", 16, 390, 250, 50);
+            TvaIntra = SaisieLigne("N° Intracom", 276, 390, 240, 50, 70);
             Divers = Ajoute(new ChampSaisie { Libelle = "Divers", LargeurLibelle = 100, Location = new Point(16, 424), Size = new Size(500, 56), MaxLength = 250, Multiligne = true });
             Coordonnees.VilleParCodePostal(this, CodePostal, Ville);
 
@@ -200,7 +200,7 @@ namespace ZalriTix.Fenetres
                 return f.ShowDialog(parent) == DialogResult.OK;
         }
 
-        private ChampSaisie sw(string lib, int x, int y, int l, int max, int lib2 = 100)
-            => Saisie(lib, x, y, l, 28, largeurLib: lib2, max: max);
+        private ChampSaisie SaisieLigne(string lib, int x, int y, int l, int max, int largeurLib = 100)
+            => Saisie(lib, x, y, l, 28, largeurLib: largeurLib, max: max);
     }
 }

@@ -150,17 +150,17 @@ internal sealed class GanttIntervenants : GanttBase
         g.FillRectangle(Brushes.White, 0, HauteurEntete, MargeGauche, basH - HauteurEntete);
         g.SetClip(new Rectangle(0, HauteurEntete, MargeGauche, Math.Max(0, basH - HauteurEntete)));
         using var fontNom = new Font("Segoe UI", 9f);
-        foreach (var (Yy, H, I) in lignes)
+        foreach (var (yLigne, hauteur, intervenant) in lignes)
         {
-            if (Yy + H < HauteurEntete || Yy > basH) continue;
-            g.DrawLine(trait, 0, Yy + H - 1, MargeGauche, Yy + H - 1);
-            int yNom = Yy + MargeLigne + 13;     // le nom du haut, pas celui du milieu
+            if (yLigne + hauteur < HauteurEntete || yLigne > basH) continue;
+            g.DrawLine(trait, 0, yLigne + hauteur - 1, MargeGauche, yLigne + hauteur - 1);
+            int yNom = yLigne + MargeLigne + 13;     // le nom du haut, pas celui du milieu
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var b = new SolidBrush(I.Couleur)) g.FillEllipse(b, 12, yNom - 6, 12, 12);
+            using (var b = new SolidBrush(intervenant.Couleur)) g.FillEllipse(b, 12, yNom - 6, 12, 12);
             g.SmoothingMode = SmoothingMode.None;
-            bool enConflit = _barres.Any(b => b.Intervenant == I.Id && b.Conflit != "");
-            TextRenderer.DrawText(g, I.Nom, fontNom,
-                new Rectangle(32, Yy + MargeLigne, MargeGauche - 40, Couloir),
+            bool enConflit = _barres.Any(b => b.Intervenant == intervenant.Id && b.Conflit != "");
+            TextRenderer.DrawText(g, intervenant.Nom, fontNom,
+                new Rectangle(32, yLigne + MargeLigne, MargeGauche - 40, Couloir),
                 enConflit ? ConflitBord : TexteJour, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
         g.ResetClip();

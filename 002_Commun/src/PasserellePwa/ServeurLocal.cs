@@ -81,7 +81,7 @@ public static class ServeurLocal
     public static byte[]? CleDistance(string idTel) => Telephones.CleDistance(idTel);
 
     /// <summary>Clé secrète d'un appareil et état de la distance.</summary>
-    public static (byte[]? cle, bool suivi) CleAppareil(string idTel)
+    public static (byte[]? cle, bool distance) CleAppareil(string idTel)
     {
         string mdp = MotDePasse();
         if (mdp == "") return (null, false);
