@@ -1,7 +1,6 @@
 using System.Globalization;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
-using TailleMm = QuestPDF.Infrastructure.Unit;
 
 namespace ZalriTix.Commun;
 
@@ -112,25 +111,25 @@ public sealed class BlocEtat
     {
         if (_extensible is null)
         {
-            Champs(c.Height(Hauteur, TailleMm.Millimetre));
+            Champs(c.Height(Hauteur, Unit.Millimetre));
             return;
         }
 
         // Texte extensible : les champs fixes au-dessus, puis le texte dont
         // la hauteur peut dépasser le cadre déclaré.
-        var ex = _extensible;
-        c.MinHeight(Hauteur, TailleMm.Millimetre).Column(col =>
+        var extensible = _extensible;
+        c.MinHeight(Hauteur, Unit.Millimetre).Column(col =>
         {
-            col.Item().Height(ex.Y, TailleMm.Millimetre).Element(Champs);
+            col.Item().Height(extensible.Y, Unit.Millimetre).Element(Champs);
             // Texte aligné en haut du cadre, avec les marges haute et basse.
             col.Item()
-                .PaddingLeft(ex.X, TailleMm.Millimetre)
-                .Width(Math.Min(ex.L, LargeurUtile - ex.X), TailleMm.Millimetre)
-                .MinHeight(ex.H, TailleMm.Millimetre)
-                .PaddingTop(AutoHaut + ex.Dy, TailleMm.Millimetre)
-                .PaddingBottom(Math.Max(0f, AutoBas - ex.Dy), TailleMm.Millimetre)
-                .Element(e => TexteDans(e, ex.Texte, ex.Taille, ex.Gras,
-                    ex.Cadrage, CadrageV.Haut, 0, ex.Police));
+                .PaddingLeft(extensible.X, Unit.Millimetre)
+                .Width(Math.Min(extensible.L, LargeurUtile - extensible.X), Unit.Millimetre)
+                .MinHeight(extensible.H, Unit.Millimetre)
+                .PaddingTop(AutoHaut + extensible.Dy, Unit.Millimetre)
+                .PaddingBottom(Math.Max(0f, AutoBas - extensible.Dy), Unit.Millimetre)
+                .Element(e => TexteDans(e, extensible.Texte, extensible.Taille, extensible.Gras,
+                    extensible.Cadrage, CadrageV.Haut, 0, extensible.Police));
         });
     }
 
@@ -143,16 +142,16 @@ public sealed class BlocEtat
             {
                 var conteneur = couches.Layer()
                     .Unconstrained()
-                    .TranslateX(champ.X, TailleMm.Millimetre)
-                    .TranslateY(champ.Y, TailleMm.Millimetre)
-                    .Width(champ.L, TailleMm.Millimetre)
-                    .Height(champ.H, TailleMm.Millimetre);
+                    .TranslateX(champ.X, Unit.Millimetre)
+                    .TranslateY(champ.Y, Unit.Millimetre)
+                    .Width(champ.L, Unit.Millimetre)
+                    .Height(champ.H, Unit.Millimetre);
 
                 switch (champ)
                 {
                     case ChampTexte t:
                         TexteDans(t.Dy == 0 ? conteneur
-                            : conteneur.TranslateY(t.Dy, TailleMm.Millimetre),
+                            : conteneur.TranslateY(t.Dy, Unit.Millimetre),
                             t.Texte, t.Taille, t.Gras, t.Cadrage, t.Vertical,
                             maxLignes: 1, police: t.Police);
                         break;
@@ -194,11 +193,11 @@ public sealed class BlocEtat
         CadrageH cadrage, CadrageV vertical, int maxLignes,
         string police = Police, string? couleur = null)
     {
-        c = c.PaddingLeft(MargeGauche, TailleMm.Millimetre)
-             .PaddingRight(MargeDroite, TailleMm.Millimetre);
+        c = c.PaddingLeft(MargeGauche, Unit.Millimetre)
+             .PaddingRight(MargeDroite, Unit.Millimetre);
         c = vertical == CadrageV.Centre
             ? c.AlignMiddle()
-            : c.TranslateY(DecalageHaut, TailleMm.Millimetre).AlignTop();
+            : c.TranslateY(DecalageHaut, Unit.Millimetre).AlignTop();
         c = cadrage switch
         {
             CadrageH.Centre => c.AlignCenter(),
@@ -251,15 +250,15 @@ public sealed class BlocEtat
 
         // Texte extensible : découpé en lignes sur la largeur du cadre, la
         // hauteur du bloc s'allonge selon le nombre de lignes.
-        var ex = _extensible;
-        var lignes = DessinEtat.Lignes(f, ex.Texte, ex.Taille, ex.Gras, ex.L - 1f - MargeDroite, ex.Police);
-        float hLigne = HauteurLigne(ex.Taille, ex.Police);
-        float yTexte = yMm + ex.Y + AutoHaut + ex.Dy;
+        var extensible = _extensible;
+        var lignes = DessinEtat.Lignes(f, extensible.Texte, extensible.Taille, extensible.Gras, extensible.L - 1f - MargeDroite, extensible.Police);
+        float hLigne = HauteurLigne(extensible.Taille, extensible.Police);
+        float yTexte = yMm + extensible.Y + AutoHaut + extensible.Dy;
         for (int k = 0; k < lignes.Count; k++)
-            DessinEtat.TexteLigne(f, lignes[k], ex.Taille, ex.Gras, ex.X,
-                yTexte + k * hLigne, ex.L, hLigne, ex.Cadrage, CadrageV.Haut, 0f, ex.Police);
+            DessinEtat.TexteLigne(f, lignes[k], extensible.Taille, extensible.Gras, extensible.X,
+                yTexte + k * hLigne, extensible.L, hLigne, extensible.Cadrage, CadrageV.Haut, 0f, extensible.Police);
 
-        return Math.Max(Hauteur, ex.Y + Math.Max(ex.H,
+        return Math.Max(Hauteur, extensible.Y + Math.Max(extensible.H,
             AutoHaut + lignes.Count * hLigne + AutoBas));
     }
 
@@ -317,11 +316,11 @@ public sealed class BlocEtat
         // Texte aligné sur la première barre, sous les barres.
         c.Column(col =>
         {
-            col.Item().Height(hBarres, TailleMm.Millimetre).Svg(svg.ToString());
+            col.Item().Height(hBarres, Unit.Millimetre).Svg(svg.ToString());
             if (avecTexte)
             {
                 float te = TailleTexte(hauteurMm);
-                col.Item().PaddingLeft(x0, TailleMm.Millimetre).Text(texte)
+                col.Item().PaddingLeft(x0, Unit.Millimetre).Text(texte)
                     .FontFamily(Police).FontSize(te).LineHeight(1);
             }
         });

@@ -53,24 +53,24 @@ public class ChampCombo : UserControl
     public void Remplit(System.Data.DataTable donnees, string rubAffichee, string rubMemorisee, string? premiereLigne = null)
     {
         var memoire = Valeur;
-        var donnees2 = donnees.Copy();
+        var copie = donnees.Copy();
         if (premiereLigne != null && rubAffichee == rubMemorisee)
         {
-            donnees2.Columns.Add("__AFFICHE", typeof(string));
-            foreach (System.Data.DataRow l in donnees2.Rows) l["__AFFICHE"] = System.Convert.ToString(l[rubMemorisee]);
+            copie.Columns.Add("__AFFICHE", typeof(string));
+            foreach (System.Data.DataRow l in copie.Rows) l["__AFFICHE"] = System.Convert.ToString(l[rubMemorisee]);
             rubAffichee = "__AFFICHE";
         }
         if (premiereLigne != null)
         {
-            var l = donnees2.NewRow();
-            l[rubMemorisee] = ValeurParDefaut(donnees2.Columns[rubMemorisee].DataType);
+            var l = copie.NewRow();
+            l[rubMemorisee] = ValeurParDefaut(copie.Columns[rubMemorisee].DataType);
             l[rubAffichee] = premiereLigne;
-            donnees2.Rows.InsertAt(l, 0);
+            copie.Rows.InsertAt(l, 0);
         }
         _combo.DataSource = null;
         _combo.DisplayMember = rubAffichee;
         _combo.ValueMember = rubMemorisee;
-        _combo.DataSource = donnees2;
+        _combo.DataSource = copie;
         Valeur = memoire;
     }
 

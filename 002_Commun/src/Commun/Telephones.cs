@@ -116,9 +116,9 @@ public static class Telephones {
                      "SELECT 'T', CODETEL, NOM FROM TELEPHONE" }) {
                     List<(string nature, string code, string nom)> lot = new();
                     try {
-                        using FbCommand r = new(select, cnx);
-                        using FbDataReader rr = r.ExecuteReader();
-                        while (rr.Read()) lot.Add((rr.IsDBNull(0) ? "" : rr.GetString(0).Trim(), rr.IsDBNull(1) ? "" : rr.GetString(1).Trim(), rr.IsDBNull(2) ? "" : rr.GetString(2).Trim()));
+                        using FbCommand cmd = new(select, cnx);
+                        using FbDataReader r = cmd.ExecuteReader();
+                        while (r.Read()) lot.Add((r.IsDBNull(0) ? "" : r.GetString(0).Trim(), r.IsDBNull(1) ? "" : r.GetString(1).Trim(), r.IsDBNull(2) ? "" : r.GetString(2).Trim()));
                         registre.AddRange(lot);
                         break;
                     } catch (FbException) { }
@@ -186,10 +186,10 @@ public static class Telephones {
             try {
                 using FbConnection cnx = Connexion(chemin, mdp);
                 List<(long idTel, string code)> encours = new();
-                using (FbCommand r = new("SELECT IDTELEPHONE, CODEAPPAIRAGE FROM TELEPHONE WHERE (CLE IS NULL OR CLE = '') AND CODEAPPAIRAGE <> '' AND DATECODE >= @L", cnx)) {
-                    r.Parameters.AddWithValue("@L", DateTime.Now.AddMinutes(-5));
-                    using FbDataReader rr = r.ExecuteReader();
-                    while (rr.Read()) encours.Add((Convert.ToInt64(rr.GetValue(0)), rr.GetString(1).Trim()));
+                using (FbCommand cmd = new("SELECT IDTELEPHONE, CODEAPPAIRAGE FROM TELEPHONE WHERE (CLE IS NULL OR CLE = '') AND CODEAPPAIRAGE <> '' AND DATECODE >= @L", cnx)) {
+                    cmd.Parameters.AddWithValue("@L", DateTime.Now.AddMinutes(-5));
+                    using FbDataReader r = cmd.ExecuteReader();
+                    while (r.Read()) encours.Add((Convert.ToInt64(r.GetValue(0)), r.GetString(1).Trim()));
                 }
                 foreach (var (idTel, code) in encours) {
                     byte[] k = ProtocoleTelephone.CleAppairage(code, kx);

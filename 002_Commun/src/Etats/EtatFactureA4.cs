@@ -91,7 +91,7 @@ namespace ZalriTix.Etats
                     .Compose);
 
             // 2. Les deux séries de références de la pièce.
-            foreach (var (g1, v1, d1) in new[]
+            foreach (var (gauche, milieu, droite) in new[]
                      {
                          (D.LibDate, D.LibPiece, D.LibCodeClient),
                          (D.LibDelai, D.LibEcheance, D.LibModePaiement),
@@ -99,9 +99,9 @@ namespace ZalriTix.Etats
             {
                 col.Item().Height(6, Unit.Millimetre).Row(r =>
                 {
-                    Cellule(r.ConstantItem(66.66f).BorderTop(Cadre).BorderLeft(Cadre), g1, CadrageH.Gauche);
-                    Cellule(r.ConstantItem(66.66f).BorderTop(Cadre).BorderLeft(Cadre), v1, CadrageH.Gauche);
-                    Cellule(r.RelativeItem().BorderTop(Cadre).BorderLeft(Cadre).BorderRight(Cadre), d1, CadrageH.Gauche);
+                    Cellule(r.ConstantItem(66.66f).BorderTop(Cadre).BorderLeft(Cadre), gauche, CadrageH.Gauche);
+                    Cellule(r.ConstantItem(66.66f).BorderTop(Cadre).BorderLeft(Cadre), milieu, CadrageH.Gauche);
+                    Cellule(r.RelativeItem().BorderTop(Cadre).BorderLeft(Cadre).BorderRight(Cadre), droite, CadrageH.Gauche);
                 });
             }
 
@@ -188,26 +188,26 @@ namespace ZalriTix.Etats
             float extra = System.Math.Max(0, System.Math.Max(hTva, hRegl) - 2 * CH);
             c.Height(35.23f + extra, Unit.Millimetre).Layers(couches =>
             {
-                ContexteCouches a;
-                a.couches = couches;
-                a.couches.PrimaryLayer();
+                ContexteCouches contexte;
+                contexte.couches = couches;
+                contexte.couches.PrimaryLayer();
 
-                Tableau(Zone(0, 1, 60, hTva, ref a), new float[] { 18, 20, 22 },
+                Tableau(Zone(0, 1, 60, hTva, ref contexte), new float[] { 18, 20, 22 },
                     new[] { "Taux", "Total HT", "TVA" },
                     D.Tva.Select(v => new[] { BlocEtat.Montant(v.Item1), BlocEtat.Montant(v.Item2), BlocEtat.Montant(v.Item3) }),
                     new[] { CadrageH.Centre, CadrageH.Droite, CadrageH.Droite });
-                Tableau(Zone(66, 1, 60, hRegl, ref a), new float[] { 36, 24 },
+                Tableau(Zone(66, 1, 60, hRegl, ref contexte), new float[] { 36, 24 },
                     new[] { "Mode de paiement", "Montant" },
                     D.Reglements.Select(v => new[] { v.Item1, BlocEtat.Montant(v.Item2) }),
                     new[] { CadrageH.Centre, CadrageH.Droite });
 
-                LigneTotal(1, "Total HT", D.TotHT, ref a);
-                LigneTotal(7, "Total TVA", D.TotTVA, ref a);
-                LigneTotal(13 + extra, "Total TTC", D.TotTTC, ref a);
-                LigneTotal(20 + extra, "Règlements", D.TotAcompte, ref a);
-                LigneTotal(26 + extra, "Net à régler", D.NetARegler, ref a);
+                LigneTotal(1, "Total HT", D.TotHT, ref contexte);
+                LigneTotal(7, "Total TVA", D.TotTVA, ref contexte);
+                LigneTotal(13 + extra, "Total TTC", D.TotTTC, ref contexte);
+                LigneTotal(20 + extra, "Règlements", D.TotAcompte, ref contexte);
+                LigneTotal(26 + extra, "Net à régler", D.NetARegler, ref contexte);
 
-                BlocEtat.TexteDans(Zone(0, 21.49f + extra, 132.32f, 13.76f, ref a).TranslateY(DyInfos, Unit.Millimetre),
+                BlocEtat.TexteDans(Zone(0, 21.49f + extra, 132.32f, 13.76f, ref contexte).TranslateY(DyInfos, Unit.Millimetre),
                     D.InfosLegales, 6, false, CadrageH.Gauche, CadrageV.Centre, 0, M.PoliceInfos, null);
             });
         }
@@ -272,15 +272,15 @@ namespace ZalriTix.Etats
             { 18, 75, 10, 16, 14, 15, 15, 37 };
 
         // Zone placée en coordonnées absolues (mm) sur une couche superposée.
-        private static IContainer Zone(float x, float y, float l, float h, ref ContexteCouches a)
-            => a.couches.Layer().Unconstrained()
+        private static IContainer Zone(float x, float y, float l, float h, ref ContexteCouches contexte)
+            => contexte.couches.Layer().Unconstrained()
                 .TranslateX(x, Unit.Millimetre).TranslateY(y, Unit.Millimetre)
                 .Width(l, Unit.Millimetre).Height(h, Unit.Millimetre);
 
-        private static void LigneTotal(float y, string libelle, decimal montant, ref ContexteCouches a)
+        private static void LigneTotal(float y, string libelle, decimal montant, ref ContexteCouches contexte)
         {
-            Cellule(Zone(133, y, 30, CH, ref a).Background(Colors.Black), libelle, CadrageH.Gauche, Colors.White);
-            Cellule(Zone(163, y, 37, CH, ref a).Border(Cadre), BlocEtat.Euro(montant), CadrageH.Droite);
+            Cellule(Zone(133, y, 30, CH, ref contexte).Background(Colors.Black), libelle, CadrageH.Gauche, Colors.White);
+            Cellule(Zone(163, y, 37, CH, ref contexte).Border(Cadre), BlocEtat.Euro(montant), CadrageH.Droite);
         }
 
         private struct ContexteCouches

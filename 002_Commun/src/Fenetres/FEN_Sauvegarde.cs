@@ -163,11 +163,10 @@ namespace ZalriTix.Fenetres
             }
             Cursor = Cursors.WaitCursor;
             string nomFichier = NomFichierSauvegarde();
-            string nomArchive = SauvegardeFirebird.NomArchive();
-            FileStream curseur;
+            FileStream flux;
             try
             {
-                curseur = new FileStream(nomFichier, FileMode.Create, FileAccess.ReadWrite);  // on efface le fichier de sauvegarde s'il existe déjà
+                flux = new FileStream(nomFichier, FileMode.Create, FileAccess.ReadWrite);  // on efface le fichier de sauvegarde s'il existe déjà
             }
             catch (Exception)
             {
@@ -179,8 +178,8 @@ namespace ZalriTix.Fenetres
             var frmAttendSauve = FEN_AttenteSauvegarde.OuvreFille(this);
             try
             {
-                using (curseur)
-                using (var archive = new ZipArchive(curseur, ZipArchiveMode.Create))
+                using (flux)
+                using (var archive = new ZipArchive(flux, ZipArchiveMode.Create))
                 {
                     SauvegardeFirebird.Sauvegarde(archive);            // copie en ligne des bases en cours (Firebird Services)
                     IniDossier.Ajoute(archive);
@@ -321,10 +320,10 @@ namespace ZalriTix.Fenetres
                 }
             }
             Outils.InfoDelai("La restauration des données s'est bien déroulée." + RC + RC + "Le programme va maintenant vérifier les données et les mettre à jour.", 300);
-            var frmAttendSauve2 = Fen_Jauge.OuvreFille(this);
+            var frmJauge = Fen_Jauge.OuvreFille(this);
             string erreurMaj = "";
             try { Bdd.MetAJourBase(); } catch (Exception except) { erreurMaj = except.Message; }
-            frmAttendSauve2.Close(); frmAttendSauve2.Dispose();
+            frmJauge.Close(); frmJauge.Dispose();
             if (erreurMaj != "")
             {
                 Outils.Info("Un problème de mise à jour des données a été rencontré." + RC + RC + "Contactez le fournisseur de l'application pour vérification des bases et indiquez lui le message suivant : " + RC + RC + erreurMaj);
@@ -617,8 +616,8 @@ namespace ZalriTix.Fenetres
             Cursor.Current = Cursors.WaitCursor;
             try
             {
-                using (var curseur = new FileStream(nomFichier, FileMode.Create, FileAccess.ReadWrite))
-                using (var archive = new ZipArchive(curseur, ZipArchiveMode.Create))
+                using (var flux = new FileStream(nomFichier, FileMode.Create, FileAccess.ReadWrite))
+                using (var archive = new ZipArchive(flux, ZipArchiveMode.Create))
                 {
                     SauvegardeFirebird.Sauvegarde(archive);            // copie en ligne des bases en cours (Firebird Services)
                     IniDossier.Ajoute(archive);

@@ -192,7 +192,7 @@ namespace ZalriTix.Fenetres
             _idAutoStocké = Outils.IniLit("LOGINAUTO", "LOGINAUTO", "", FichierLoginAuto).Trim();
             if (!_changement && _idAutoStocké != "" && _idAutoStocké != "0")
             {
-                BTN_AUTOIDENT_Clic();
+                IdentificationAuto();
                 if (DialogResult == DialogResult.OK) return;
             }
             if (Globales.gsNomBase.Equals("EXEMPLE", StringComparison.OrdinalIgnoreCase))
@@ -321,7 +321,7 @@ namespace ZalriTix.Fenetres
             Identifie(Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", Selection));
         }
 
-        private void BTN_AUTOIDENT_Clic()
+        private void IdentificationAuto()
         {
             var p = Bdd.LitRecherchePremier("PERSONNE", "NOMPRENOM", _idAutoStocké);
             if (p != null && (p["RESSOURCE"] is DBNull || Convert.ToInt32(p["RESSOURCE"]) == 0))

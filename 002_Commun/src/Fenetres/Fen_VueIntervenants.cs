@@ -41,9 +41,8 @@ namespace ZalriTix.Fenetres
             barre.Controls.Add(new Label { Text = "Zoom", AutoSize = true, Margin = new Padding(4, 7, 6, 0), ForeColor = Theme.Gris, Font = Theme.Police });
             foreach (var (valeur, etiquette) in new[] { (ZoomGantt.Heures, "Heures"), (ZoomGantt.Jours, "Jours"), (ZoomGantt.Semaines, "Semaines"), (ZoomGantt.Mois, "Mois") })
             {
-                ZoomGantt zz = valeur;
                 var bouton = new BoutonCampinGest { Text = etiquette, Size = new Size(76, 28), Margin = new Padding(0, 0, 2, 0) };
-                bouton.Click += (s, x) => Protege(() => { _gantt.Zoom = zz; MarqueZoom(); });
+                bouton.Click += (s, x) => Protege(() => { _gantt.Zoom = valeur; MarqueZoom(); });
                 barre.Controls.Add(bouton);
                 _boutonsZoom[valeur] = bouton;
             }

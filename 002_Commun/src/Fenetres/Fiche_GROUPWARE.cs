@@ -39,7 +39,7 @@ public class Fiche_GROUPWARE : FicheSimple
 
         // Les cases, rangées dans trois onglets.
         var onglets = Ajoute(new OngletTelralor { Location = new Point(6, 115), Size = new Size(908, 300) });
-        foreach (var vlt in Volets) onglets.TabPages.Add(new TabPage(vlt) { BackColor = Color.White });
+        foreach (var titre in Volets) onglets.TabPages.Add(new TabPage(titre) { BackColor = Color.White });
 
         var ligne = new int[Volets.Length];                       // La prochaine ligne libre de chaque onglet
         foreach (var (nom, volet, libelle) in Cases)

@@ -164,24 +164,24 @@ public sealed class SessionAppareil : IDisposable
     private JsonObject Login(long id, string empreinte, bool creer)
     {
         if (id == 0 || empreinte == "") throw new MessageException("Collaborateur ou mot de passe manquant.");
-        string nom, idd;
+        string nom, enBase;
         using (var c = new FbCommand("SELECT NOMPRENOM, LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", _cnx!))
         {
             c.Parameters.AddWithValue("@P", id);
             using var r = c.ExecuteReader();
             if (!r.Read()) throw new MessageException("Ce collaborateur n'existe plus.");
             nom = r.IsDBNull(0) ? "" : r.GetString(0).Trim();
-            idd = r.IsDBNull(1) ? "" : r.GetString(1).Trim();
+            enBase = r.IsDBNull(1) ? "" : r.GetString(1).Trim();
         }
         if (creer)
         {
-            if (idd != "") throw new MessageException("Ce collaborateur a déjà un mot de passe.");
+            if (enBase != "") throw new MessageException("Ce collaborateur a déjà un mot de passe.");
             using var u = new FbCommand("UPDATE PERSONNE SET LOGIN = @L WHERE PECLEUNIK = @P AND (LOGIN IS NULL OR LOGIN = '')", _cnx!);
             u.Parameters.AddWithValue("@L", empreinte);
             u.Parameters.AddWithValue("@P", id);
             if (u.ExecuteNonQuery() != 1) throw new MessageException("Ce collaborateur a déjà un mot de passe.");
         }
-        else if (idd == "" || !ProtocoleTelephone.Egal(idd, empreinte))
+        else if (enBase == "" || !ProtocoleTelephone.Egal(enBase, empreinte))
         {
             _collaborateur = 0;
             return new() { ["ok"] = false, ["mauvais"] = true, ["message"] = "Mot de passe incorrect." };
@@ -391,7 +391,7 @@ public sealed class SessionAppareil : IDisposable
             JsonObject rep;
             try { rep = Traite(d!)!; }
             catch (MessageException m) { rep = new() { ["ok"] = false, ["message"] = m.Message }; }
-            catch (Exception e) { Journal.Ecrit("Appareil " + Court(_idTel) + " : erreur (" + op(d) + ") " + e.GetType().Name + " : " + e.Message); rep = new() { ["ok"] = false, ["message"] = "Erreur sur le PC serveur : " + e.Message }; }
+            catch (Exception e) { Journal.Ecrit("Appareil " + Court(_idTel) + " : erreur (" + Operation(d) + ") " + e.GetType().Name + " : " + e.Message); rep = new() { ["ok"] = false, ["message"] = "Erreur sur le PC serveur : " + e.Message }; }
             rep["n"] = n;
             await EnvoieAsync(rep);
         }
@@ -405,7 +405,7 @@ public sealed class SessionAppareil : IDisposable
         JsonObject? d;
         try { d = JsonNode.Parse(ProtocoleTelephone.Dechiffre(_cle!, brut ?? "")) as JsonObject; }
         catch (Exception) { return; }
-        if (op(d!) != "adieu") return;
+        if (Operation(d!) != "adieu") return;
         bool retire = ServeurLocal.RetireAppareil(_idTel);
         // Sa liaison encore ouverte est coupée : sans ça l'appareil restait compté.
         if (Actives.TryGetValue(_idTel, out var actif))
@@ -417,7 +417,7 @@ public sealed class SessionAppareil : IDisposable
         await EnvoieAsync(new() { ["ok"] = retire });
     }
 
-    private static string op(JsonObject? d) { try { return d?["op"]?.GetValue<string>() ?? ""; } catch (Exception) { return ""; } }
+    private static string Operation(JsonObject? d) { try { return d?["op"]?.GetValue<string>() ?? ""; } catch (Exception) { return ""; } }
 
     private JsonObject Contexte()
     {
@@ -550,14 +550,14 @@ public sealed class SessionAppareil : IDisposable
         var projets = new JsonArray();
         foreach (var (id, p) in infos)
         {
-            var mes = etapesParProjet.TryGetValue(id, out var l) ? l.Where(e => e.Type != TypeEtape.Groupe).ToList() : new List<Ligne>();
-            int duree = mes.Sum(e => e.DureeMinutes);
+            var etapes = etapesParProjet.TryGetValue(id, out var l) ? l.Where(e => e.Type != TypeEtape.Groupe).ToList() : new List<Ligne>();
+            int duree = etapes.Sum(e => e.DureeMinutes);
             // Avancement pondéré par la durée
-            int pourcent = duree == 0 ? 0 : (int)Math.Round(mes.Sum(e => (double)e.DureeMinutes * e.Pourcent) / duree);
+            int pourcent = duree == 0 ? 0 : (int)Math.Round(etapes.Sum(e => (double)e.DureeMinutes * e.Pourcent) / duree);
             projets.Add(new JsonObject { ["id"] = id, ["nom"] = p.Nom, ["client"] = p.Client, ["couleur"] = p.Couleur,
-                ["debut"] = mes.Count == 0 ? null : Instant(mes.Min(e => e.Debut)), ["fin"] = mes.Count == 0 ? null : Instant(mes.Max(e => e.Fin)),
-                ["nbEtapes"] = mes.Count, ["pourcent"] = pourcent,
-                ["nbConflits"] = mes.Count(e => e.Conflit != "") });
+                ["debut"] = etapes.Count == 0 ? null : Instant(etapes.Min(e => e.Debut)), ["fin"] = etapes.Count == 0 ? null : Instant(etapes.Max(e => e.Fin)),
+                ["nbEtapes"] = etapes.Count, ["pourcent"] = pourcent,
+                ["nbConflits"] = etapes.Count(e => e.Conflit != "") });
         }
         var lignesJ = new JsonObject();
         foreach (var (id, e) in etapesParProjet)
