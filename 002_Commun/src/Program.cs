@@ -85,7 +85,7 @@ namespace ZalriTix
 
             // ----- Initialisation habituelle -----------------------------------------
             Parametres.Charger();    // paramètres de connexion et réglages propres au poste (voir Parametres)
-            // Clé Syncfusion (voir SecretsDll)
+            // Clé Syncfusion (voir Secrets)
             string cleSyncfusion = Secrets.Lit("CleSyncfusion");
             if (cleSyncfusion != "") SyncfusionLicenseProvider.RegisterLicense(cleSyncfusion);
             LocalizationProvider.Provider = new TraductionSyncfusion();
@@ -160,7 +160,7 @@ namespace ZalriTix
             if (!Commun.Demarrage.ApresLogin()) { fenOuverture.Close(); return; }
             var principale = new Fen_Demarrage();
             // Dès qu'elle est montrée, la fenêtre principale est remise au premier plan.
-            EventHandler afficheRecherche = delegate
+            principale.Shown += delegate
             {
                 fenOuverture.Close();
                 Cursor.Current = Cursors.Default;
@@ -168,7 +168,6 @@ namespace ZalriTix
                 principale.TopMost = false;
                 principale.Activate();
             };
-            principale.Shown += afficheRecherche;
             CopieTables.Installe();
             // Surveillance des mises à jour
             MiseAJour.Surveille(principale, "projet-pc", "ELMEFEN.msi");

@@ -50,21 +50,21 @@ namespace ZalriTix.Commun
         {
             var hote = Parametres.Serveur;
             var (_, code) = Telephones.CreeCode();
-            var nA = ProtocoleTelephone.NouvelAlea();
+            var idTel = ProtocoleTelephone.NouvelAlea();
             var nC = ProtocoleTelephone.NouvelAlea();
             var cleA = ProtocoleTelephone.CleAppairage(code, nC);
             var mEncodee = ProtocoleTelephone.NomVersReseau("PC " + Environment.MachineName);
-            var pA = ProtocoleTelephone.Preuve(cleA, nA, ProtocoleTelephone.NomDepuisReseau(mEncodee));
-            var reponse = Demande(hote, 3115, "TELRALOR-TEL-APPAIRE " + nA + " " + nC + " " + mEncodee + " " + pA);
+            var pA = ProtocoleTelephone.Preuve(cleA, idTel, ProtocoleTelephone.NomDepuisReseau(mEncodee));
+            var reponse = Demande(hote, ServiceLicence.Port, "TELRALOR-TEL-APPAIRE " + idTel + " " + nC + " " + mEncodee + " " + pA);
             if (reponse == "" || reponse == "REFUS")
                 throw new InvalidOperationException("Le PC serveur a refusé l'autorisation de ce PC."
                     + System.Environment.NewLine + System.Environment.NewLine
                     + "Vérifiez que le service « SelviViaProjetLicence » tourne sur le PC serveur.");
-            var identifiant = ProtocoleTelephone.Dechiffre(cleA, reponse).Split('\n')[0];
-            var cle = Convert.FromHexString(identifiant);
+            var cleHexa = ProtocoleTelephone.Dechiffre(cleA, reponse).Split('\n')[0];
+            var cle = Convert.FromHexString(cleHexa);
             // aussitôt après l'appariement, on récupère l'identifiant relais de ce dossier
-            var idRel = DemandeIdRelais(hote, nA, cle);
-            Enregistre(Globales.gsNomBase, nA, cle, idRel);
+            var idRel = DemandeIdRelais(hote, idTel, cle);
+            Enregistre(Globales.gsNomBase, idTel, cle, idRel);
             if (idRel == "")
                 return "Ce PC est autorisé, mais l'accès à distance n'est pas encore coché pour ce dossier."
                     + System.Environment.NewLine + System.Environment.NewLine
@@ -77,13 +77,13 @@ namespace ZalriTix.Commun
         // === PC POUR ACCÈS AU DOSSIER : code communiqué par le bureau, puis relais inter-PC ===
         public static string RejointAvecCode(string code)
         {
-            var nT = ProtocoleTelephone.NouvelAlea();
+            var idTel = ProtocoleTelephone.NouvelAlea();
             var nC = ProtocoleTelephone.NouvelAlea();
             var cleT = ProtocoleTelephone.CleAppairage(code, nC);
             // établit la paire côté relais, avec le PC serveur
             var mEncodee = ProtocoleTelephone.NomVersReseau("PC " + Environment.MachineName);
-            var pT = ProtocoleTelephone.Preuve(cleT, nT, ProtocoleTelephone.NomDepuisReseau(mEncodee));
-            string idRelais, identifiant, nom, adresseServeur;
+            var pT = ProtocoleTelephone.Preuve(cleT, idTel, ProtocoleTelephone.NomDepuisReseau(mEncodee));
+            string idRelais, cleHexa, nom, adresseServeur;
             using (var tcp = new TcpClient())
             {
                 if (!tcp.ConnectAsync(TunnelTelephone.Relais.Hote, TunnelTelephone.Relais.Port).Wait(10000))
@@ -91,13 +91,13 @@ namespace ZalriTix.Commun
                 tcp.ReceiveTimeout = 20000; tcp.SendTimeout = 10000;
                 var s = tcp.GetStream();
                 TunnelTelephone.EcritLigne(s, "APPAIRE " + ProtocoleTelephone.EmpreinteCode(code));
-                var idRel = TunnelTelephone.LitLigne(s).Trim().Split(' ');
-                if (idRel.Length != 2 || idRel[0] != "OK")
+                var reponseRelais = TunnelTelephone.LitLigne(s).Trim().Split(' ');
+                if (reponseRelais.Length != 2 || reponseRelais[0] != "OK")
                     throw new InvalidOperationException("Code inconnu ou expiré." + System.Environment.NewLine
                         + System.Environment.NewLine + "Vérifiez le code (il ne sert qu'une fois et n'est valable que 5 minutes),"
                         + " ou demandez-en un nouveau au bureau. L'accès à distance doit aussi être activé sur le PC serveur.");
-                idRelais = idRel[1];
-                TunnelTelephone.EcritLigne(s, "TELRALOR-TEL-APPAIRE " + nT + " " + nC + " " + mEncodee + " " + pT);
+                idRelais = reponseRelais[1];
+                TunnelTelephone.EcritLigne(s, "TELRALOR-TEL-APPAIRE " + idTel + " " + nC + " " + mEncodee + " " + pT);
                 var reponse = TunnelTelephone.LitLigne(s).Trim();
                 if (reponse == "NONDISTANT")
                     throw new InvalidOperationException("Ce dossier n'est pas ouvert à l'accès à distance."
@@ -106,15 +106,15 @@ namespace ZalriTix.Commun
                 if (reponse == "" || reponse == "REFUS")
                     throw new InvalidOperationException("Le PC serveur a refusé ce code. Demandez-en un nouveau au bureau.");
                 var rep = ProtocoleTelephone.Dechiffre(cleT, reponse).Split('\n');
-                identifiant = rep[0];
+                cleHexa = rep[0];
                 nom = rep.Length > 1 ? rep[1].Trim() : "";
                 adresseServeur = rep.Length > 2 ? rep[2].Trim() : "";
             }
             if (nom == "") throw new InvalidOperationException("Réponse incomplète du PC serveur.");
-            var cle = Convert.FromHexString(identifiant);
+            var cle = Convert.FromHexString(cleHexa);
             // demande au PC serveur, par le relais, le chemin de la base
             var nFB = ProtocoleTelephone.NouvelAlea();
-            var reponseFB = DemandeParRelais(idRelais, nT, cle, "TELRALOR-TEL-MDP " + nT + " " + nFB);
+            var reponseFB = DemandeParRelais(idRelais, idTel, cle, "TELRALOR-TEL-MDP " + idTel + " " + nFB);
             if (reponseFB == "" || reponseFB == "INCONNU")
                 throw new InvalidOperationException("Le PC serveur ne reconnaît pas ce PC.");
             var inFB = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, nFB), reponseFB).Split('\n');
@@ -127,16 +127,16 @@ namespace ZalriTix.Commun
             Globales.gnPort = 3110;
             Globales.gsCheminBaseServeur = adresse != "" ? adresse : Dossiers.BaseSurServeur(nom);
             Dossiers.EnregistreConnexionClientServeur(nomLocal);
-            Enregistre(nomLocal, nT, cle, idRelais);
+            Enregistre(nomLocal, idTel, cle, idRelais);
             return nomLocal;
         }
 
         /// <summary>Envoie une ligne au service de licence du PC serveur par le relais, derrière une paire de sockets locale, et rend la réponse.</summary>
         private static string DemandeParRelais(string idRelais, string idTel, byte[] cle, string ligne)
         {
-            var (tuyau, flux, sens, recoit) = TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
+            var (tuyau, flux, cleEnvoi, cleReception) = TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
             var (local, tunnel) = TunnelTelephone.PaireLocale();
-            var pont = new Thread(() => TunnelTelephone.Relie(flux, new NetworkStream(local, true), sens, recoit)) { IsBackground = true };
+            var pont = new Thread(() => TunnelTelephone.Relie(flux, new NetworkStream(local, true), cleEnvoi, cleReception)) { IsBackground = true };
             pont.Start();
             try
             {
@@ -154,7 +154,7 @@ namespace ZalriTix.Commun
         }
 
         /// <summary>Redemande l'identifiant relais au PC serveur (chaîne vide s'il n'en donne pas).</summary>
-        private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = 3115)
+        private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = ServiceLicence.Port)
         {
             var nM = ProtocoleTelephone.NouvelAlea();
             var reponse = Demande(hote, port, "TELRALOR-TEL-MDP " + idTel + " " + nM);
@@ -186,7 +186,7 @@ namespace ZalriTix.Commun
             var idn = Identite(dossier);
             if (idn == null) return; // ancien dossier jamais appairé : rien à faire
             var idTel = idn.Value.Id; var cle = idn.Value.Cle; var idRelais = idn.Value.IdRelais;
-            if (!ForcerRelais && Joignable(serveur, 3115, 1500))
+            if (!ForcerRelais && Joignable(serveur, ServiceLicence.Port, 1500))
             {
                 try
                 {
@@ -239,7 +239,7 @@ namespace ZalriTix.Commun
         {
             if (!Actif || !string.Equals(hote?.Trim(), _serveur?.Trim(), StringComparison.OrdinalIgnoreCase))
                 return (hote, port);
-            if (port == 3115 && _porteLicence != null)
+            if (port == ServiceLicence.Port && _porteLicence != null)
                 return ("127.0.0.1", ((IPEndPoint)_porteLicence.LocalEndpoint).Port);
             if (port == _portFirebirdServeur && _porteFirebird != null)
                 return ("127.0.0.1", ((IPEndPoint)_porteFirebird.LocalEndpoint).Port);
@@ -249,9 +249,9 @@ namespace ZalriTix.Commun
         /// <summary>Flux vers les documents du PC serveur, par un tunnel ouvert dans la foulée.</summary>
         public static Stream FluxDocuments()
         {
-            var (tuyau, flux, sens, recoit) = TunnelTelephone.OuvreDepuisTelephone(_identite.IdRelais, _identite.Id, _identite.Cle, 'D');
+            var (tuyau, flux, cleEnvoi, cleReception) = TunnelTelephone.OuvreDepuisTelephone(_identite.IdRelais, _identite.Id, _identite.Cle, 'D');
             var (local, tunnel) = TunnelTelephone.PaireLocale();
-            new Thread(() => { using (tuyau) TunnelTelephone.Relie(flux, new NetworkStream(tunnel, true), sens, recoit); })
+            new Thread(() => { using (tuyau) TunnelTelephone.Relie(flux, new NetworkStream(tunnel, true), cleEnvoi, cleReception); })
             { IsBackground = true, Name = "AccesDistantDocuments" }.Start();
             return new NetworkStream(local, true);
         }
@@ -283,9 +283,9 @@ namespace ZalriTix.Commun
             try
             {
                 s.NoDelay = true;
-                var (tuyau, flux, sens, recoit) = TunnelTelephone.OuvreDepuisTelephone(identite.IdRelais, identite.Id, identite.Cle, cible);
+                var (tuyau, flux, cleEnvoi, cleReception) = TunnelTelephone.OuvreDepuisTelephone(identite.IdRelais, identite.Id, identite.Cle, cible);
                 using (tuyau)
-                    TunnelTelephone.Relie(flux, new NetworkStream(s, true), sens, recoit);
+                    TunnelTelephone.Relie(flux, new NetworkStream(s, true), cleEnvoi, cleReception);
             }
             catch (Exception) { try { s.Dispose(); } catch (Exception) { } }
         }

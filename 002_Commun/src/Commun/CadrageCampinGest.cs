@@ -44,7 +44,7 @@ public static class CadrageCampinGest
     private static void Cadre(SfDataGrid t)
     {
         DataTable? src = t.DataSource as DataTable ?? (t.DataSource as DataView)?.Table;
-        var cols = t.Columns as System.Collections.ObjectModel.Collection<GridColumn>;
+        var cols = t.Columns;
         if (cols is null) return;
 
         foreach (var c in cols)

@@ -88,7 +88,7 @@ namespace ZalriTix.Commun
                     Font police = new Font("Segoe UI", 7.5f);
                     t.Disposed += (_, _) => police.Dispose();
                     t.Text = "";
-                    t.Paint += (_, e) => TextRenderer.DrawText(e.Graphics, libelle, police, ((Control)_).ClientRectangle, Theme.TexteTouche, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoClipping);
+                    t.Paint += (s, e) => TextRenderer.DrawText(e.Graphics, libelle, police, ((Control)s).ClientRectangle, Theme.TexteTouche, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoClipping);
                 }
                 if (note == "RETURN" && txt == "ENTREE") // touche validation en bordeaux
                 {

@@ -320,9 +320,9 @@ public static class RelaisPC
         }
         ThreadPool.QueueUserWorkItem(_ =>
         {
-            bool a;
-            try { a = Telephones.DistanceActiveSurCePC(); } catch { a = false; }
-            if (!a)
+            bool actif;
+            try { actif = Telephones.DistanceActiveSurCePC(); } catch { actif = false; }
+            if (!actif)
             {
                 FermeControle();
                 CoupeTunnels();
@@ -348,15 +348,15 @@ public static class RelaisPC
 
     private static ECDsa ChargeCle()
     {
-        ECDsa e = new ECDsaOpenSsl(ECCurve.NamedCurves.nistP256);   // ECDsa.Create lève NotImplementedException sous Mono
+        ECDsa cle = new ECDsaOpenSsl(ECCurve.NamedCurves.nistP256);   // ECDsa.Create lève NotImplementedException sous Mono
         if (File.Exists(FichierCle))
         {
-            e.ImportPkcs8PrivateKey(MotDePasseServeur.Dpapi(File.ReadAllBytes(FichierCle), false), out _);
-            return e;
+            cle.ImportPkcs8PrivateKey(MotDePasseServeur.Dpapi(File.ReadAllBytes(FichierCle), false), out _);
+            return cle;
         }
         Directory.CreateDirectory(Dossiers.RepDonneesCommun);
-        File.WriteAllBytes(FichierCle, MotDePasseServeur.Dpapi(e.ExportPkcs8PrivateKey(), true));
-        return e;
+        File.WriteAllBytes(FichierCle, MotDePasseServeur.Dpapi(cle.ExportPkcs8PrivateKey(), true));
+        return cle;
     }
 
     private static void Boucle()
@@ -536,7 +536,7 @@ public static class RelaisPC
                         t.SendTimeout = 0;
                         return DocumentsDistantsServeur.Ouvre(idTel);
                     }
-                    int port = cible == 'F' ? 3110 : 3115;
+                    int port = cible == 'F' ? 3110 : ServiceLicence.Port;
                     TcpClient local = new();
                     local.Connect(System.Net.IPAddress.Loopback, port);
                     local.NoDelay = true;

@@ -149,9 +149,9 @@ public sealed class EtatGantt : IDocument
 
     private void Corps(IContainer c, PageGantt p)
     {
-        var semmaine = HauteurLigne;
+        var hauteurLigne = HauteurLigne;
         var jourPx = LargeurGantt / (float)(p.Au - p.Du).TotalDays;
-        var texteLigne = Math.Min(7.5f, semmaine * 0.62f);
+        var texteLigne = Math.Min(7.5f, hauteurLigne * 0.62f);
 
         var lignes = _d.Lignes.Skip(p.Premiere).Take(p.Derniere - p.Premiere + 1).ToList();
         var hauteurCorps = Y(lignes.Count);
@@ -165,11 +165,11 @@ public sealed class EtatGantt : IDocument
         var textes = new List<(float x, float y, float l, float h, string t, float f, bool gras, string couleur, bool centre)>();
 
         float X(DateTime t) => ListeLargeur + (float)(t - p.Du).TotalDays * jourPx;
-        float Y(int i) => HauteurTitres + i * semmaine;
+        float Y(int i) => HauteurTitres + i * hauteurLigne;
 
         // Bandeaux de l'en-tête
         Rect(svg, 0, 0, _largeur, HauteurTitres, Titre, null);
-        var base_ = HauteurTitres / 2;
+        var milieuTitres = HauteurTitres / 2;
         textes.Add((4, 0, ColEtape - 6, HauteurTitres, "Étape", 8, true, TexteTitre, false));
         textes.Add((ColEtape, 0, ColDebut, HauteurTitres, "Début", 8, true, TexteTitre, true));
         textes.Add((ColEtape + ColDebut, 0, ColFin, HauteurTitres, "Fin", 8, true, TexteTitre, true));
@@ -179,7 +179,7 @@ public sealed class EtatGantt : IDocument
         svg.Append("<g clip-path=\"url(#g)\">");
         for (var d = p.Du; d < p.Au; d = d.AddDays(1))
             if (!_d.Calendrier.JourTravaille(DateOnly.FromDateTime(d)))
-                Rect(svg, X(d), base_, jourPx, hauteurCorps - base_, Chome, null);
+                Rect(svg, X(d), milieuTitres, jourPx, hauteurCorps - milieuTitres, Chome, null);
 
         var granularite = jourPx >= 11 ? 0 : jourPx >= 2.2f ? 1 : 2;
         for (var t = p.Du; t < p.Au; t = t.AddDays(1))
@@ -197,32 +197,32 @@ public sealed class EtatGantt : IDocument
                 _ => t.DayOfWeek == DayOfWeek.Monday
             };
             if (debutSegment)
-                Ligne(svg, X(t), base_, X(t), hauteurCorps, granularite == 0 ? TraitLeger : Trait, 0.5f);
-            if (debutPeriode || t == p.Du) Ligne(svg, X(t), 0, X(t), base_, Trait);
+                Ligne(svg, X(t), milieuTitres, X(t), hauteurCorps, granularite == 0 ? TraitLeger : Trait, 0.5f);
+            if (debutPeriode || t == p.Du) Ligne(svg, X(t), 0, X(t), milieuTitres, Trait);
 
             if (debutSegment)
             {
-                var fin_ = granularite switch { 1 => t.AddDays(7), 2 => t.AddMonths(1), _ => t.AddDays(1) };
-                var t1 = granularite switch { 1 => $"S{ISOWeek.GetWeekOfYear(t)}", 2 => Maj(t.ToString("MMM", Fr).TrimEnd('.')), _ => jourPx >= 20 ? $"{Maj(t.ToString("ddd", Fr).TrimEnd('.'))} {t.Day}" : $"{t.Day}" };
-                textes.Add((X(t), base_, X(fin_) - X(t), base_, t1, Math.Min(7, Math.Max(4.5f, jourPx * .55f)), false, "#1B2B3C", true));
+                var finSegment = granularite switch { 1 => t.AddDays(7), 2 => t.AddMonths(1), _ => t.AddDays(1) };
+                var libelle = granularite switch { 1 => $"S{ISOWeek.GetWeekOfYear(t)}", 2 => Maj(t.ToString("MMM", Fr).TrimEnd('.')), _ => jourPx >= 20 ? $"{Maj(t.ToString("ddd", Fr).TrimEnd('.'))} {t.Day}" : $"{t.Day}" };
+                textes.Add((X(t), milieuTitres, X(finSegment) - X(t), milieuTitres, libelle, Math.Min(7, Math.Max(4.5f, jourPx * .55f)), false, "#1B2B3C", true));
             }
             if (debutPeriode || t == p.Du)
             {
-                var fin_ = granularite switch
+                var finPeriode = granularite switch
                 {
                     1 => new DateTime(t.Year, t.Month, 1).AddMonths(1),
                     2 => new DateTime(t.Year + 1, 1, 1),
                     _ => t.AddDays(7 - ((int)t.DayOfWeek + 6) % 7)
                 };
-                var g = granularite switch
+                var libellePeriode = granularite switch
                 {
                     1 => Maj(t.ToString("MMMM yyyy", Fr)),
                     2 => $"{t.Year}",
                     _ => $"Semaine {ISOWeek.GetWeekOfYear(t)} · {Maj(t.ToString("MMMM yyyy", Fr))}"
                 };
-                var d1 = Math.Max(X(t), ListeLargeur);
-                var f2 = Math.Min(X(fin_), _largeur);
-                if (f2 - d1 > 20) textes.Add((d1 + 3, 0, f2 - d1 - 4, base_, g, 7.5f, true, TexteTitre, false));
+                var xDebut = Math.Max(X(t), ListeLargeur);
+                var xFin = Math.Min(X(finPeriode), _largeur);
+                if (xFin - xDebut > 20) textes.Add((xDebut + 3, 0, xFin - xDebut - 4, milieuTitres, libellePeriode, 7.5f, true, TexteTitre, false));
             }
         }
 
@@ -231,7 +231,7 @@ public sealed class EtatGantt : IDocument
             svg.Append($"<line x1=\"{N(X(DateTime.Now))}\" y1=\"{N(HauteurTitres)}\" x2=\"{N(X(DateTime.Now))}\" y2=\"{N(hauteurCorps)}\" stroke=\"#D85A30\" stroke-width=\"0.8\" stroke-dasharray=\"2,2\"/>");
         svg.Append("</g>");
 
-        Ligne(svg, ListeLargeur, base_, _largeur, base_, Trait);
+        Ligne(svg, ListeLargeur, milieuTitres, _largeur, milieuTitres, Trait);
         Ligne(svg, 0, HauteurTitres, _largeur, HauteurTitres, Trait);
 
         // Lignes
@@ -239,17 +239,17 @@ public sealed class EtatGantt : IDocument
         {
             var l = lignes[k];
             var y = Y(k);
-            if (l.Type == TypeEtape.Groupe) Rect(svg, 0, y, ListeLargeur, semmaine, "#F6F8FB", null);
-            Ligne(svg, 0, y + semmaine, _largeur, y + semmaine, TraitLeger);
+            if (l.Type == TypeEtape.Groupe) Rect(svg, 0, y, ListeLargeur, hauteurLigne, "#F6F8FB", null);
+            Ligne(svg, 0, y + hauteurLigne, _largeur, y + hauteurLigne, TraitLeger);
 
             var tc = l.Conflit ? Rouge : "#1B2B3C";
             var gras = l.Type == TypeEtape.Groupe;
-            textes.Add((4 + l.Niveau * 8, y, 154 - l.Niveau * 8, semmaine,
+            textes.Add((4 + l.Niveau * 8, y, 154 - l.Niveau * 8, hauteurLigne,
                         l.Nom + (l.Verrouillee ? "  (verrouillée)" : ""), texteLigne, gras, tc, false));
-            if (l.Debut is { } d) textes.Add((ColEtape, y, ColDebut, semmaine, d.ToString("dd/MM HH:mm"), texteLigne * .92f, gras, tc, true));
-            if (l.Fin is { } f2 && l.Type != TypeEtape.DateCle)
-                textes.Add((ColEtape + ColDebut, y, ColFin, semmaine, f2.ToString("dd/MM HH:mm"), texteLigne * .92f, gras, tc, true));
-            if (l.Qui != "") textes.Add((ColEtape + ColDebut + ColFin, y, ColQui, semmaine, l.Qui, texteLigne * .92f, false, tc, true));
+            if (l.Debut is { } d) textes.Add((ColEtape, y, ColDebut, hauteurLigne, d.ToString("dd/MM HH:mm"), texteLigne * .92f, gras, tc, true));
+            if (l.Fin is { } fin && l.Type != TypeEtape.DateCle)
+                textes.Add((ColEtape + ColDebut, y, ColFin, hauteurLigne, fin.ToString("dd/MM HH:mm"), texteLigne * .92f, gras, tc, true));
+            if (l.Qui != "") textes.Add((ColEtape + ColDebut + ColFin, y, ColQui, hauteurLigne, l.Qui, texteLigne * .92f, false, tc, true));
         }
 
         // Quadrillage
@@ -269,9 +269,9 @@ public sealed class EtatGantt : IDocument
             if (pred.Fin is null || succ.Debut is null) continue;
 
             var x1 = pred.Type == TypeEtape.DateCle ? X(pred.Debut!.Value) : X(pred.Fin.Value);
-            var y1 = Y(a) + semmaine / 2;
+            var y1 = Y(a) + hauteurLigne / 2;
             var x2 = X(succ.Debut.Value);
-            var y2 = Y(b) + semmaine / 2;
+            var y2 = Y(b) + hauteurLigne / 2;
             var r = x1 + 3f;
             svg.Append($"<path d=\"M{N(x1)},{N(y1)} H{N(r)} V{N(y2)} H{N(x2 - 2)}\" fill=\"none\" stroke=\"{Gris}\" stroke-width=\"0.6\"/>");
             svg.Append($"<path d=\"M{N(x2)},{N(y2)} L{N(x2 - 3)},{N(y2 - 1.8f)} L{N(x2 - 3)},{N(y2 + 1.8f)} Z\" fill=\"{Gris}\"/>");
@@ -288,27 +288,27 @@ public sealed class EtatGantt : IDocument
 
             if (l.Type == TypeEtape.Groupe)
             {
-                Rect(svg, x1, y + semmaine / 2 - semmaine * .12f, x2 - x1, semmaine * .24f, "#3A3F4B", null);
+                Rect(svg, x1, y + hauteurLigne / 2 - hauteurLigne * .12f, x2 - x1, hauteurLigne * .24f, "#3A3F4B", null);
                 continue;
             }
             if (l.Type == TypeEtape.DateCle)
             {
-                var h = semmaine * .38f;
-                Ligne(svg, x1, y + semmaine / 2 - h, x1, y + semmaine / 2 + h, "#1B2B3C", .8f);
-                svg.Append($"<path d=\"M{N(x1)},{N(y + semmaine / 2 - h)} L{N(x1 + h * 1.3f)},{N(y + semmaine / 2 - h / 2)} L{N(x1)},{N(y + semmaine / 2)} Z\" fill=\"#D85A30\"/>");
+                var h = hauteurLigne * .38f;
+                Ligne(svg, x1, y + hauteurLigne / 2 - h, x1, y + hauteurLigne / 2 + h, "#1B2B3C", .8f);
+                svg.Append($"<path d=\"M{N(x1)},{N(y + hauteurLigne / 2 - h)} L{N(x1 + h * 1.3f)},{N(y + hauteurLigne / 2 - h / 2)} L{N(x1)},{N(y + hauteurLigne / 2)} Z\" fill=\"#D85A30\"/>");
                 if (x1 >= ListeLargeur && x1 + 8 < _largeur)
-                    textes.Add((x1 + h * 1.3f + 3, y, 60, semmaine, l.Debut.Value.ToString("dd/MM HH:mm"), texteLigne * .85f, false, Gris, false));
+                    textes.Add((x1 + h * 1.3f + 3, y, 60, hauteurLigne, l.Debut.Value.ToString("dd/MM HH:mm"), texteLigne * .85f, false, Gris, false));
                 continue;
             }
 
-            var hBarre = semmaine * .6f;
-            var yBarre = y + (semmaine - hBarre) / 2;
+            var hBarre = hauteurLigne * .6f;
+            var yBarre = y + (hauteurLigne - hBarre) / 2;
             Rect(svg, x1, yBarre, x2 - x1, hBarre, l.Conflit ? RougePale : BleuPale, null);
             if (l.Pourcent > 0)
                 Rect(svg, x1, yBarre, (x2 - x1) * Math.Min(100, l.Pourcent) / 100f, hBarre, l.Conflit ? Rouge : Bleu, null);
             svg.Append($"<rect x=\"{N(x1)}\" y=\"{N(yBarre)}\" width=\"{N(x2 - x1)}\" height=\"{N(hBarre)}\" fill=\"none\" stroke=\"{(l.Conflit ? Rouge : Bleu)}\" stroke-width=\"0.6\"{(l.Verrouillee ? " stroke-dasharray=\"2,1.5\"" : "")}/>");
             if (l.Qui != "" && x2 >= ListeLargeur && x2 + 6 < _largeur - 10)
-                textes.Add((x2 + 6, y, Math.Min(80, _largeur - x2 - 7), semmaine, l.Qui, texteLigne * .85f, false, l.Conflit ? Rouge : Gris, false));
+                textes.Add((x2 + 6, y, Math.Min(80, _largeur - x2 - 7), hauteurLigne, l.Qui, texteLigne * .85f, false, l.Conflit ? Rouge : Gris, false));
         }
         svg.Append("</g></svg>");
 

@@ -88,8 +88,8 @@ public class Fen_Jauge : Form
         using (Pen contour = new Pen(Theme.Bordure)) g.DrawRectangle(contour, piste);
         int largeur = (int)((long)(piste.Width - 1) * Math.Min(_valeur, _valeurMax) / _valeurMax);
         if (largeur <= 0) return;
-        using (SolidBrush litautoLibelle = new SolidBrush(CouleurJauge))
-            g.FillRectangle(litautoLibelle, piste.X + 1, piste.Y + 1, largeur, piste.Height - 1);
+        using (SolidBrush pinceau = new SolidBrush(CouleurJauge))
+            g.FillRectangle(pinceau, piste.X + 1, piste.Y + 1, largeur, piste.Height - 1);
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -103,8 +103,8 @@ public class FEN_ModifPasse : FenetreTitre
         // et on enregistre le nouveau.
         var dr=Bdd.LitRecherchePremier("PERSONNE","PECLEUNIK",_id);   // paramétré
         if(dr==null){Close();return;}
-        string mdp=dr["LOGIN"] is DBNull?"":Convert.ToString(dr["LOGIN"]).Trim();
-        bool ancienOk = mdp=="" ? AncienCodedePasse.Valeur=="" : Demarrage.EmpreinteMotDePasse(AncienCodedePasse.Valeur)==mdp;
+        string empreinteEnBase=dr["LOGIN"] is DBNull?"":Convert.ToString(dr["LOGIN"]).Trim();
+        bool ancienOk = empreinteEnBase=="" ? AncienCodedePasse.Valeur=="" : Demarrage.EmpreinteMotDePasse(AncienCodedePasse.Valeur)==empreinteEnBase;
         if(!ancienOk)
         {
             Outils.Info("L'ancien Mot de passe saisi n'est pas correct."+Environment.NewLine+Environment.NewLine+"Veuillez renouveler l'opération.");

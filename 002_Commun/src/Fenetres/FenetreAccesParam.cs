@@ -64,7 +64,7 @@ public abstract class FenetreAccesParam : Form
         FI_CLAVIER.ChampDestination = Sai_PassWord.Saisie;
         OK.Click += (_, _) => OK_Clic();
         Annuler.Click += (_, _) => { Resultat = false; Close(); };
-        Load += mw;
+        Load += PrepareClavier;
         Shown += (_, _) => Sai_PassWord.Saisie.Focus();
     }
 
@@ -95,7 +95,7 @@ public abstract class FenetreAccesParam : Form
         }
     }
 
-    private void mw(object? s, EventArgs e)
+    private void PrepareClavier(object? s, EventArgs e)
     {
         // Clavier virtuel non utilisé : il est masqué et la fenêtre réduite d'autant.
         if (Globales.bNePasUtiliseClavierVirtuel || !Edition.ClavierVirtuel)

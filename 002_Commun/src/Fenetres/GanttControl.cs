@@ -21,7 +21,7 @@ internal class GanttControl : GanttBase
     int _ligneGlissee = -1;
     /// <summary>Flèche choisie par un clic (mise en évidence, suppression à la touche Suppr).</summary>
     Enchainement _flecheChoisie;
-    Action_ _action;
+    ActionSouris _action;
     Point _depart, _souris;
     DateTime _debutGlisse;
     int _dureeGlisse;
@@ -56,15 +56,15 @@ internal class GanttControl : GanttBase
 
     protected override (DateTime Debut, DateTime Fin) Etendue()
     {
-        var hier = DateTime.Today;
-        var demain = DateTime.Today;
+        var debut = DateTime.Today;
+        var fin = DateTime.Today;
         if (_planning != null && _planning.Etapes.Any(e => e.Type != TypeEtape.Groupe))
         {
             var etapes = _planning.Etapes.Where(e => e.Type != TypeEtape.Groupe).ToList();
-            hier = etapes.Min(e => e.Debut);
-            demain = etapes.Max(e => _planning.Fin(e.Id));
+            debut = etapes.Min(e => e.Debut);
+            fin = etapes.Max(e => _planning.Fin(e.Id));
         }
-        return (hier, demain);
+        return (debut, fin);
     }
 
     public void SetDonnees(Planning planning, Calendrier calendrier, List<LigneGantt> lignes, HashSet<long> conflits, Dictionary<long, string> textesConflit, HashSet<long> orange, long choisie)
@@ -383,9 +383,9 @@ internal class GanttControl : GanttBase
         if (etape.Verrouillee && zone != Zone.Rond) return;
         _action = zone switch
         {
-            Zone.Bord => Action_.Etire,
-            Zone.Rond => Action_.Lien,
-            _ => Action_.Deplace,
+            Zone.Bord => ActionSouris.Etire,
+            Zone.Rond => ActionSouris.Lien,
+            _ => ActionSouris.Deplace,
         };
         _ligneGlissee = ligne;
         _depart = _souris = e.Location;
@@ -399,16 +399,16 @@ internal class GanttControl : GanttBase
     {
         base.OnMouseMove(e);
         if (_planning == null) return;
-        if (_action != Action_.Aucune)
+        if (_action != ActionSouris.Aucune)
         {
             _souris = e.Location;
             if (Math.Abs(_souris.X - _depart.X) > 3 || Math.Abs(_souris.Y - _depart.Y) > 3) _aBouge = true;
             var etape = _planning[_lignes[_ligneGlissee].Id];
             // X → minutes avec le pas de l'échelle (x = minutes × pas).
             double minutes = (_souris.X - _depart.X) / PxMinute;
-            if (_action == Action_.Deplace)
+            if (_action == ActionSouris.Deplace)
                 _debutGlisse = Arrondi(etape.Debut.AddMinutes(minutes));
-            else if (_action == Action_.Etire)
+            else if (_action == ActionSouris.Etire)
             {
                 var cal = _planning.CalendrierDe(etape);
                 var fin = Arrondi(_planning.Fin(etape.Id).AddMinutes(minutes));
@@ -469,20 +469,20 @@ internal class GanttControl : GanttBase
         return ligne + Environment.NewLine + "Double-clic : modifier le décalage ; Suppr : supprimer";
     }
 
-    enum Action_ { Aucune, Deplace, Etire, Lien }
+    enum ActionSouris { Aucune, Deplace, Etire, Lien }
     enum Zone { Rien, Corps, Bord, Rond }
 
     protected override void OnMouseUp(MouseEventArgs e)
     {
         base.OnMouseUp(e);
-        if (_action == Action_.Aucune) return;
+        if (_action == ActionSouris.Aucune) return;
         var action = _action;
-        _action = Action_.Aucune;
+        _action = ActionSouris.Aucune;
         Capture = false;
         var etape = _planning[_lignes[_ligneGlissee].Id];
         Invalidate();
         if (!_aBouge) return; // simple clic : rien à déplacer ni à lier
-        if (action == Action_.Lien)
+        if (action == ActionSouris.Lien)
         {
             var (lig, zone) = Touche(e.Location);
             if (lig >= 0 && zone != Zone.Rien && _lignes[lig].Id != etape.Id && _lignes[lig].Type != TypeEtape.Groupe)
@@ -503,7 +503,7 @@ internal class GanttControl : GanttBase
 
     protected override bool IsInputKey(Keys keyData) => keyData == Keys.Delete || base.IsInputKey(keyData);
 
-    protected override bool Glisse => _action != Action_.Aucune;
+    protected override bool Glisse => _action != ActionSouris.Aucune;
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
@@ -513,9 +513,9 @@ internal class GanttControl : GanttBase
             e.Handled = true;
             SupprimeLien?.Invoke(_flecheChoisie);
         }
-        if (e.KeyCode == Keys.Escape && _action != Action_.Aucune)
+        if (e.KeyCode == Keys.Escape && _action != ActionSouris.Aucune)
         {
-            _action = Action_.Aucune;
+            _action = ActionSouris.Aucune;
             Capture = false;
             Invalidate();
         }
@@ -528,9 +528,9 @@ internal class GanttControl : GanttBase
     /// <summary>Aperçu de la barre en cours de glissement (déplacement plein, étirement au bord).</summary>
     void DessineGlisse(Graphics g)
     {
-        if (_action == Action_.Aucune || !_aBouge || _ligneGlissee < 0) return;
+        if (_action == ActionSouris.Aucune || !_aBouge || _ligneGlissee < 0) return;
         var etape = _planning[_lignes[_ligneGlissee].Id];
-        if (_action == Action_.Lien)
+        if (_action == ActionSouris.Lien)
         {
             // Ligne de lien jusqu'au curseur : un clic sur un rond sans glisser ne lie rien (pas de trait d'aperçu).
             var b0 = RectBarre(_ligneGlissee);
