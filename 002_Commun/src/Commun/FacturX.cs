@@ -127,7 +127,7 @@ public static class FacturX
     // NIVEAU DU PROFIL
     // =============================================================
 
-    /// <summary>Cf. §7.7 du SPECYFI : valeur de fx:ConformanceLevel.</summary>
+    /// <summary>Cf. §7.7 de la spécification Factur-X : valeur de fx:ConformanceLevel.</summary>
     public static string NiveauConformite(string profil)
     {
         if (profil.Contains("extended"))            return "EXTENDED";
@@ -200,7 +200,7 @@ public static class FacturX
                             ("TVA", true), ("Total HT", true) })
                         {
                             var cell = h.Cell().Background(gris).Padding(5);
-                            (droite ? cell.AlignRight() : (IContainer)cell).Text(lib)
+                            (droite ? cell.AlignRight() : cell).Text(lib)
                                 .Bold().FontColor(Colors.White);
                         }
                     });

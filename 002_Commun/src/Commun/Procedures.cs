@@ -9,7 +9,7 @@ using ELMEFEN.Donnees;
 namespace ZalriTix.Commun;
 
 /// <summary>
-/// Procédures utilitaires partagées de CampingGest.
+/// Procédures utilitaires partagées de CampinGest.
 ///
 /// On y trouve les routines génériques réutilisables :
 ///   - Nom de fenêtre pour les préférences,
@@ -64,7 +64,7 @@ public static class Procedures
     }
 
     /// <summary>
-    /// Lit la clé API INSEE depuis les secrets (SecretsLus.Lit).
+    /// Lit la clé API INSEE depuis les secrets (Secrets.Lit).
     /// </summary>
     public static stSessionINSEE SessionINSEE()
     {
@@ -129,7 +129,7 @@ public static class Procedures
     /// <summary>
     /// Retire les espaces de début et de fin ; une chaîne nulle donne "".
     /// </summary>
-    private static string Espaces(string s) => (s ?? "").Trim();
+    private static string SansEspace(string s) => (s ?? "").Trim();
 
     /// <summary>
     /// Valide le format d'un SIREN sans appel réseau.
@@ -139,7 +139,7 @@ public static class Procedures
     /// </summary>
     public static bool ValiderFormatSIREN(string? sSIREN)
     {
-        string s = Espaces(sSIREN ?? "");
+        string s = SansEspace(sSIREN ?? "");
         return s.Length == 9 && s.All(char.IsDigit);
     }
 
@@ -148,7 +148,7 @@ public static class Procedures
     /// </summary>
     public static bool ValiderFormatSIRET(string? sSIRET)
     {
-        string s = Espaces(sSIRET ?? "");
+        string s = SansEspace(sSIRET ?? "");
         return s.Length == 14 && s.All(char.IsDigit);
     }
 
@@ -188,7 +188,7 @@ public static class Procedures
     public static stInfoEntreprise verifierSiren(stSessionINSEE stSession, string sSIREN)
     {
         var stInfo = new stInfoEntreprise();
-        sSIREN = Espaces(sSIREN);
+        sSIREN = SansEspace(sSIREN);
 
         if (!ValiderFormatSIREN(sSIREN))
         {
@@ -212,7 +212,7 @@ public static class Procedures
 
         // Si pas de raison sociale on passe sur le prénom et le nom de l'entreprise individuelle
         if (stInfo.sRaisonSociale == "")
-            stInfo.sRaisonSociale = Espaces(WS.Texte(uniteLegale, "prenom1UniteLegale") + " " + WS.Texte(uniteLegale, "nomUniteLegale"));
+            stInfo.sRaisonSociale = SansEspace(WS.Texte(uniteLegale, "prenom1UniteLegale") + " " + WS.Texte(uniteLegale, "nomUniteLegale"));
 
         if (!stInfo.bActif)
         {
@@ -238,7 +238,7 @@ public static class Procedures
     public static stInfoEtablissement VerifierSIRET(stSessionINSEE stSession, string sSIRET, Action<string>? toast = null)
     {
         var stInfo = new stInfoEtablissement();
-        sSIRET = Espaces(sSIRET);
+        sSIRET = SansEspace(sSIRET);
 
         if (!ValiderFormatSIRET(sSIRET))
         {
@@ -272,14 +272,14 @@ public static class Procedures
         {
             string pre = WS.Texte(uniteLegale, "prenomUsuelUniteLegale");
             if (pre == "") pre = WS.Texte(uniteLegale, "prenom1UniteLegale");
-            stInfo.sRaisonSociale = Espaces(pre + " " + WS.Texte(uniteLegale, "nomUniteLegale"));
+            stInfo.sRaisonSociale = SansEspace(pre + " " + WS.Texte(uniteLegale, "nomUniteLegale"));
         }
         if (stInfo.sRaisonSociale == "")
-            stInfo.sRaisonSociale = Espaces(WS.Texte(uniteLegale, "prenom1UniteLegale") + " " + WS.Texte(uniteLegale, "nomUniteLegale"));
+            stInfo.sRaisonSociale = SansEspace(WS.Texte(uniteLegale, "prenom1UniteLegale") + " " + WS.Texte(uniteLegale, "nomUniteLegale"));
 
         string numero = Vide(adresse, "numeroVoieEtablissement") ? "" : WS.Texte(adresse, "numeroVoieEtablissement");
         string complement = Vide(adresse, "complementAdresseEtablissement") ? "" : WS.Texte(adresse, "complementAdresseEtablissement");
-        stInfo.sAdresse = Espaces(numero + " " + complement + " "
+        stInfo.sAdresse = SansEspace(numero + " " + complement + " "
             + WS.Texte(adresse, "typeVoieEtablissement") + " " +
             WS.Texte(adresse, "libelleVoieEtablissement"));
         stInfo.sCP = WS.Texte(adresse, "codePostalEtablissement");
@@ -338,7 +338,7 @@ public static class Procedures
     /// </summary>
     public static void DecouperNumeroTVA(string sNumeroTVA, out string sCodePays, out string sNumero)
     {
-        string n = Espaces((sNumeroTVA ?? "").ToUpperInvariant());
+        string n = SansEspace((sNumeroTVA ?? "").ToUpperInvariant());
         sCodePays = n.Length >= 2 ? n[..2] : n;
         sNumero = n.Length >= 2 ? n[2..] : "";
     }
@@ -349,7 +349,7 @@ public static class Procedures
     /// </summary>
     public static bool ValiderFormatTVA(string? sNumeroTVA)
     {
-        string n = Espaces((sNumeroTVA ?? "").ToUpperInvariant());
+        string n = SansEspace((sNumeroTVA ?? "").ToUpperInvariant());
         return n.Length >= 4 && n[0] >= 'A' && n[0] <= 'Z' && n[1] >= 'A' && n[1] <= 'Z';
     }
 
@@ -360,7 +360,7 @@ public static class Procedures
     public static stInfoTVAIntracom VerifierTVAIntracom(string? sNumeroTVA)
     {
         var stInfo = new stInfoTVAIntracom();
-        string n = Espaces((sNumeroTVA ?? "").ToUpperInvariant());
+        string n = SansEspace((sNumeroTVA ?? "").ToUpperInvariant());
 
         if (!ValiderFormatTVA(n))
         {
@@ -622,11 +622,11 @@ public static class Procedures
                                    object varProduit, object varRemise,
                                    object varPrixInitial, object varPrixCorrige, string clientNomPrenom = "")
     {
-        string sNumeroFacture = T(numeroFacture);
-        string sProduit = T(varProduit);
-        string sRemise = T(varRemise);
-        string sPrixInit = T(varPrixInitial);
-        string sPrixCorr = T(varPrixCorrige);
+        string sNumeroFacture = EnTexte(numeroFacture);
+        string sProduit = EnTexte(varProduit);
+        string sRemise = EnTexte(varRemise);
+        string sPrixInit = EnTexte(varPrixInitial);
+        string sPrixCorr = EnTexte(varPrixCorrige);
 
         string? sDescriptif = casOperation switch
         {
@@ -668,7 +668,7 @@ public static class Procedures
         });
     }
 
-    private static string T(object? v) => v switch
+    private static string EnTexte(object? v) => v switch
     {
         null => "",
         decimal or double or float or int or long or short => Outils.Texte(Convert.ToDecimal(v)),

@@ -536,7 +536,7 @@ namespace ZalriTix.Fenetres
 
         #endregion
 
-        #region Bouton Approuver
+        #region Validation
 
         protected override bool Valide()
         {

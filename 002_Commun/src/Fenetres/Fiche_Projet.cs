@@ -143,8 +143,7 @@ public class Fen_ProjetTableau : TableauSP
             ("NOM", "Projet", 0), ("CLIENT", "Client", 180),
             ("DEBUTTXT", "Début", 110), ("FINTXT", "Fin prévue", 110), ("ETAT", "État", 80))
     {
-        var table = TABLE;
-        table.Height -= 30;
+        TABLE.Height -= 30;
         _termines = new CheckBox
         {
             Text = "Afficher les projets terminés",
@@ -182,13 +181,13 @@ public class Fen_ProjetTableau : TableauSP
         t.Columns.Add("DEBUTTXT", typeof(string));
         t.Columns.Add("FINTXT", typeof(string));
         t.Columns.Add("ETAT", typeof(string));
-        var plan = ZalriTix.Commun.DonneesProjet.ChargePlannings(null, Array.Empty<long>())
+        var plannings = ZalriTix.Commun.DonneesProjet.ChargePlannings(null, Array.Empty<long>())
             .ToDictionary(p => p.Projet);
         foreach (System.Data.DataRow r in t.Rows)
         {
             var id = Convert.ToInt64(r["IDPROJET"]);
             r["ETAT"] = Dec(r["TERMINE"]) == 1m ? "Terminé" : "En cours";
-            if (!plan.TryGetValue(id, out var p) || p.Etapes.Count == 0) continue;
+            if (!plannings.TryGetValue(id, out var p) || p.Etapes.Count == 0) continue;
             var lignes = p.Etapes.Where(e => e.Type != TypeEtape.Groupe)     // un groupe : les dates de ses étapes
                 .Select(e => (Debut: e.Debut, Fin: p.Fin(e.Id))).ToList();
             if (lignes.Count == 0) continue;

@@ -25,10 +25,10 @@ internal abstract class GanttBase : Control
     protected CalculProjet.Calendrier? _calendrier;
 
     protected static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
-    protected static readonly Color NonTravaille = ColorTranslator.FromHtml("#F1F4F9");
+    protected static readonly Color NonTravaille = ColorTranslator.FromHtml(Look.NonTravaille);
     protected static readonly Color HeuresCreuses = Color.FromArgb(248, 250, 252);
-    protected static readonly Color FondAujourdhui = ColorTranslator.FromHtml("#E3ECF7");
-    protected static readonly Color EnteteAujourdhui = ColorTranslator.FromHtml("#336699");
+    protected static readonly Color FondAujourdhui = ColorTranslator.FromHtml(Look.Aujourdhui);
+    protected static readonly Color EnteteAujourdhui = ColorTranslator.FromHtml(Look.EnteteAujourdhui);
     protected static readonly Color TraitGrille = Color.FromArgb(227, 232, 238);
     protected static readonly Color TraitHeure = Color.FromArgb(240, 243, 247);
     protected static readonly Color TexteJour = Color.FromArgb(27, 43, 60);
@@ -252,30 +252,30 @@ internal abstract class GanttBase : Control
         }
         else
         {
-            for (var d2 = premier; d2 <= dernier; d2 = d2.AddDays(1))
+            for (var d = premier; d <= dernier; d = d.AddDays(1))
             {
-                DateTime u2;
-                string t2;
+                DateTime fin;
+                string txt;
                 switch (_zoom)
                 {
                     case ZoomGantt.Jours:
-                        u2 = d2.AddDays(1);
-                        t2 = Majuscule(d2.ToString("ddd", Fr).TrimEnd('.')) + " " + d2.Day; break;
+                        fin = d.AddDays(1);
+                        txt = Majuscule(d.ToString("ddd", Fr).TrimEnd('.')) + " " + d.Day; break;
                     case ZoomGantt.Semaines:
-                        if (d2.DayOfWeek != DayOfWeek.Monday) continue;
-                        u2 = d2.AddDays(7);
-                        t2 = "S" + ISOWeek.GetWeekOfYear(d2) + "  " + d2.ToString("dd/MM"); break;
+                        if (d.DayOfWeek != DayOfWeek.Monday) continue;
+                        fin = d.AddDays(7);
+                        txt = "S" + ISOWeek.GetWeekOfYear(d) + "  " + d.ToString("dd/MM"); break;
                     case ZoomGantt.Mois:
-                        if (d2.Day != 1) continue;
-                        u2 = d2.AddMonths(1);
-                        t2 = Majuscule(d2.ToString("MMM", Fr).TrimEnd('.')); break;
+                        if (d.Day != 1) continue;
+                        fin = d.AddMonths(1);
+                        txt = Majuscule(d.ToString("MMM", Fr).TrimEnd('.')); break;
                     default: continue;
                 }
-                int b1 = (int)X(d2), b2 = (int)X(u2);
+                int b1 = (int)X(d), b2 = (int)X(fin);
                 if (b2 <= 0 || b1 >= Largeur) continue;
                 var cell = new Rectangle(b1, M, b2 - b1, M);
-                bool courant = auj >= d2 && auj < u2;
-                bool weekendOuFerie = _zoom == ZoomGantt.Jours && !_calendrier!.JourTravaille(DateOnly.FromDateTime(d2));
+                bool courant = auj >= d && auj < fin;
+                bool weekendOuFerie = _zoom == ZoomGantt.Jours && !_calendrier!.JourTravaille(DateOnly.FromDateTime(d));
                 Color couleurTexte = TexteJour;
                 if (courant && _zoom == ZoomGantt.Jours)
                 {
@@ -291,8 +291,8 @@ internal abstract class GanttBase : Control
                 }
                 g.DrawLine(cadre, b1, M, b1, H);
                 if (_zoom == ZoomGantt.Semaines && b2 - b1 < 70)
-                    t2 = t2.Split(' ')[0]; // en semaines : « S23 » seul quand ça ne tient pas
-                TextRenderer.DrawText(g, t2, courant ? grasMois : petit, cell, couleurTexte,
+                    txt = txt.Split(' ')[0]; // en semaines : « S23 » seul quand ça ne tient pas
+                TextRenderer.DrawText(g, txt, courant ? grasMois : petit, cell, couleurTexte,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
             }
         }
@@ -447,7 +447,7 @@ internal abstract class GanttBase : Control
         base.OnMouseWheel(e);
         if ((ModifierKeys & Keys.Control) != 0)
         {
-            Zoom = (ZoomGantt)Math.Clamp((int)_zoom + (e.Delta > 0 ? -1 : 1), 0, 3);
+            Zoom = (ZoomGantt)Math.Clamp((int)_zoom + (e.Delta > 0 ? -1 : 1), (int)ZoomGantt.Heures, (int)ZoomGantt.Mois);
             VueChangee?.Invoke();
         }
         else if ((ModifierKeys & Keys.Shift) != 0)

@@ -27,7 +27,7 @@ public class Popup_Enchainement : FicheSimple
         : base("Démarre après", 560, 200, "Création", 0L, 464, 44)
     {
         _liste = liste;
-        _minutesJour = 1440;
+        _minutesJour = DonneesProjet.MinutesJourDecalage;
         Ajoute(new Label { Text = "Étape attendue", Location = new Point(16, 50), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
         _etape = Ajoute(new ComboTelralor { Location = new Point(130, 46), Width = 320, DropDownStyle = ComboBoxStyle.DropDownList });
         foreach (var e in liste) _etape.Items.Add(e.Nom);

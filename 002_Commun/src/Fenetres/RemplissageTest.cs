@@ -26,26 +26,26 @@ internal static class RemplissageTest
         var cal = DonneesProjet.CalendrierEntreprise();
         var jour = Math.Max(1, cal.MinutesJour);
         var hasard = new Random(42);
-        var lundi = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));   /// le lundi de la semaine
+        var lundi = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));   // le lundi de la semaine
         var depart = cal.ProchainTravail(lundi.AddHours(8));
         Bdd.TransactionDebut();
         try
         {
             var qui = new Dictionary<string, long>();
-            var id = Bdd.Requete("SELECT FIRST 4 PECLEUNIK FROM PERSONNE ORDER BY PECLEUNIK").Rows.Cast<System.Data.DataRow>()
+            var idsPersonnes = Bdd.Requete("SELECT FIRST 4 PECLEUNIK FROM PERSONNE ORDER BY PECLEUNIK").Rows.Cast<System.Data.DataRow>()
                 .Select(r => Convert.ToInt64(r["PECLEUNIK"])).ToList();
             var couleurs = new[]
             {
                 System.Drawing.Color.FromArgb(47, 111, 204), System.Drawing.Color.FromArgb(46, 139, 87),
                 System.Drawing.Color.FromArgb(123, 79, 176), System.Drawing.Color.FromArgb(216, 90, 48)
             };
-            for (int i = id.Count; i < 4; i++)
-                id.Add(Bdd.AjouteId("PERSONNE", new Dictionary<string, object>
+            for (int i = idsPersonnes.Count; i < 4; i++)
+                idsPersonnes.Add(Bdd.AjouteId("PERSONNE", new Dictionary<string, object>
                 {
                     ["NOMPRENOM"] = "Équipe " + (char)('A' + i), ["INITIALES"] = "E" + (char)('A' + i),
                     ["RESSOURCE"] = 1, ["COULEUR"] = couleurs[i].ToArgb(), ["HORAIRESPROPRES"] = 0
                 }, "PECLEUNIK"));
-            for (int i = 0; i < id.Count; i++) qui["Q" + i] = id[i];
+            for (int i = 0; i < idsPersonnes.Count; i++) qui["Q" + i] = idsPersonnes[i];
 
             var lignes = new List<Ligne>();
             string? dernierLot = null;
@@ -57,21 +57,21 @@ internal static class RemplissageTest
                 for (int e = 1; e <= 9; e++)
                 {
                     var cle = groupe + "E" + e;
-                    var minutes = hasard.Next(1, 5) * jour / (hasard.Next(0, 4) == 0 ? 2 : 1);   /// 1 à 4 jours, parfois divisés par deux
-                    var qui1 = new[] { "Q" + hasard.Next(0, 4) };
+                    var minutes = hasard.Next(1, 5) * jour / (hasard.Next(0, 4) == 0 ? 2 : 1);   // 1 à 4 jours, parfois divisés par deux
+                    var quiEtape = new[] { "Q" + hasard.Next(0, 4) };
                     (string, int)[]? apres;
-                    if (e == 1)   /// la première étape d'un lot attend le lot d'avant
+                    if (e == 1)   // la première étape d'un lot attend le lot d'avant
                         apres = dernierLot is null ? null
-                            : [(dernierLot, hasard.Next(0, 3) == 0 ? 1440 * hasard.Next(1, 3) : 0)];
+                            : [(dernierLot, hasard.Next(0, 3) == 0 ? DonneesProjet.MinutesJourDecalage * hasard.Next(1, 3) : 0)];
                     else if (e % 3 == 0)
-                        apres = [(dansLot[^2], 0)];   /// un embranchement : deux étapes partent en même temps de celle d'avant
+                        apres = [(dansLot[^2], 0)];   // un embranchement : deux étapes partent en même temps de celle d'avant
                     else
-                        apres = [(dansLot[^1], hasard.Next(0, 5) == 0 ? -jour / 2 : 0)];   /// de temps en temps elles se chevauchent
-                    lignes.Add(new Ligne(cle, "Étape " + lot + "." + e, groupe, minutes, qui1, apres));
+                        apres = [(dansLot[^1], hasard.Next(0, 5) == 0 ? -jour / 2 : 0)];   // de temps en temps elles se chevauchent
+                    lignes.Add(new Ligne(cle, "Étape " + lot + "." + e, groupe, minutes, quiEtape, apres));
                     dansLot.Add(cle);
                 }
                 var reception = groupe + "R";
-                lignes.Add(new Ligne(reception, "Réception du lot " + lot, groupe, 0, null, dansLot.TakeLast(2).Select(x => (x, 0)).ToArray(), Type: TypeEtape.DateCle));   /// après les deux dernières étapes du lot
+                lignes.Add(new Ligne(reception, "Réception du lot " + lot, groupe, 0, null, dansLot.TakeLast(2).Select(x => (x, 0)).ToArray(), Type: TypeEtape.DateCle));   // après les deux dernières étapes du lot
                 dernierLot = reception;
             }
 
@@ -92,7 +92,7 @@ internal static class RemplissageTest
     {
         long Groupe(string nom)
         {
-            /// Le groupe est repris par son nom s'il existe déjà, sinon créé.
+            // Le groupe est repris par son nom s'il existe déjà, sinon créé.
             var id = Bdd.Valeur("SELECT FIRST 1 IDGROUPEPERS FROM GROUPEPERS WHERE NOM = @N", ("@N", nom));
             return id is null or DBNull ? Bdd.AjouteId("GROUPEPERS", new Dictionary<string, object> { ["NOM"] = nom }, "IDGROUPEPERS") : Convert.ToInt64(id);
         }
@@ -106,11 +106,11 @@ internal static class RemplissageTest
 
         var cal = DonneesProjet.CalendrierEntreprise();
         var jour = Math.Max(1, cal.MinutesJour);
-        int J(decimal o) => (int)Math.Round(o * jour);
+        int J(decimal jours) => (int)Math.Round(jours * jour);
 
-        /// On démarre le prochain lundi (aujourd'hui si on est lundi).
-        /// Si on arrive le lundi après 8 h, mieux vaut la semaine prochaine : un planning qui commence dans le passé
-        /// forcerait le recalage sur aujourd'hui.
+        // On démarre le prochain lundi (aujourd'hui si on est lundi).
+        // Si on arrive le lundi après 8 h, mieux vaut la semaine prochaine : un planning qui commence dans le passé
+        // forcerait le recalage sur aujourd'hui.
         var lundi = DateTime.Today.AddDays((1 - (int)DateTime.Today.DayOfWeek + 7) % 7);
         if (lundi == DateTime.Today && DateTime.Now.Hour >= 8) lundi = lundi.AddDays(7);
         var depart = cal.ProchainTravail(lundi.AddHours(8));
@@ -125,7 +125,7 @@ internal static class RemplissageTest
             var sousTraitants = Groupe("Sous-traitants");
             long Perso(string cle, string nom, string ini, bool ressource, long groupe, System.Drawing.Color couleur, bool matins = false)
             {
-                /// Une personne peut être assignée à plusieurs projets : si elle existe déjà, on la réutilise
+                // Une personne peut être assignée à plusieurs projets : si elle existe déjà, on la réutilise
                 var id = Bdd.Valeur("SELECT FIRST 1 PECLEUNIK FROM PERSONNE WHERE NOMPRENOM = @N", ("@N", nom));
                 var personne = id is null or DBNull
                     ? Bdd.AjouteId("PERSONNE", new Dictionary<string, object>
@@ -134,7 +134,7 @@ internal static class RemplissageTest
                         ["COULEUR"] = couleur.ToArgb(), ["HORAIRESPROPRES"] = matins ? 1 : 0
                     }, "PECLEUNIK")
                     : Convert.ToInt64(id);
-                /// Horaires du matin seulement, pour une personne créée ici.
+                // Horaires du matin seulement, pour une personne créée ici.
                 if (matins && id is null or DBNull) { DonneesProjet.EnregistreHoraires(personne, matinsSeuls); horaires.Add(new Intervenant(personne, matinsSeuls)); }
                 qui[cle] = personne;
                 return personne;
@@ -151,11 +151,11 @@ internal static class RemplissageTest
                 new Ligne("DEV", "Devis et validation", "G1", J(0.5m), ["PL"], [("VIS", 0)], 100),
                 new Ligne("CMD", "Commande matériel", "G1", J(1), ["PL"], [("DEV", 0)], 50),
                 new Ligne("G2", "Travaux", null, 0, null, null, Type: TypeEtape.Groupe),
-                /// Plusieurs personnes sur une même étape.
+                // Plusieurs personnes sur une même étape.
                 new Ligne("DEP", "Dépose ancienne cuisine", "G2", J(1), ["PL", "MD"], [("CMD", 0)]),
                 new Ligne("PLO", "Plomberie, électricité", "G2", J(2), ["PL", "EL"], [("DEP", 0)]),
                 new Ligne("PEI", "Peinture des murs", "G2", J(0.5m), ["MD"], [("DEP", 0)]),
-                /// La pose attend la plomberie et la peinture.
+                // La pose attend la plomberie et la peinture.
                 new Ligne("POS", "Pose des meubles", "G2", J(2), ["PL", "MD"], [("PLO", 0), ("PEI", 0)], Verrou: true),
                 new Ligne("LIV", "Livraison électroménager", "G2", J(1), null, [("POS", -240)]),
                 new Ligne("FIN", "Finitions", "G2", J(1), ["MD"], [("POS", 0)]),
@@ -163,12 +163,12 @@ internal static class RemplissageTest
             };
             var plan = Ecrit(cuisine, lignes, qui, horaires, cal, depart);
 
-            /// Un deuxième projet sur Paul, qui démarre en même temps que la plomberie de la cuisine :
-            /// un conflit entre projets.
+            // Un deuxième projet sur Paul, qui démarre en même temps que la plomberie de la cuisine :
+            // un conflit entre projets.
             var autre = Projet("Chantier Durand", "Mme Durand", System.Drawing.Color.FromArgb(15, 140, 140),
                 "Exemple de test : Paul est pris ici en même temps que la plomberie de la cuisine Martin (conflit entre projets).");
-            var apresPlace = plan[7].Debut;
-            Ecrit(autre, new[] { new Ligne("SDB", "Reprise salle de bain", null, J(1), ["PL"], null) }, qui, horaires, cal, apresPlace);
+            var debutPlomberie = plan[7].Debut;
+            Ecrit(autre, new[] { new Ligne("SDB", "Reprise salle de bain", null, J(1), ["PL"], null) }, qui, horaires, cal, debutPlomberie);
             Bdd.TransactionFin();
             return cuisine;
         }
@@ -202,34 +202,34 @@ internal static class RemplissageTest
         var liens = lignes.Where(l => l.Apres is not null)
             .SelectMany(l => l.Apres!.Select(a => new Enchainement(num[a.Cle], num[l.Cle], a.Decalage))).ToList();
         var plan = new Planning(cal, etapes, liens, horaires, projet);
-        /// Chaque étape au plus tôt, comme fait le recalcul après un changement en direct.
+        // Chaque étape au plus tôt, comme fait le recalcul après un changement en direct.
         foreach (var l in lignes)
         {
             var t = plan.DebutAuPlusTot(num[l.Cle]);
             if (t is not null) plan[num[l.Cle]].Debut = t.Value;
         }
 
-        var version = new Dictionary<string, long>();
+        var idEnBase = new Dictionary<string, long>();
         var ordre = 0;
         foreach (var l in lignes)
         {
             var e = plan[num[l.Cle]];
             var id = Bdd.AjouteId("ETAPE", new Dictionary<string, object>
             {
-                ["IDPROJET"] = projet, ["IDGROUPE"] = l.Groupe is null ? (object)DBNull.Value : version[l.Groupe],
+                ["IDPROJET"] = projet, ["IDGROUPE"] = l.Groupe is null ? (object)DBNull.Value : idEnBase[l.Groupe],
                 ["ORDRE"] = ++ordre, ["NOM"] = l.Nom, ["TYPEETAPE"] = (int)l.Type,
                 ["DEBUT"] = l.Type == TypeEtape.Groupe ? (object)DBNull.Value : e.Debut,
                 ["DUREE"] = l.Minutes, ["UNITEDUREE"] = l.Minutes > 0 && l.Minutes < cal.MinutesJour ? 1 : 0,
                 ["VERROUILLEE"] = l.Verrou ? 1 : 0, ["POURCENT"] = l.Pourcent
             }, "IDETAPE");
-            version[l.Cle] = id;
+            idEnBase[l.Cle] = id;
             foreach (var q in l.Qui ?? [])
                 Bdd.Execute("INSERT INTO ETAPE_PERSONNE (IDETAPE, PECLEUNIK) VALUES (@E, @I)", ("@E", id), ("@I", qui[q]));
         }
         foreach (var l in lignes.Where(x => x.Apres is not null))
             foreach (var (avant, d) in l.Apres!)
                 Bdd.Execute("INSERT INTO ENCHAINEMENT (IDAVANT, IDAPRES, DECALAGE) VALUES (@A, @B, @D)",
-                    ("@A", version[avant]), ("@B", version[l.Cle]), ("@D", d));
+                    ("@A", idEnBase[avant]), ("@B", idEnBase[l.Cle]), ("@D", d));
         return plan;
     }
 
